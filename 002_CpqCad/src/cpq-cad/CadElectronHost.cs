@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+using Cpq.UI;
+
+namespace Cpq.Cad
+{
+    internal static class CadElectronLauncher
+    {
+        public static bool TryLaunchUi()
+        {
+            return CpqElectronLauncher.TryLaunch("cad");
+        }
+    }
+}
