@@ -1,0 +1,62 @@
+namespace Cpq.Core.Models;
+
+public sealed class CadDocumentInfo { public string Name { get; set; } = ""; public string? FilePath { get; set; } public bool Is3D { get; set; } }
+public sealed class ExportProgress { public int Percent { get; set; } public string Stage { get; set; } = ""; public string? Detail { get; set; } }
+public enum LodPreset { Draft, Preview, Preview360 = Preview, Coarse = Preview, Standard, Viewing = Standard, Medium = Standard, Quality, Fine = Quality, Accurate = Quality, Production, Ultra = Production }
+public enum CoordinateSystemPreset { YUp, Unchanged, ZUp }
+public sealed class ExportOptions
+{
+    public string OutputPath { get; set; } = "";
+    public string? Title { get; set; }
+    public string? PartNumber { get; set; }
+    public LodPreset Lod { get; set; } = LodPreset.Standard;
+    public CoordinateSystemPreset CoordinateSystem { get; set; }
+    public bool ExportTextures { get; set; }
+    public bool IncludeHidden { get; set; }
+    public bool WriteDriveJson { get; set; } = true;
+    public bool WriteGlb { get; set; } = true;
+    public bool WriteJsx { get; set; } = true;
+    public bool EmbedPreview { get; set; } = true;
+    public bool GltfJsxInstance { get; set; }
+    public bool OpenInViewer { get; set; }
+}
+public sealed class DrivePbr { public double[] BaseColor { get; set; } = { 1, 1, 1, 1 }; public double Metallic { get; set; } public double Roughness { get; set; } = 0.5; }
+public sealed class DriveMaterial { public string Name { get; set; } = ""; public DrivePbr Pbr { get; set; } = new(); }
+public sealed class DriveGeometry
+{
+    public float[] Positions { get; set; } = Array.Empty<float>();
+    public float[]? Normals { get; set; }
+    public int[] Triangles { get; set; } = Array.Empty<int>();
+    public string? AppearanceName { get; set; }
+}
+public sealed class CadMeshPrototype { public string Id { get; set; } = ""; public DriveGeometry Geometry { get; set; } = new(); public double[]? BBox { get; set; } }
+public sealed class DriveNode
+{
+    public string Name { get; set; } = "";
+    public string? Model { get; set; }
+    public string? Appearance { get; set; }
+    public double[]? Transform { get; set; }
+    public Dictionary<string, string>? UserData { get; set; }
+    public List<DriveNode>? Children { get; set; }
+}
+public sealed class CadSceneIR
+{
+    public CadDocumentInfo Document { get; set; } = new();
+    public List<DriveMaterial> Materials { get; set; } = new();
+    public List<CadMeshPrototype> Prototypes { get; set; } = new();
+    public DriveNode Root { get; set; } = new();
+    public int TriangleCount { get; set; }
+    public Dictionary<string, string> Metadata { get; set; } = new();
+}
+public sealed class CpqManifest
+{
+    public string? Title { get; set; }
+    public int TriangleCount { get; set; }
+    public string? PreviewEntry { get; set; }
+    public string? ScenePath { get; set; }
+    public string? ModelPath { get; set; }
+    public string? GlbPath { get; set; }
+    public string? JsxPath { get; set; }
+}
+public sealed class DriveScene {}
+public sealed class DriveModelFile {}

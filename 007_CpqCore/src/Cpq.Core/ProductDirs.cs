@@ -1,0 +1,3 @@
+namespace Cpq.Core;
+
+public static class ProductDirs { public static string LocalAppData => ""; }
