@@ -34,13 +34,13 @@ namespace Cpq.Kompas.Addin
             return vars;
         }
 
-        public static IVariable7 FindVariable(IPart7 part, string name, bool externalOnly = false,
-            bool inSource = true)
+        public static IVariable7 FindVariable(IPart7 part, string name, bool external = false,
+            bool internalScope = true)
         {
             var key = (name ?? "").Trim();
             if (key.Length == 0)
                 return null;
-            foreach (var v in Variables(part, externalOnly, inSource))
+            foreach (var v in Variables(part, external, internalScope))
             {
                 if (string.Equals(SafeName(v), key, StringComparison.OrdinalIgnoreCase))
                     return v;
