@@ -183,10 +183,6 @@ public sealed class CachedProject
 }
 
 /// <summary>Сущность для списка в окне загрузки.</summary>
-public sealed class EntitySummary
+public sealed class EntitySummary : Cpq.Core.Capture.ProjectEntityRef
 {
-    public string Name { get; set; }
-    public string Kind { get; set; } = "";
-    public string Id { get; set; } = "";
-    public string Label { get; set; } = "";
 }

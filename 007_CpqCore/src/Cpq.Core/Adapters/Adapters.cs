@@ -7,7 +7,7 @@ public interface ICADAdapter
 {
     CadDocumentInfo GetActiveDocument();
     bool TryNativeGltfExport(string glbPath, ExportOptions options, out string error);
-    CadSceneIR ExtractScene(ExportOptions options, IProgress<ExportProgress> progress);
+    CadSceneIR ExtractScene(ExportOptions options, IProgress<ExportProgress>? progress);
 }
 public interface ICadApply
 {

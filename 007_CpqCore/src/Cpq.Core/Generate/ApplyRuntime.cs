@@ -53,7 +53,7 @@ public static class ApplyRuntime
             if (!nodeById.TryGetValue(step.NodeId, out var node))
             {
                 Fail(nodeResult, "node missing from capture", result, request);
-                if (request.Policy == ErrorPolicy.Strict) return result;
+                if (request.Policy == ErrorPolicy.Strict) { result.AbortReason = nodeResult.Detail; return result; }
                 continue;
             }
 

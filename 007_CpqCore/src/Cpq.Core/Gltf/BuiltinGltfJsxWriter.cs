@@ -86,8 +86,8 @@ public static class BuiltinGltfJsxWriter
 
     private static string SanitizeIdent(string? raw, HashSet<string> used)
     {
-        string s = System.Text.RegularExpressions.Regex.Replace(raw ?? "Node", "[^A-Za-z0-9_]", "_");
-        if (string.IsNullOrEmpty(s) || char.IsDigit(s[0])) s = "N_" + s;
+        // three.js GLTFLoader keys nodes by PropertyBinding.sanitizeNodeName: whitespace → '_', "[].:/" removed.
+        string s = System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(raw ?? "", @"\s", "_"), @"[\[\]\.:/]", "");
         string baseName = s;
         int n = 1;
         while (!used.Add(s)) { s = baseName + "_" + n.ToString(System.Globalization.CultureInfo.InvariantCulture); n++; }

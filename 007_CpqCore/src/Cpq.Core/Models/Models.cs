@@ -2,14 +2,21 @@ namespace Cpq.Core.Models;
 
 public sealed class CadDocumentInfo { public string Name { get; set; } = ""; public string? FilePath { get; set; } public bool Is3D { get; set; } }
 public sealed class ExportProgress { public int Percent { get; set; } public string Stage { get; set; } = ""; public string? Detail { get; set; } }
-public enum LodPreset { Draft, Preview, Preview360 = Preview, Coarse = Preview, Standard, Viewing = Standard, Medium = Standard, Quality, Fine = Quality, Accurate = Quality, Production, Ultra = Production }
-public enum CoordinateSystemPreset { YUp, Unchanged, ZUp }
+/// <summary>Tessellation level, coarse → fine. T-FLEX, KOMPAS and the SOLIDWORKS dialog name the four levels differently.</summary>
+public enum LodPreset
+{
+    Coarse, Draft = Coarse, Preview360 = Coarse,
+    Medium, Preview = Medium, Standard = Medium,
+    Fine, Viewing = Fine, Quality = Fine,
+    Ultra, Accurate = Ultra, Production = Ultra,
+}
+public enum CoordinateSystemPreset { ZUp, YUp, Unchanged }
 public sealed class ExportOptions
 {
     public string OutputPath { get; set; } = "";
     public string? Title { get; set; }
     public string? PartNumber { get; set; }
-    public LodPreset Lod { get; set; } = LodPreset.Standard;
+    public LodPreset Lod { get; set; } = LodPreset.Medium;
     public CoordinateSystemPreset CoordinateSystem { get; set; }
     public bool ExportTextures { get; set; }
     public bool IncludeHidden { get; set; }
@@ -48,8 +55,10 @@ public sealed class CadSceneIR
     public int TriangleCount { get; set; }
     public Dictionary<string, string> Metadata { get; set; } = new();
 }
+/// <summary>manifest.json of a .cpq package; null paths mean Scene.json, Model.json, model.glb and no JSX.</summary>
 public sealed class CpqManifest
 {
+    public string SchemaVersion { get; set; } = "1";
     public string? Title { get; set; }
     public int TriangleCount { get; set; }
     public string? PreviewEntry { get; set; }
@@ -58,5 +67,18 @@ public sealed class CpqManifest
     public string? GlbPath { get; set; }
     public string? JsxPath { get; set; }
 }
-public sealed class DriveScene {}
-public sealed class DriveModelFile {}
+/// <summary>Scene.json: the node tree and materials without mesh bytes (those are in model.glb).</summary>
+public sealed class DriveScene
+{
+    public DriveNode? Root { get; set; }
+    public List<DriveMaterial> Materials { get; set; } = new();
+    public Dictionary<string, string> Metadata { get; set; } = new();
+}
+/// <summary>Model.json: what the package describes.</summary>
+public sealed class DriveModelFile
+{
+    public string? Title { get; set; }
+    public string? PartNumber { get; set; }
+    public CadDocumentInfo? Document { get; set; }
+    public Dictionary<string, string> Properties { get; set; } = new();
+}

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Cpq.Core.Capture;
 
 public sealed class CaptureGraph
@@ -9,7 +7,7 @@ public sealed class CaptureGraph
     public string CadSystem { get; set; } = "";
     public DateTimeOffset CapturedAtUtc { get; set; }
     public string? SourceNote { get; set; }
-    public MasterRef? Master { get; set; }
+    public MasterRef Master { get; set; } = new();
     public List<CaptureNode> Nodes { get; set; } = new();
 }
 public sealed class MasterRef
@@ -52,7 +50,8 @@ public sealed class BindingMap
     public DateTimeOffset UpdatedAtUtc { get; set; }
     public List<ParamBinding> Bindings { get; set; } = new();
 }
-public enum BindingHealth { Unknown, Ok, OK = Ok, Bound = Ok, Healthy = Ok, BrokenCad }
+/// <summary>Ok must stay 0 (bindings read without "health" are applied); the add-ins' Unknown/Bound/Healthy mean Ok.</summary>
+public enum BindingHealth { Ok, OK = Ok, Bound = Ok, Healthy = Ok, Unknown = Ok, BrokenCad, BrokenEntity }
 public sealed class ParamBinding
 {
     public string Id { get; set; } = "";
@@ -68,7 +67,8 @@ public sealed class ParamBinding
     public BindingHealth Health { get; set; }
     public string? HealthDetail { get; set; }
 }
-public sealed class ProjectEntityRef
+/// <summary>Project entity (ui/var/const/table/macro…) a binding targets; Cpq.Cad.EntitySummary derives from it.</summary>
+public class ProjectEntityRef
 {
     public string Kind { get; set; } = "";
     public string Id { get; set; } = "";
@@ -76,17 +76,3 @@ public sealed class ProjectEntityRef
     public string? Name { get; set; }
 }
 public interface ICaptureSource { CaptureGraph CaptureStructure(string projectId); }
-public static class CaptureSerializer
-{
-    public static CaptureGraph? ReadFile(string path) => null;
-    public static void WriteFile(string path, CaptureGraph graph) { }
-    public static string ToJson(CaptureGraph graph) => "";
-    public static CaptureGraph? FromJson(string json) => null;
-    public static string ToJsonBindings(BindingMap map) => "";
-    public static BindingMap? FromJsonBindings(string json) => null;
-}
-public static class BindingRemapper
-{
-    public static int Remap(BindingMap map, CaptureGraph? graph, IReadOnlyList<ProjectEntityRef>? entities) => 0;
-    public static BindingMap CreateDemo(string captureId, CaptureGraph graph) => new();
-}

@@ -216,8 +216,8 @@ namespace Cpq.Core.Generate
                 OnlyNodeIds = only,
                 ComputedValues = Values,
                 Policy = ErrorPolicy.FailFast,
-                LifecycleProgress = new Progress<LifecycleEvent>(e => LifecycleLog.Add(e)),
             });
+            LifecycleLog.AddRange(run.AllLifecycle);
 
             foreach (var n in run.Nodes)
             {

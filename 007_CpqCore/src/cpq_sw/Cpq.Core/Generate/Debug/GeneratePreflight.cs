@@ -9,6 +9,7 @@ namespace Cpq.Core.Generate
     {
         Warning = 0,
         Error = 1,
+        Blocker = Error,
     }
 
     public sealed class PreflightIssue
@@ -39,5 +40,72 @@ namespace Cpq.Core.Generate
         public bool FailOnBrokenBindings { get; set; } = true;
         public bool RequireMasterPath { get; set; } = true;
         public bool RequireMasterOnDisk { get; set; }
+    }
+
+    /// <summary>Pre-run gate: plan, master file, binding health, nodes/parameters and project entities.</summary>
+    public static class GeneratePreflight
+    {
+        public static PreflightResult Run(PreflightInput input)
+        {
+            var result = new PreflightResult();
+            void Add(bool error, string code, string message, string? nodeId = null, string? bindingId = null) =>
+                result.Issues.Add(new PreflightIssue
+                {
+                    Severity = error ? PreflightSeverity.Error : PreflightSeverity.Warning,
+                    Code = code,
+                    Message = message,
+                    NodeId = nodeId,
+                    BindingId = bindingId,
+                });
+
+            var capture = input.Capture;
+            result.Plan = CapturePlanner.Build(capture, input.PlanRequest);
+            if (capture == null)
+            {
+                Add(true, "capture.missing", "Нет захвата CAD (capture)");
+                return result;
+            }
+            if (!result.Plan.Ok)
+                Add(true, "plan.failed", "План не построен: " + result.Plan.Error);
+
+            var masterPath = capture.Master?.Path;
+            if (string.IsNullOrWhiteSpace(masterPath))
+            {
+                if (input.RequireMasterPath)
+                    Add(true, "master.path", "У захвата не указан путь к мастер-модели");
+            }
+            else if (!System.IO.File.Exists(masterPath))
+            {
+                Add(input.RequireMasterOnDisk, "master.missing", "Мастер-модель не найдена на диске: " + masterPath);
+            }
+
+            var nodes = capture.Nodes.ToDictionary(n => n.Id, StringComparer.Ordinal);
+            foreach (var b in input.Bindings?.Bindings ?? new List<ParamBinding>())
+            {
+                ModelRules.BindingResolve.NormalizeLegacy(b);
+                var what = $"{b.Id} ({ModelRules.BindingResolve.SourceKey(b)} → {ModelRules.BindingResolve.ResolveCadAddress(b)})";
+                if (b.Health != BindingHealth.Ok)
+                {
+                    Add(input.FailOnBrokenBindings, "binding.health", $"Привязка {what}: {b.Health} {b.HealthDetail}".TrimEnd(), b.CaptureNodeId, b.Id);
+                    continue;
+                }
+                if (!nodes.TryGetValue(b.CaptureNodeId, out var node))
+                {
+                    Add(true, "binding.node", $"Привязка {what}: узел {b.CaptureNodeId} отсутствует в захвате", b.CaptureNodeId, b.Id);
+                    continue;
+                }
+                if (ModelRules.ParamKindUtil.RequiresCadParameter(ModelRules.BindingResolve.EffectiveKind(b))
+                    && !node.Parameters.Any(p => p.Id == b.CadParameterId))
+                {
+                    Add(true, "binding.param", $"Привязка {what}: параметр CAD {b.CadParameterId} не найден у узла {node.Name}", node.Id, b.Id);
+                    continue;
+                }
+                if (input.Entities != null && !BindingRemapper.HasEntity(b, input.Entities))
+                    Add(input.FailOnBrokenBindings, "binding.entity", $"Привязка {what}: сущность проекта не найдена", node.Id, b.Id);
+            }
+
+            result.CanRun = result.ErrorCount == 0;
+            return result;
+        }
     }
 }
