@@ -43,6 +43,7 @@ public static class CaptureStore
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNameCaseInsensitive = true,
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
     };
 
@@ -223,6 +224,9 @@ public static class CaptureStore
 
         var lib = LibraryPathFor(projectId);
         if (File.Exists(lib)) File.Delete(lib);
+
+        try { ProjectIndexDb.UpsertCapturesJson(projectId, "", null, syncPending: false); }
+        catch { /* без БД — только файлы */ }
     }
 
     /// <summary>Синтетика с демо-пути (не продукт).</summary>
@@ -314,9 +318,9 @@ public static class CaptureStore
                 node.Name = Path.GetFileNameWithoutExtension(newFull);
             }
             else if (!string.IsNullOrEmpty(oldFolder) &&
-                     fp.StartsWith(oldFolder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                     fp.StartsWith(oldFolder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
-                var rel = fp.Substring(oldFolder.TrimEnd('\\').Length).TrimStart('\\');
+                var rel = fp.Substring(oldFolder.TrimEnd('\\', '/').Length).TrimStart('\\', '/');
                 node.FilePath = Path.Combine(newFolder, rel);
             }
         }
@@ -332,8 +336,8 @@ public static class CaptureStore
     {
         if (library == null || string.IsNullOrWhiteSpace(oldFolder) || string.IsNullOrWhiteSpace(newFolder))
             return 0;
-        var oldBase = NormPath(oldFolder).TrimEnd('\\') + "\\";
-        var newBase = NormPath(newFolder).TrimEnd('\\');
+        var oldBase = NormPath(oldFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+        var newBase = NormPath(newFolder).TrimEnd('\\', '/');
         var changed = 0;
 
         foreach (var m in library.Models.ToList())
