@@ -60,13 +60,16 @@ CREATE TABLE IF NOT EXISTS project_entity (
 
             // Манифест: заполняем только то, чего в нём ещё нет.
             var m = ProjectWorkspace.TryLoadManifest(full) ?? new WorkspaceManifest();
-            var pid = string.IsNullOrWhiteSpace(projectId) ? new DirectoryInfo(full).Name : projectId!.Trim();
-            m.ProjectId = string.IsNullOrWhiteSpace(m.ProjectId) ? pid : m.ProjectId;
-            m.OrgId = string.IsNullOrWhiteSpace(m.OrgId) ? (string.IsNullOrWhiteSpace(orgId) ? "local" : orgId!.Trim()) : m.OrgId;
-            m.DisplayName = string.IsNullOrWhiteSpace(m.DisplayName)
-                ? (string.IsNullOrWhiteSpace(displayName) ? m.ProjectId : displayName!.Trim())
-                : m.DisplayName;
-            ProjectWorkspace.SaveManifest(full, m);
+            if (string.IsNullOrWhiteSpace(m.ProjectId) || string.IsNullOrWhiteSpace(m.OrgId) || string.IsNullOrWhiteSpace(m.DisplayName))
+            {
+                var pid = string.IsNullOrWhiteSpace(projectId) ? new DirectoryInfo(full).Name : projectId!.Trim();
+                m.ProjectId = string.IsNullOrWhiteSpace(m.ProjectId) ? pid : m.ProjectId;
+                m.OrgId = string.IsNullOrWhiteSpace(m.OrgId) ? (string.IsNullOrWhiteSpace(orgId) ? "local" : orgId!.Trim()) : m.OrgId;
+                m.DisplayName = string.IsNullOrWhiteSpace(m.DisplayName)
+                    ? (string.IsNullOrWhiteSpace(displayName) ? m.ProjectId : displayName!.Trim())
+                    : m.DisplayName;
+                ProjectWorkspace.SaveManifest(full, m);
+            }
 
             return OpenDb(full, existed ? "Открыта локальная БД" : "Создана локальная БД");
         }
