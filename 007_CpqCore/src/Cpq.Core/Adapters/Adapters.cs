@@ -22,10 +22,3 @@ public interface ICadApply
     void Close(string workingCopyPath);
 }
 public interface ICadGenTaskHost { TaskRunResult Execute(CadGenTask task, TaskRunContext ctx); }
-public sealed class DemoCadAdapter : ICADAdapter
-{
-    public DemoCadAdapter(string name) { }
-    public CadDocumentInfo GetActiveDocument() => new();
-    public bool TryNativeGltfExport(string glbPath, ExportOptions options, out string error) { error = ""; return false; }
-    public CadSceneIR ExtractScene(ExportOptions options, IProgress<ExportProgress>? progress) => new();
-}

@@ -58,5 +58,5 @@ public sealed class CpqManifest
     public string? GlbPath { get; set; }
     public string? JsxPath { get; set; }
 }
-public sealed class DriveScene {}
-public sealed class DriveModelFile {}
+public sealed class DriveScene { public DriveNode? Root { get; set; } public List<DriveMaterial>? Materials { get; set; } public Dictionary<string, string>? Metadata { get; set; } }
+public sealed class DriveModelFile { public string? Title { get; set; } public string? PartNumber { get; set; } public CadDocumentInfo? Document { get; set; } }

@@ -1,0 +1,43 @@
+using System.Drawing;
+using System.Windows.Forms;
+using Cpq.Core.Models;
+
+namespace Cpq.Core.Pipeline;
+
+/// <summary>Окно хода экспорта .cpq в add-in: этап, подробности, полоса процентов.</summary>
+public sealed class ExportProgressForm : Form
+{
+    private readonly Label _stage;
+    private readonly Label _detail;
+    private readonly ProgressBar _bar;
+
+    public ExportProgressForm()
+    {
+        Text = "Платформа CPQ · Экспорт .cpq";
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        ControlBox = false;
+        ShowInTaskbar = false;
+        StartPosition = FormStartPosition.CenterScreen;
+        ClientSize = new Size(420, 110);
+        _stage = new Label { Location = new Point(16, 14), Size = new Size(388, 22), Font = new Font(Font, FontStyle.Bold) };
+        _detail = new Label { Location = new Point(16, 40), Size = new Size(388, 22), AutoEllipsis = true };
+        _bar = new ProgressBar { Location = new Point(16, 72), Size = new Size(388, 20), Minimum = 0, Maximum = 100 };
+        Controls.AddRange(new Control[] { _stage, _detail, _bar });
+    }
+
+    public void Apply(ExportProgress p)
+    {
+        if (IsDisposed)
+            return;
+        if (InvokeRequired)
+        {
+            BeginInvoke(new Action(() => Apply(p)));
+            return;
+        }
+
+        _stage.Text = p.Stage;
+        _detail.Text = p.Detail ?? "";
+        _bar.Value = Math.Max(0, Math.Min(100, p.Percent));
+        Refresh();
+    }
+}
