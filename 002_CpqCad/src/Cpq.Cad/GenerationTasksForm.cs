@@ -85,10 +85,10 @@ public sealed class GenerationTasksForm : UserControl
         var right = SplitLayout.Create(Orientation.Vertical, 260, 100, 80);
 
         var tbHost = new Panel { Dock = DockStyle.Fill };
-        _toolboxFilter = new TextBox { Dock = DockStyle.Top, PlaceholderText = "фильтр…" };
+        _toolboxFilter = new TextBox { Dock = DockStyle.Top };
         _toolboxFilter.TextChanged += (_, _) => RefreshToolbox();
         _toolbox = new ListBox { Dock = DockStyle.Fill, Font = CpqTheme.UiFont };
-        _toolbox.DoubleClick += (_, _) => AddFromToolbox(PhaseAtPointer() ?? TaskPhase.preDrive);
+        _toolbox.DoubleClick += (_, _) => AddFromToolbox(PhaseAtPointer() ?? TaskPhase.PreDrive);
         _toolbox.MouseDown += ToolboxMouseDown;
         _toolbox.MouseMove += ToolboxMouseMove;
         tbHost.Controls.Add(_toolbox);
@@ -207,7 +207,7 @@ public sealed class GenerationTasksForm : UserControl
         var idx = _sequence.IndexFromPoint(pt);
         if (idx >= 0 && idx < _sequence.Items.Count && _sequence.Items[idx] is SeqRow row)
             return TaskPhaseUtil.Parse(row.Phase);
-        return TaskPhase.preDrive;
+        return TaskPhase.PreDrive;
     }
 
     private void ToolboxMouseDown(object? sender, MouseEventArgs e) => _toolboxDown = e.Location;

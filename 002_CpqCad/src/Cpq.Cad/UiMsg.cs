@@ -11,11 +11,11 @@ internal static class UiMsg
         return form is { IsDisposed: false } ? form : null;
     }
 
-    public static void Snack(Control? host, string message, string action = "", float seconds = 2f)
+    public static void Snack(Control? host, string message, string action = "", float duration = 2f)
     {
         if (ResolveForm(host) is not { } form)
             return;
-        Snackbar.MakeSnackbar(form, message, action, seconds);
+        Snackbar.MakeSnackbar(form, message, action, duration);
     }
 
     public static void Alert(Control? host, string message, string title = "Платформа CPQ · CAD")

@@ -97,7 +97,7 @@ public static partial class WebDavDriveState
         foreach (var c in new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' })
             s = s.Replace(c, ' ');
         while (s.Contains("  ", StringComparison.Ordinal))
-            s = s.Replace("  ", " ", StringComparison.Ordinal);
+            s = s.Replace("  ", " ");
         s = s.Trim().TrimEnd('.', ' ');
         return s.Length > 120 ? s[..120] : s;
     }

@@ -254,7 +254,7 @@ public sealed class DebugForm : UserControl
             CapturePath = CaptureStore.PathFor(_projectId),
             BindingsPath = BindingsStore.PathFor(_projectId),
             TasksPath = GenerationTasksStore.PathFor(_projectId),
-            ComputedValues = new Dictionary<string, string>(_session.Values)
+            ComputedValues = _session.Values.ToDictionary(kv => kv.Key, kv => kv.Value)
         };
         var path = ApplyJobIO.WritePending(job);
         _log.Items.Add("Задание CAD: " + path + (job.IsPartialScope ? " (partial)" : ""));

@@ -40,7 +40,7 @@ public sealed class GetProjectForm : Form
 
         _status = WorkspaceChrome.CreateStatusBar("Введите код из кабинета и нажмите «Привязать и получить».");
 
-        var davHint = WebDavDriveState.TryResolveLive(requireConnected: true);
+        var davHint = WebDavDriveState.TryResolveLive(true);
         if (davHint is not null && !string.IsNullOrWhiteSpace(davHint.ApiUrl))
         {
             if (string.IsNullOrWhiteSpace(_profile.ApiBaseUrl) ||
@@ -140,7 +140,7 @@ public sealed class GetProjectForm : Form
     {
         PersistFields();
 
-        var dav = WebDavDriveState.TryResolveLive(requireConnected: true);
+        var dav = WebDavDriveState.TryResolveLive(true);
         var offline = dav is null || !WebDavDriveState.IsDriveReady(dav);
         _davBanner.BackColor = offline ? CpqTheme.DangerSoft : CpqTheme.MutedSoft;
         if (_davBanner.Controls.Count > 0 && _davBanner.Controls[0] is Label lbl)
