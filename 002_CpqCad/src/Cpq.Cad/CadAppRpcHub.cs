@@ -185,15 +185,13 @@ internal sealed class CadAppRpcHub : IDisposable
         string projectId = parms.TryGetProperty("projectId", out JsonElement p) ? p.GetString() ?? "" : "";
         string? davFolder = parms.TryGetProperty("selectedDavFolder", out JsonElement dav) ? dav.GetString() : null;
 
-        return _getProject.SubmitAsync(
+        return WaitOffUiContext(() => _getProject.SubmitAsync(
                 apiBase,
                 code,
                 deviceName,
                 orgId,
                 projectId,
-                davFolder)
-            .GetAwaiter()
-            .GetResult();
+                davFolder));
     }
 
     private void EnsureWorkspace()
@@ -249,12 +247,28 @@ internal sealed class CadAppRpcHub : IDisposable
             parms.TryGetProperty("deviceName", out JsonElement d) ? d.GetString() ?? "" : "");
 
     private CadSettingsActionResultDto RunSettingsAction(JsonElement parms) =>
-        _settings.RunActionAsync(
+        WaitOffUiContext(() => _settings.RunActionAsync(
             parms.TryGetProperty("action", out JsonElement a) ? a.GetString() ?? "" : "",
             parms.TryGetProperty("pairCode", out JsonElement pc) ? pc.GetString() : null,
-            parms.TryGetProperty("folderPath", out JsonElement fp) ? fp.GetString() : null)
-        .GetAwaiter()
-        .GetResult();
+            parms.TryGetProperty("folderPath", out JsonElement fp) ? fp.GetString() : null));
+
+    /// <summary>
+    /// Waits for an async call on the UI thread without its SynchronizationContext, so the awaits
+    /// continue on the thread pool instead of waiting for this blocked thread (deadlock).
+    /// </summary>
+    private static T WaitOffUiContext<T>(Func<Task<T>> call)
+    {
+        var ui = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try
+        {
+            return call().GetAwaiter().GetResult();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(ui);
+        }
+    }
 
     private void OnJobStatus(string message)
     {

@@ -219,7 +219,7 @@ internal static class Program
                 }
 
                 CaptureStore.Save(capture);
-                var loadedCap = CaptureStore.Load(capId);
+                var loadedCap = Cpq.Core.Capture.CaptureStore.Load(capId);
                 if (loadedCap == null || loadedCap.Nodes.Count != capture.Nodes.Count)
                 {
                     Console.Error.WriteLine("FAIL: CaptureStore round-trip");
