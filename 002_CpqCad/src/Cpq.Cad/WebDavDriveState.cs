@@ -28,10 +28,10 @@ public static partial class WebDavDriveState
             get
             {
                 if (!string.IsNullOrWhiteSpace(FolderRoot))
-                    return FolderRoot.TrimEnd('\\') + '\\';
+                    return FolderRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!string.IsNullOrWhiteSpace(DriveLetter))
                     return DriveLetter.TrimEnd(':') + @":\";
-                return DefaultFolder.TrimEnd('\\') + '\\';
+                return DefaultFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             }
         }
     }
@@ -162,7 +162,7 @@ public static partial class WebDavDriveState
         {
             try
             {
-                return Path.GetFullPath(spec.TrimEnd('\\', '/')) + "\\";
+                return Path.GetFullPath(spec.TrimEnd('\\', '/')) + Path.DirectorySeparatorChar;
             }
             catch
             {

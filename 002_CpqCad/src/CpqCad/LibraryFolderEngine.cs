@@ -590,7 +590,7 @@ internal static class LibraryFolderEngine {
         var path = root;
         foreach (var part in parts) path = Path.Combine(path, part);
         var full = Path.GetFullPath(path);
-        var prefix = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        var prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
             !full.Equals(Path.GetFullPath(root), StringComparison.OrdinalIgnoreCase)) return null;
         return full;
@@ -598,10 +598,10 @@ internal static class LibraryFolderEngine {
 
     private static string? RelativeOf(string root, string full)
     {
-        var prefix = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        var prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var target = Path.GetFullPath(full);
         return target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-            ? target[prefix.Length..].Replace('\\', '/')
+            ? target[prefix.Length..].Replace(Path.DirectorySeparatorChar, '/')
             : null;
     }
 

@@ -99,7 +99,7 @@ public static class ProjectPackSync
             var json = Core.Workspace.ProjectIndexDb.TryGetCapturesJson(projectId);
             if (!string.IsNullOrWhiteSpace(json))
             {
-                var lib = System.Text.Json.JsonSerializer.Deserialize<Core.Capture.CaptureLibrary>(json);
+                var lib = System.Text.Json.JsonSerializer.Deserialize<Core.Capture.CaptureLibrary>(json, Core.Archive.CpqJson.Options);
                 if (lib != null)
                 {
                     lib.ProjectId = projectId;
@@ -135,7 +135,7 @@ public static class ProjectPackSync
         try
         {
             var lib = CaptureStore.LoadLibrary(projectId);
-            return lib.Models == null || lib.Models.Count == 0 ? null : System.Text.Json.JsonSerializer.Serialize(lib);
+            return lib.Models == null || lib.Models.Count == 0 ? null : System.Text.Json.JsonSerializer.Serialize(lib, Core.Archive.CpqJson.Options);
         }
         catch
         {
@@ -161,7 +161,7 @@ public static class ProjectPackSync
         try
         {
             var tasks = GenerationTasksStore.Load(projectId);
-            return tasks == null ? null : System.Text.Json.JsonSerializer.Serialize(tasks);
+            return tasks == null ? null : System.Text.Json.JsonSerializer.Serialize(tasks, Core.Archive.CpqJson.Options);
         }
         catch
         {
