@@ -62,7 +62,7 @@ public static class BindingRemapper
         return null;
     }
 
-    /// <summary>Demo rules for a capture: root dimensions ← ui:width / var:v_height, root file name ← const:c_mat,
+    /// <summary>Demo rules for a capture: root dimensions ← ui:width / var:v_height, root file name (the Model Rules "Name" row) ← const:c_mat,
     /// the first part's first parameter ← ui:width.</summary>
     public static BindingMap CreateDemo(string projectId, CaptureGraph graph)
     {
@@ -77,8 +77,8 @@ public static class BindingRemapper
             {
                 Id = id,
                 CaptureNodeId = node.Id,
-                CadParameterId = p?.Id ?? ParamKindUtil.ToWire(kind),
-                CadAddress = p?.Name ?? ParamKindUtil.ToWire(kind),
+                CadParameterId = p?.Id ?? "Name",
+                CadAddress = p?.Name ?? "Name",
                 ParamKind = ParamKindUtil.ToWire(kind),
                 TargetKind = targetKind,
                 TargetKey = targetKey,
