@@ -216,6 +216,8 @@ public sealed class CoreEngineTests : IDisposable
         session.Continue();
         Assert.Equal(DebugPhase.Aborted, session.Phase);
         Assert.Contains("DemoAssembly", session.LastMessage);
+        foreach (var dir in session.AppliedNodes.Select(n => Path.GetDirectoryName(n.WorkingCopyPath!)).Distinct())
+            Directory.Delete(dir!, true);
 
         var stopped = DebugSession.Start(_capture, BindingRemapper.CreateDemo("p1", _capture), _entities, _computed);
         stopped.Abort("user");
