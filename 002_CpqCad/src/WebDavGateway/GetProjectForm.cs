@@ -48,7 +48,7 @@ public sealed class GetProjectForm : Form
                 _profile.ApiBaseUrl = davHint.ApiUrl.TrimEnd('/');
         }
 
-        var (shell, content) = GalleryDialogShell.CreateFormBody(scrollable: true);
+        var (shell, content) = GalleryDialogShell.CreateFormBody(scroll: true);
 
         content.Controls.Add(new Label
         {

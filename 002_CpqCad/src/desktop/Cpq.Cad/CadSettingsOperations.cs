@@ -457,7 +457,7 @@ internal sealed class CadSettingsViewDto
     public string StatusText { get; set; } = "";
     public bool Paired { get; set; }
     public string ConnectionDetail { get; set; } = "Проверка связи: —";
-    public string ConnectionState { get; set; } = nameof(Cpq.UI.ConnectionState.Disconnected);
+    public string ConnectionState { get; set; } = nameof(Cpq.Cad.ConnectionState.Disconnected);
     public string SyncInfo { get; set; } = "";
     public string JobInfo { get; set; } = "Задание: —";
     public string[] Entities { get; set; } = Array.Empty<string>();

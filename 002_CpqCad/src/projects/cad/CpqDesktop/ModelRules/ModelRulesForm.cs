@@ -93,7 +93,7 @@ public sealed class ModelRulesForm : UserControl
         WorkspaceChrome.StyleTreeView(_tree);
         _tree.AfterCheck += OnTreeAfterCheck;
         _tree.AfterSelect += (_, _) => RefreshGrid();
-        SplitContainer split = SplitLayout.Create(Orientation.Vertical, panel1Min: 220, panel2Min: 140, mainFill: 320);
+        SplitContainer split = SplitLayout.Create(Orientation.Vertical, panel1MinSize: 220, panel2MinSize: 140, initialDistance: 320);
         split.Panel1.Controls.Add(WorkspaceChrome.CreatePane("Компоненты", _tree));
 
         _kindIcons = ModelRulesEntityUi.CreateImageList();
