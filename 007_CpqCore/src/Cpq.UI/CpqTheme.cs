@@ -26,8 +26,9 @@ public static class CpqTheme
     public static Color Success { get; } = Color.FromArgb(22, 163, 74);
     public static Color Warning { get; } = Color.FromArgb(217, 119, 6);
 
-    private const string Family = "Segoe UI";
-    public static Font BrandFont { get; } = new(Family, 11f, FontStyle.Bold);
+    // Segoe UI where Windows has it; elsewhere (Mono) Liberation Sans, close enough in width for the fixed layouts.
+    private static readonly string Family = FontFamily.Families.Any(f => f.Name == "Segoe UI") ? "Segoe UI" : "Liberation Sans";
+    public static Font BrandFont { get; } = new(Family, 10.5f, FontStyle.Bold);
     public static Font UiFont { get; } = new(Family, 9.75f);
     public static Font UiFontBold { get; } = new(Family, 9.75f, FontStyle.Bold);
     public static Font StatusFont { get; } = new(Family, 9f);

@@ -170,6 +170,7 @@ public static class WorkspaceChrome
         Padding = new Padding(12, 4, 12, 4),
         TextAlign = ContentAlignment.MiddleLeft,
         AutoEllipsis = true,
+        UseMnemonic = false,
     };
 
     /// <summary>Dialog footer: <paramref name="primary"/> at the right edge, <paramref name="secondary"/> left of it.</summary>
@@ -238,6 +239,7 @@ public static class WorkspaceChrome
             TextAlign = ContentAlignment.MiddleLeft,
             AutoEllipsis = true,
             Cursor = Cursors.Hand,
+            UseMnemonic = false,
         };
         chip.Controls.Add(label);
         return chip;
@@ -286,6 +288,7 @@ public static class WorkspaceChrome
             Font = CpqTheme.StatusFont,
             ForeColor = warning ? CpqTheme.Danger : CpqTheme.Text,
             TextAlign = ContentAlignment.MiddleLeft,
+            UseMnemonic = false,
             BackColor = Color.Transparent,
         });
         return banner;
