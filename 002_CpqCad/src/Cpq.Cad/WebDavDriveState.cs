@@ -28,10 +28,10 @@ public static partial class WebDavDriveState
             get
             {
                 if (!string.IsNullOrWhiteSpace(FolderRoot))
-                    return FolderRoot.TrimEnd('\\') + '\\';
+                    return FolderRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!string.IsNullOrWhiteSpace(DriveLetter))
                     return DriveLetter.TrimEnd(':') + @":\";
-                return DefaultFolder.TrimEnd('\\') + '\\';
+                return DefaultFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             }
         }
     }
@@ -97,7 +97,7 @@ public static partial class WebDavDriveState
         foreach (var c in new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' })
             s = s.Replace(c, ' ');
         while (s.Contains("  ", StringComparison.Ordinal))
-            s = s.Replace("  ", " ", StringComparison.Ordinal);
+            s = s.Replace("  ", " ");
         s = s.Trim().TrimEnd('.', ' ');
         return s.Length > 120 ? s[..120] : s;
     }
@@ -162,7 +162,7 @@ public static partial class WebDavDriveState
         {
             try
             {
-                return Path.GetFullPath(spec.TrimEnd('\\', '/')) + "\\";
+                return Path.GetFullPath(spec.TrimEnd('\\', '/')) + Path.DirectorySeparatorChar;
             }
             catch
             {
