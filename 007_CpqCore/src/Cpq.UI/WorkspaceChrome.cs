@@ -76,7 +76,7 @@ public static class WorkspaceChrome
     public static Control CreateFieldGroup(string caption, out TextBox box, out Label captionLabel, string value)
     {
         box = NewTextBox(value);
-        return FieldGroup(caption, box, 28, out captionLabel);
+        return FieldGroup(caption, box, 24, out captionLabel);
     }
 
     public static Control CreateFieldGroup(string caption, out TextBox box, string value = "") =>
@@ -91,7 +91,7 @@ public static class WorkspaceChrome
             ColumnCount = 2,
             RowCount = 1,
             Height = left.Height,
-            Margin = Padding.Empty,
+            Margin = left.Margin,
             BackColor = Color.Transparent,
         };
         pair.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
