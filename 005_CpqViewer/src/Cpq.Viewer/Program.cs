@@ -35,7 +35,15 @@ internal static class Program
 
         ApplicationConfiguration.Initialize();
         CpqTheme.ApplyGlobalMaterialTheme();
-        System.Windows.Forms.Application.Run(new ViewerShellForm());
+        if (DesktopShellAssets.TryResolveEntryHtml("viewer", out _))
+        {
+            System.Windows.Forms.Application.Run(new ViewerShellForm());
+        }
+        else
+        {
+            System.Windows.Forms.Application.Run(new MainForm());
+        }
+
         return 0;
     }
 }
