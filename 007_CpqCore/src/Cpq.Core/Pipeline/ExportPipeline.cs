@@ -77,6 +77,10 @@ public sealed class ExportPipeline
                 Report(progress, 65, "JSX");
                 package.Manifest.JsxPath = "Model.jsx";
                 package.JsxSource = RunGltfJsx(glbPath, options, result.Warnings) ?? BuiltinGltfJsxWriter.FromScene(scene);
+                // gltfjsx --instance сжимает модель в model-transformed.glb, на который ссылается его JSX
+                var transformed = Path.Combine(workDir, "model-transformed.glb");
+                if (File.Exists(transformed))
+                    package.ExtraFiles["model-transformed.glb"] = File.ReadAllBytes(transformed);
             }
 
             if (options.WriteDriveJson)
