@@ -228,13 +228,16 @@ namespace Kompas.StandIn
             var dir = Path.GetDirectoryName(fileName) ?? "";
             foreach (var c in data.Components)
             {
+                // a component whose file is not found stays in the tree without a model, as KOMPAS shows it
                 var file = Path.GetFullPath(Path.Combine(dir, c.File ?? ""));
-                _children.Add(new ModelPart(doc, KompasDocument.Load(file), file, c));
+                var found = File.Exists(file);
+                _children.Add(new ModelPart(doc, found ? KompasDocument.Load(file) : new ModelFile { Name = c.Name }, file, c) { Missing = !found });
             }
             Rebuild();
         }
 
         public ModelFile Data { get; }
+        public bool Missing { get; private set; }
         public string FileName { get; }
         public bool Detail => !string.Equals(Data.Type, "assembly", StringComparison.OrdinalIgnoreCase);
         public string Name => _entry?.Name ?? Data.Name ?? Path.GetFileNameWithoutExtension(FileName);
@@ -313,7 +316,7 @@ namespace Kompas.StandIn
         /// <summary>Writes the component values back into the assembly's entries before saving.</summary>
         internal void Store()
         {
-            foreach (var c in _children)
+            foreach (var c in _children.Where(c => !c.Missing))
             {
                 c._entry.Variables = c._variables.Where(v => v.Data.External).ToDictionary(v => v.Name, v => v.Value);
                 c.Store();

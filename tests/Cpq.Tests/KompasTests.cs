@@ -27,7 +27,8 @@ public sealed class KompasTests : IDisposable
     private readonly string ProjectId = "kompas-" + Guid.NewGuid().ToString("N").Substring(0, 8);
     private const string NeedsEngine = "needs the Core apply engine and ExportPipeline (placeholders until core/pipeline land)";
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "cpq-kompas-" + Guid.NewGuid().ToString("N"));
-    private readonly DateTime _start = DateTime.Now.AddSeconds(-1);
+    private static readonly string Sessions = Path.Combine(Path.GetTempPath(), "PlatformaCPQ", "CadDesktop", "sessions");
+    private readonly string[] _sessionsBefore = Directory.Exists(Sessions) ? Directory.GetDirectories(Sessions) : new string[0];
     private readonly HostWindow _host;
 
     public KompasTests()
@@ -60,7 +61,7 @@ public sealed class KompasTests : IDisposable
         Assert.Single(CapturePane().Controls.OfType<CaptureModelsPanel>());
     }
 
-    [Fact(Skip = NeedsEngine)]
+    [Fact]
     public void ExportsPackageWhoseGlbHoldsTheModelTriangles()
     {
         using (var rk = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\PlatformaCPQ\CadDesktop\ExportSettings"))
@@ -95,10 +96,10 @@ public sealed class KompasTests : IDisposable
         Assert.Equal("600", graph.Nodes[0].Parameters.Single().Value);
     }
 
-    [Fact(Skip = NeedsEngine)]
+    [Fact]
     public void QuickApplySetsVariableOnWorkingCopyAndLeavesMaster()
     {
-        RunAnswering(4, f => f.Text == "Платформа CPQ · Применить", f =>
+        RunAnswering(4, f => Find<TextBox>(f).Any(), f =>
         {
             Find<TextBox>(f).Single().Text = "750";
             f.AcceptButton.PerformClick();
@@ -109,7 +110,7 @@ public sealed class KompasTests : IDisposable
         Assert.Equal(600, Variable(Path.Combine(_dir, "Шкаф.a3d"), "Height"));
     }
 
-    [Fact(Skip = NeedsEngine)]
+    [Fact]
     public void WatcherRunsPendingJobAndMovesItToDone()
     {
         var graph = CaptureRoot();
@@ -125,7 +126,7 @@ public sealed class KompasTests : IDisposable
         Assert.Equal(720, Variable(WorkingCopy(".a3d"), "Height"));
     }
 
-    [Fact(Skip = NeedsEngine)]
+    [Fact]
     public void GenerationTasksRunInTheJobPhases()
     {
         var tasks = new List<CadGenTask>
@@ -191,8 +192,7 @@ public sealed class KompasTests : IDisposable
         root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(Find<T>(c)));
 
     private string WorkingCopy(string extension, string? name = null) =>
-        Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "PlatformaCPQ", "CadDesktop", "sessions"))
-            .Where(d => Directory.GetCreationTime(d) >= _start)
+        Directory.GetDirectories(Sessions).Except(_sessionsBefore)
             .SelectMany(d => Directory.GetFiles(d, "*" + extension))
             .Single(f => name == null || File.ReadAllText(f).Contains("\"name\": \"" + name + "\""));
 
