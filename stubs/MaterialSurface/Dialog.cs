@@ -28,6 +28,7 @@ public static class Dialog
             Text = text,
             AutoSize = true,
             MaximumSize = new Size(420, 0),
+            UseMnemonic = false,
             ForeColor = Color.FromArgb(33, 33, 33),
             Location = new Point(hasIcon ? 72 : 24, 24),
         };

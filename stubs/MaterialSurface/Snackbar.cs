@@ -16,9 +16,11 @@ public static class Snackbar
             return;
         var bar = new Panel { BackColor = Color.FromArgb(50, 50, 50), Padding = new Padding(16, 0, 8, 0), Height = 48 };
         var timer = new System.Windows.Forms.Timer { Interval = Math.Max(1, (int)(duration * 1000)) };
+        void Place(object? sender, EventArgs e) => bar.Location = new Point((form.ClientSize.Width - bar.Width) / 2, form.ClientSize.Height - bar.Height - 16);
         void Close()
         {
             timer.Dispose();
+            form.Resize -= Place;
             if (!bar.IsDisposed)
                 bar.Dispose();
         }
@@ -40,13 +42,12 @@ public static class Snackbar
             button.Click += (_, _) => Close();
             bar.Controls.Add(button);
         }
-        bar.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, ForeColor = Color.White, Font = font, TextAlign = ContentAlignment.MiddleLeft });
+        bar.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, ForeColor = Color.White, Font = font, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false });
 
         var width = Math.Min(Math.Max(TextRenderer.MeasureText(text, font).Width + 140, 280), Math.Max(280, form.ClientSize.Width - 32));
         bar.Size = new Size(width, 48);
-        void Place() => bar.Location = new Point((form.ClientSize.Width - bar.Width) / 2, form.ClientSize.Height - bar.Height - 16);
-        Place();
-        form.Resize += (_, _) => { if (!bar.IsDisposed) Place(); };
+        Place(null, EventArgs.Empty);
+        form.Resize += Place;
         form.Controls.Add(bar);
         bar.BringToFront();
         timer.Start();
