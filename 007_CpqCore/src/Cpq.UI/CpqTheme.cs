@@ -39,6 +39,9 @@ public static class CpqTheme
     {
         var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         var build = string.IsNullOrWhiteSpace(info) ? asm.GetName().Version?.ToString() : info;
+        var plus = build?.IndexOf('+') ?? -1;
+        if (plus >= 0 && build!.Length > plus + 8)
+            build = build.Substring(0, plus + 8); // 1.0.0+<commit>: short commit id
         return string.IsNullOrWhiteSpace(build) ? "Платформа CPQ · CAD" : "Платформа CPQ · CAD · v" + build;
     }
 

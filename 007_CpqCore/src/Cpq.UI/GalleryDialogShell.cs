@@ -13,9 +13,9 @@ public static class GalleryDialogShell
         form.ClientSize = size switch
         {
             DialogSize.Small => new Size(720, 460),
-            DialogSize.Narrow => new Size(520, 640),
-            DialogSize.Form => new Size(560, 720),
-            _ => new Size(660, 640),
+            DialogSize.Narrow => new Size(520, 620),
+            DialogSize.Form => new Size(580, 660),
+            _ => new Size(660, 620),
         };
         form.MinimumSize = new Size(form.Width * 3 / 4, form.Height * 3 / 4);
         form.FormBorderStyle = FormBorderStyle.Sizable;
