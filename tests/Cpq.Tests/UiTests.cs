@@ -69,6 +69,20 @@ public class UiTests
         Assert.Equal("", value);
     }
 
+    [Fact]
+    public void SplitLayout_StartsAtTheDistance_OrSharesTheRoomWhenTooSmall()
+    {
+        using var wide = new Form { ClientSize = new System.Drawing.Size(1000, 600) };
+        var rules = SplitLayout.Create(Orientation.Vertical, panel1MinSize: 220, panel2MinSize: 140, initialDistance: 320);
+        wide.Controls.Add(rules);
+        Assert.Equal((320, 220, 140), (rules.SplitterDistance, rules.Panel1MinSize, rules.Panel2MinSize));
+
+        using var low = new Form { ClientSize = new System.Drawing.Size(800, 406) };
+        var tasks = SplitLayout.Create(Orientation.Horizontal, 420, 160, 200);
+        low.Controls.Add(tasks);
+        Assert.Equal(400 * 420 / 580, tasks.SplitterDistance);
+    }
+
     /// <summary>Acts on the dialog once it is open (a WinForms timer ticks inside its modal loop).</summary>
     private static void Drive(Action<Form> act)
     {
