@@ -56,7 +56,7 @@ public static class AutopilotJobRunner
 
     private static (string status, string detail) RunCad(JobClient.JobInfo job, string projectId)
     {
-        var capture = CaptureStore.Load(projectId);
+        var capture = Cpq.Cad.CaptureStore.Load(projectId);
         if (capture == null)
             return ("failure", "нет capture — синхронизируйте pack");
         var bindings = BindingsStore.Load(projectId);

@@ -109,7 +109,7 @@ public sealed class AutopilotSettingsForm : Form
         _profile.ApiBaseUrl = _api.Text.Trim();
         _profile.DeviceName = string.IsNullOrWhiteSpace(_device.Text) ? Environment.MachineName : _device.Text.Trim();
         _profile.CadSystem = _cad.SelectedItem?.ToString() ?? "SOLIDWORKS";
-        _profile.Tags = _tags.Text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        _profile.Tags = _tags.Text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
         AutopilotProfileStore.Save(_profile);
     }
 

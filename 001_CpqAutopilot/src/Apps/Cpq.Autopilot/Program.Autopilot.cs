@@ -35,7 +35,10 @@ internal static class Program
 
         ApplicationConfiguration.Initialize();
         CpqTheme.ApplyGlobalMaterialTheme();
-        Application.Run(new AutopilotShellForm());
+        if (DesktopShellAssets.TryResolveEntryHtml("autopilot", out _))
+            Application.Run(new AutopilotShellForm());
+        else
+            Application.Run(new AutopilotMainForm());
         return 0;
     }
 }
@@ -46,6 +49,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }
