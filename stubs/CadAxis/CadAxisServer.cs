@@ -61,6 +61,7 @@ public sealed class CadAxisServer : IDisposable
         public string JobId = "";
         public string ProjectId = "";
         public string Mode = "run";
+        public string Kind = "cad";
         public string Scope = "full";
         public JsonObject ComputedValues = new();
         public string Status = "queued";
@@ -313,6 +314,7 @@ public sealed class CadAxisServer : IDisposable
             JobId = "job_" + _nextJob++,
             ProjectId = device.ProjectId,
             Mode = (string?)input["mode"] ?? "run",
+            Kind = (string?)input["kind"] ?? "cad",
             Scope = (string?)input["scope"] ?? "full",
             ComputedValues = project?.DemoValues?.DeepClone().AsObject() ?? new JsonObject(),
             CreatedUtc = DateTimeOffset.UtcNow,
@@ -334,7 +336,7 @@ public sealed class CadAxisServer : IDisposable
             ["ok"] = true,
             ["job"] = new JsonObject
             {
-                ["jobId"] = job.JobId, ["kind"] = "cad", ["mode"] = job.Mode, ["projectId"] = job.ProjectId,
+                ["jobId"] = job.JobId, ["kind"] = job.Kind, ["mode"] = job.Mode, ["projectId"] = job.ProjectId,
                 ["scope"] = new JsonObject { ["type"] = job.Scope, ["nodeIds"] = new JsonArray() },
                 ["computedValues"] = job.ComputedValues.DeepClone(),
             },
