@@ -93,6 +93,13 @@ public class AutopilotTests
 {
     private const string Code = "SES-4821-7310";
 
+    /// <summary>Runs the form's awaits on the test's own thread (Mono posts WinForms continuations to the first thread that made a control).</summary>
+    private sealed class LoopContext : SynchronizationContext
+    {
+        public readonly BlockingCollection<(SendOrPostCallback, object?)> Queue = new();
+        public override void Post(SendOrPostCallback d, object? state) => Queue.Add((d, state));
+    }
+
     private static CadAxisServer StartServer()
     {
         var server = new CadAxisServer(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "example-data.json")));
@@ -162,9 +169,14 @@ public class AutopilotTests
                     Box("_device").Text = "Стенд-1";
                     Box("_tags").Text = "cad-sw; cad-tflex";
                     Box("_code").Text = " " + Code + " ";
+                    var loop = new LoopContext();
+                    SynchronizationContext.SetSynchronizationContext(loop);
                     var pairing = (Task)typeof(AutopilotSettingsForm).GetMethod("PairAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null)!;
-                    for (var until = DateTime.UtcNow.AddSeconds(30); !pairing.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(20))
+                    for (var until = DateTime.UtcNow.AddSeconds(30); !pairing.IsCompleted && DateTime.UtcNow < until;)
+                    {
                         Application.DoEvents();
+                        if (loop.Queue.TryTake(out var work, 20)) work.Item1(work.Item2);
+                    }
                     message = form.LastMessage;
                 }
                 catch (Exception ex)
