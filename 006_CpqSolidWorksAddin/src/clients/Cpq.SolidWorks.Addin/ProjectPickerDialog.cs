@@ -117,12 +117,12 @@ public sealed class ProjectPickerDialog : Form
         Load += (_, _) => RefreshList();
     }
 
-    public static bool EnsureSelected(IWin32Window? owner = null, bool forcePicker = false)
+    public static bool EnsureSelected(IWin32Window? owner = null, bool forcePicker = false, bool pickIfMissing = false, bool promptIfMissing = false)
     {
         try
         {
             var prof = DesktopSession.Load();
-            if (!forcePicker
+            if (!forcePicker && !pickIfMissing && !promptIfMissing
                 && !string.IsNullOrWhiteSpace(prof.ProjectId)
                 && !string.IsNullOrWhiteSpace(prof.WorkspaceRoot)
                 && Directory.Exists(prof.WorkspaceRoot))
