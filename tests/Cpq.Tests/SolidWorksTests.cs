@@ -1,9 +1,14 @@
 using System.IO;
+using System.Text.Json.Nodes;
 using System.Windows.Forms;
+using Cpq.Core.Capture;
+using Cpq.Core.Generate;
+using Cpq.Core.GenerationTasks;
 using Cpq.SolidWorks.Addin;
 using Microsoft.Win32;
 using SolidWorksHost;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace Cpq.Tests;
 
@@ -58,5 +63,107 @@ public sealed class SolidWorksTests : IDisposable
         SwHostSession.Register(typeof(SwAddin), false);
         Assert.Null(Registry.CurrentUser.OpenSubKey(AddinKey));
         Assert.Null(Registry.LocalMachine.OpenSubKey(AddinKey));
+    }
+
+    private void OpenProject(string projectId = "p1")
+        => DesktopSession.OpenLocalProject(Path.Combine(_tmp, "projects", projectId), "org1", projectId, "Проект " + projectId);
+
+    /// <summary>Runs a command while a WinForms timer (it keeps ticking inside modal loops) answers each modal window.</summary>
+    private void Run(string callback, Func<Form, bool> answer)
+    {
+        var answered = new List<string>();
+        using var timer = new Timer { Interval = 150 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).Reverse().Take(1).ToList())
+                if (answer(form)) answered.Add(form.Text);
+        };
+        timer.Start();
+        Assert.True(_host.Run(callback));
+        timer.Stop();
+    }
+
+    private static bool CloseMessage(Form form)
+    {
+        form.Close();
+        return true;
+    }
+
+    private static T? Find<T>(Control root) where T : Control
+        => root as T ?? root.Controls.Cast<Control>().Select(Find<T>).FirstOrDefault(c => c != null);
+
+    private static JsonNode Json(string path) => JsonNode.Parse(File.ReadAllText(path))!;
+
+    private static string NewestWorkingCopy(string name)
+        => new DirectoryInfo(Path.Combine(Path.GetTempPath(), "PlatformaCPQ", "CadDesktop", "sessions"))
+            .GetFiles("*_" + name, SearchOption.AllDirectories).OrderByDescending(f => f.LastWriteTimeUtc).First().FullName;
+
+    private static double Dimension(JsonNode doc, string feature, string name)
+        => (double)doc["features"]!.AsArray().First(f => (string)f!["name"]! == feature)!["dimensions"]!.AsArray().First(d => (string)d!["name"]! == name)!["value"]!;
+
+    [Fact]
+    public void QuickApply_WritesTheEnteredValueIntoAWorkingCopy()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("bracket.sldprt"));
+
+        Run("OnApply", form =>
+        {
+            if (form.Text != "Платформа CPQ · Применить" || Find<TextBox>(form) is not { } box) return CloseMessage(form);
+            box.Text = "25";
+            Find<Button>(form)!.PerformClick();
+            return true;
+        });
+
+        var copy = Json(NewestWorkingCopy("bracket.sldprt"));
+        Assert.Equal(25, Dimension(copy, "Boss-Extrude1", "D1"));
+        Assert.Equal(1, (int)copy["rebuilds"]!);
+        Assert.Equal(10, Dimension(Json(Model("bracket.sldprt")), "Boss-Extrude1", "D1"));
+        Assert.Contains("Применение выполнено", ApplyJobIO.ReadLastResult());
+    }
+
+    /// <summary>A pending apply job as Cpq.Cad writes it: capture, bindings, computed values, tasks.</summary>
+    private string WriteJob(string model, List<CadParameter> parameters, Dictionary<string, string> computed, List<CadGenTask>? tasks = null)
+    {
+        var doc = _host.Open(Model(model));
+        var graph = new SolidWorksCaptureSource(doc).CaptureStructure("p1");
+        var root = graph.Nodes.Single(n => n.ParentId == null);
+        root.Parameters = parameters;
+        var bindings = new BindingMap { ProjectId = "p1", CaptureId = graph.CaptureId };
+        foreach (var p in parameters)
+            bindings.Bindings.Add(new ParamBinding { Id = "b_" + p.Id, CaptureNodeId = root.Id, CadParameterId = p.Id, CadAddress = p.Name, ParamKind = p.CadType, TargetKind = "ui", TargetKey = p.Id, Health = BindingHealth.Ok });
+        var capturePath = Path.Combine(_tmp, "capture.json");
+        var bindingsPath = Path.Combine(_tmp, "bindings.json");
+        CaptureSerializer.WriteFile(capturePath, graph);
+        File.WriteAllText(bindingsPath, CaptureSerializer.ToJsonBindings(bindings));
+        return ApplyJobIO.WritePending(new ApplyJobDocument { ProjectId = "p1", CapturePath = capturePath, BindingsPath = bindingsPath, ComputedValues = computed, Tasks = tasks });
+    }
+
+    [Fact]
+    public void QueueJob_SetsDimensionPropertyConfigurationSuppression_MovesJobToDone()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        var job = WriteJob("bracket.sldprt", new List<CadParameter>
+        {
+            new() { Id = "len", Name = "D1@Sketch1", CadType = "dimension" },
+            new() { Id = "pn", Name = "PartNo", CadType = "customProperty" },
+            new() { Id = "cfg", Name = "Long", CadType = "configuration" },
+            new() { Id = "rib", Name = "Rib1", CadType = "suppress" },
+        }, new Dictionary<string, string> { ["ui:len"] = "150", ["ui:pn"] = "BR-150", ["ui:cfg"] = "Long", ["ui:rib"] = "true" });
+
+        Run("OnQueue", CloseMessage);
+
+        Assert.False(File.Exists(job));
+        var done = Path.Combine(ApplyJobIO.DoneDir, Path.GetFileName(job));
+        Assert.True(File.Exists(done));
+        Assert.Contains("Применение выполнено", File.ReadAllText(done + ".result.txt"));
+        Assert.Contains(Path.GetFileName(job), ApplyJobIO.ReadLastResult());
+        var copy = Json(NewestWorkingCopy("bracket.sldprt"));
+        Assert.Equal(150, Dimension(copy, "Sketch1", "D1"));
+        Assert.Equal("BR-150", (string)copy["properties"]![""]!["PartNo"]!);
+        Assert.Equal("Long", (string)copy["activeConfiguration"]!);
+        Assert.True((bool)copy["features"]!.AsArray().First(f => (string)f!["name"]! == "Rib1")!["suppressed"]!);
     }
 }

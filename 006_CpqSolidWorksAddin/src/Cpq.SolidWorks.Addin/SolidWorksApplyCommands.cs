@@ -85,7 +85,7 @@ namespace Cpq.SolidWorks.Addin
                             CadParameterId = cad.Id,
                             TargetKind = "ui",
                             TargetKey = cad.Name,
-                            Health = BindingHealth.Unknown
+                            Health = BindingHealth.Ok
                         });
                         computed[tuiId] = cad.Value ?? "";
                     }
