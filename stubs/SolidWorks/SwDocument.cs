@@ -259,7 +259,11 @@ namespace SolidWorks.StandIn
         internal override void Bind()
         {
             base.Bind();
-            foreach (var c in All(Components)) c.Owner = this;
+            foreach (var c in All(Components))
+            {
+                c.Owner = this;
+                c.Path = c.FullPath; // references are kept absolute, so a copy saved elsewhere still finds them
+            }
         }
 
         private static IEnumerable<SwComponent> All(IEnumerable<SwComponent> level)
@@ -330,6 +334,13 @@ namespace SolidWorks.StandIn
         public List<SwSheet> Sheets { get; set; } = new List<SwSheet>();
         public int CurrentSheet { get; set; }
         private SwView _activeView;
+
+        internal override void Bind()
+        {
+            base.Bind();
+            foreach (var v in Sheets.SelectMany(s => s.Views).Where(v => !string.IsNullOrEmpty(v.Model)))
+                v.Model = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(PathName) ?? "", v.Model);
+        }
 
         public object GetSheetNames() => Sheets.Select(s => s.Name).ToArray();
         public object GetViews() => Sheets.Select(s => (object)s.GetViews()).ToArray();

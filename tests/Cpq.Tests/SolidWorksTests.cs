@@ -166,4 +166,33 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Equal("Long", (string)copy["activeConfiguration"]!);
         Assert.True((bool)copy["features"]!.AsArray().First(f => (string)f!["name"]! == "Rib1")!["suppressed"]!);
     }
+
+    [Fact]
+    public void QueueJob_RunsDrawingTasksInPostDrive()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        CadGenTask Task(string type, string view, params (string, string)[] props)
+        {
+            var task = new CadGenTask { Id = type, Type = type, ComponentId = "n_root", Phase = "postDrive" };
+            task.Properties["viewName"] = view;
+            foreach (var (k, v) in props) task.Properties[k] = v;
+            return task;
+        }
+        WriteJob("frame.slddrw", new List<CadParameter>(), new Dictionary<string, string>(), new List<CadGenTask>
+        {
+            Task("AutoArrangeDimensions", "Drawing View2"),
+            Task("AutoBalloonView", "Drawing View1"),
+            Task("RescaleAndPositionView", "Drawing View2", ("scale", "0.25")),
+        });
+
+        Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
+
+        var views = Json(NewestWorkingCopy("frame.slddrw"))["sheets"]![0]!["views"]!.AsArray();
+        Assert.Equal(3, (int)views[0]!["balloons"]!);
+        Assert.Equal(4, (int)views[1]!["autoDimensions"]!);
+        Assert.Equal(0.25, (double)views[1]!["scaleDecimal"]!);
+        Assert.Equal(0, (int)views[1]!["useSheetScale"]!);
+        Assert.Contains("Применение выполнено", ApplyJobIO.ReadLastResult());
+    }
 }
