@@ -35,6 +35,7 @@ public sealed class SolidWorksTests : IDisposable
     {
         if (_host.Addin != null) _host.Disconnect();
         SwHostSession.Register(typeof(SwAddin), false);
+        Registry.CurrentUser.DeleteSubKeyTree(ExportSettingsKey, false);
         try { Directory.Delete(_tmp, true); } catch { }
     }
 
@@ -89,8 +90,10 @@ public sealed class SolidWorksTests : IDisposable
         return true;
     }
 
-    private static T? Find<T>(Control root) where T : Control
-        => root as T ?? root.Controls.Cast<Control>().Select(Find<T>).FirstOrDefault(c => c != null);
+    private static T? Find<T>(Control root, Func<T, bool>? match = null) where T : Control
+        => root is T t && (match == null || match(t)) ? t : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c != null);
+
+    private const string ExportSettingsKey = @"SOFTWARE\PlatformaCPQ\CadDesktop\ExportSettings";
 
     private static JsonNode Json(string path) => JsonNode.Parse(File.ReadAllText(path))!;
 
@@ -194,5 +197,145 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Equal(0.25, (double)views[1]!["scaleDecimal"]!);
         Assert.Equal(0, (int)views[1]!["useSheetScale"]!);
         Assert.Contains("Применение выполнено", ApplyJobIO.ReadLastResult());
+    }
+
+    [Fact]
+    public void Export_WritesPackageWithTheModelsVisibleTriangles()
+    {
+        var outDir = Directory.CreateDirectory(Path.Combine(_tmp, "out")).FullName;
+        using (var key = Registry.CurrentUser.CreateSubKey(ExportSettingsKey))
+        {
+            key.SetValue("LastDir", outDir);
+            key.SetValue("OpenViewer", 0);
+        }
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("frame.sldasm"));
+
+        Run("OnExport", form =>
+        {
+            if (form.Text == "Экспорт") form.AcceptButton.PerformClick();
+            else form.Close();
+            return true;
+        });
+
+        var package = Cpq.Core.Archive.CpqPackage.Open(Path.Combine(outDir, "frame.cpq"));
+        Assert.Equal(48, package.Manifest.TriangleCount); // two brackets of 24; the hidden plate is left out
+        var glb = package.GlbBytes!;
+        var gltf = JsonNode.Parse(System.Text.Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)))!;
+        Assert.Contains(gltf["accessors"]!.AsArray(), a => (int)a!["count"]! == 48 * 3);
+    }
+
+    [Fact]
+    public void ExportSettings_KeepWhatWasSet()
+    {
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("bracket.sldprt"));
+        var outDir = Directory.CreateDirectory(Path.Combine(_tmp, "out")).FullName;
+        Run("OnExport", form =>
+        {
+            if (form.Text != "Экспорт") return CloseMessage(form);
+            Find<RadioButton>(form, r => r.Text.StartsWith("Среднее"))!.Checked = true;
+            Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked = false;
+            Find<TextBox>(form)!.Text = Path.Combine(outDir, "bracket.cpq");
+            form.AcceptButton.PerformClick();
+            return true;
+        });
+        Assert.True(File.Exists(Path.Combine(outDir, "bracket.cpq")));
+
+        var seen = "";
+        Run("OnExport", form =>
+        {
+            seen = string.Join("|", Find<RadioButton>(form, r => r.Checked)!.Text, Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked, Find<TextBox>(form)!.Text);
+            form.CancelButton.PerformClick();
+            return true;
+        });
+        Assert.Equal("Среднее — крупные сборки|False|" + Path.Combine(outDir, "bracket.cpq"), seen);
+    }
+
+    [Fact]
+    public void Capture_SavesTheComponentTreeAndCheckedParameters()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("frame.sldasm"));
+        Run("OnCapture", CloseMessage);
+
+        var panel = Find<CaptureModelsPanel>(_host.App.TaskPanes.Single().Window)!;
+        var link = Find<LinkLabel>(panel, l => l.Text.StartsWith("Захватить активную модель"))!;
+        typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+        Find<Button>(panel, b => b.Text == "Свойства")!.PerformClick();
+        var list = Find<CheckedListBox>(panel)!;
+        list.SetItemChecked(list.Items.Cast<object>().ToList().FindIndex(i => i.ToString()!.StartsWith("Designer")), true);
+        SwHostSession.Pump();
+
+        var model = Assert.Single(CaptureStore.LoadLibrary("p1").Models);
+        Assert.Equal("SOLIDWORKS", model.CadSystem);
+        Assert.Equal(new[] { "frame", "bracket-1", "bracket-2", "plate-1" }, model.Nodes.Select(n => n.Name));
+        Assert.Equal(new int?[] { null, 1, 2, null }, model.Nodes.Select(n => n.InstanceIndex));
+        Assert.Equal("CPQ", model.Nodes[0].Parameters.Single(p => p.Name == "Designer").Value);
+    }
+
+    [Fact]
+    public void ProjectPicker_OpensTheChosenProjectForTheSession()
+    {
+        var projectId = "sw-test-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var root = Path.Combine(Cpq.Core.Workspace.LocalProjectCatalog.ProjectsRoot, "sw-tests", projectId);
+        Cpq.Core.Workspace.ProjectLocalDb.CreateOrOpen(root, "sw-tests", projectId, projectId);
+        Cpq.Core.Workspace.ProjectWorkspace.SetRoot(null);
+        try
+        {
+            Assert.Null(DesktopSession.CurrentProjectId);
+            Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+            Run("OnProject", form =>
+            {
+                var row = Find<ListView>(form)!.Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == projectId);
+                row.Selected = true;
+                form.AcceptButton.PerformClick();
+                return true;
+            });
+            Assert.Equal(projectId, DesktopSession.CurrentProjectId);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(Path.GetDirectoryName(root)!, true);
+        }
+    }
+
+    [Fact]
+    public void DataManagement_KeepsPrimaryModelAndRemovedLinks()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        var library = CaptureStore.LoadLibrary("p1");
+        foreach (var name in new[] { "bracket.sldprt", "plate.sldprt" })
+            CaptureStore.UpsertModel(library, new SolidWorksCaptureSource(_host.Open(Model(name))).CaptureStructure("p1"));
+        CaptureStore.SaveLibrary(library);
+
+        void Click(Form form, string model, string button)
+        {
+            Find<ListView>(form)!.Items.Cast<ListViewItem>().First(i => i.Text.StartsWith(model)).Selected = true;
+            Find<Button>(form, b => b.Text == button)!.PerformClick();
+        }
+        Run("OnData", form =>
+        {
+            Click(form, "plate", "Сделать основной");
+            Click(form, "bracket", "Удалить ссылки");
+            form.Close();
+            return true;
+        });
+
+        var saved = CaptureStore.LoadLibrary("p1");
+        Assert.Equal("plate", Assert.Single(saved.Models).Master!.Name);
+        Assert.Equal(CaptureStore.NormPath(Model("plate.sldprt")), saved.PrimaryMasterPath);
+        var rows = "";
+        Run("OnData", form =>
+        {
+            rows = string.Join("|", Find<ListView>(form)!.Items.Cast<ListViewItem>().Select(i => i.Text));
+            form.Close();
+            return true;
+        });
+        Assert.Equal("plate  ★", rows);
     }
 }

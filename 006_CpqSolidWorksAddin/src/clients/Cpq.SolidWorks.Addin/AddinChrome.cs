@@ -21,7 +21,7 @@ namespace Cpq.Addin.Gallery
 
         public static Control CreateHeader(string title, string? subtitle = null) => GalleryDialogShell.CreateHeader(title, subtitle);
         public static (Control host, FlowLayoutPanel body) CreateFormBody() => GalleryDialogShell.CreateFormBody(scroll: true);
-        public static Control CreateBorderedSection(string title, Control content) => WorkspaceChrome.CreatePane(title, content);
+        public static Control CreateBorderedSection(string title, Control content) => WorkspaceChrome.CreateBoundedPane(title, content, content.PreferredSize.Height);
         public static Control CreateFieldGroup(string caption, Control control, int height = 32) => WorkspaceChrome.CreateFieldGroup(caption, control, height);
 
         public static Control CreatePathPickerRow(string caption, out TextBox box, string value, Control browse)
