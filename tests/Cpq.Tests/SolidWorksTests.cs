@@ -1,0 +1,341 @@
+using System.IO;
+using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using Cpq.Core.Capture;
+using Cpq.Core.Generate;
+using Cpq.Core.GenerationTasks;
+using Cpq.SolidWorks.Addin;
+using Microsoft.Win32;
+using SolidWorksHost;
+using Xunit;
+using Timer = System.Windows.Forms.Timer;
+
+namespace Cpq.Tests;
+
+/// <summary>SolidWorks add-in jobs, run through the example host (stubs/SolidWorksHost) and the SolidWorks stand-in.</summary>
+[Collection("SolidWorks")]
+public sealed class SolidWorksTests : IDisposable
+{
+    private const string AddinKey = SwHostSession.AddinsKey + @"\{B4D2E3F1-8C32-4E66-AF21-21D2DF200002}";
+    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "cpq-sw-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+    private readonly SwHostSession _host = new();
+
+    public SolidWorksTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_tmp, "appdata"));
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(_tmp, "appdata"));
+        var samples = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples");
+        Directory.CreateDirectory(Path.Combine(_tmp, "models"));
+        foreach (var file in Directory.GetFiles(samples))
+            File.Copy(file, Model(Path.GetFileName(file)));
+        SwHostSession.Register(typeof(SwAddin), true);
+    }
+
+    public void Dispose()
+    {
+        if (_host.Addin != null) _host.Disconnect();
+        SwHostSession.Register(typeof(SwAddin), false);
+        Registry.CurrentUser.DeleteSubKeyTree(ExportSettingsKey, false);
+        try { Directory.Delete(_tmp, true); } catch { }
+    }
+
+    private string Model(string name) => Path.Combine(_tmp, "models", name);
+
+    [Fact]
+    public void ConnectAndDisconnect_AddCommandsRibbonTaskPane_RegistrationKeys()
+    {
+        using (var key = Registry.CurrentUser.OpenSubKey(AddinKey))
+            Assert.Equal(1, key?.GetValue(null));
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+
+        var group = Assert.Single(_host.App.Commands.Groups);
+        Assert.Equal(new[] { "OnExport", "OnViewer", "OnCapture", "OnProject", "OnApply", "OnQueue", "OnApplyFile", "OnData" },
+            group.Items.Select(i => i.Callback));
+        Assert.All(group.Items, i => Assert.Equal("EnableAlways", i.EnableMethod));
+        Assert.Equal(new[] { 1, 2, 3 }, _host.App.Commands.Tabs.Select(t => t.DocType));
+        Assert.All(_host.App.Commands.Tabs, t => Assert.Equal(new[] { 3, 3, 2 }, t.Boxes.Select(b => b.Length)));
+        var pane = Assert.Single(_host.App.TaskPanes);
+        Assert.IsType<CaptureModelsPanel>(pane.Content.Controls[0]);
+
+        Assert.True(_host.Disconnect());
+        Assert.Empty(_host.App.Commands.Groups);
+        Assert.Empty(_host.App.Commands.Tabs);
+        Assert.Empty(_host.App.TaskPanes);
+        SwHostSession.Register(typeof(SwAddin), false);
+        Assert.Null(Registry.CurrentUser.OpenSubKey(AddinKey));
+        Assert.Null(Registry.LocalMachine.OpenSubKey(AddinKey));
+    }
+
+    private void OpenProject(string projectId = "p1")
+        => DesktopSession.OpenLocalProject(Path.Combine(_tmp, "projects", projectId), "org1", projectId, "Проект " + projectId);
+
+    /// <summary>Runs a command while a WinForms timer (it keeps ticking inside modal loops) answers each modal window.</summary>
+    private void Run(string callback, Func<Form, bool> answer)
+    {
+        var answered = new List<string>();
+        using var timer = new Timer { Interval = 150 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).Reverse().Take(1).ToList())
+                if (answer(form)) answered.Add(form.Text);
+        };
+        timer.Start();
+        Assert.True(_host.Run(callback));
+        timer.Stop();
+    }
+
+    private static bool CloseMessage(Form form)
+    {
+        form.Close();
+        return true;
+    }
+
+    private static T? Find<T>(Control root, Func<T, bool>? match = null) where T : Control
+        => root is T t && (match == null || match(t)) ? t : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c != null);
+
+    private const string ExportSettingsKey = @"SOFTWARE\PlatformaCPQ\CadDesktop\ExportSettings";
+
+    private static JsonNode Json(string path) => JsonNode.Parse(File.ReadAllText(path))!;
+
+    private static string NewestWorkingCopy(string name)
+        => new DirectoryInfo(Path.Combine(Path.GetTempPath(), "PlatformaCPQ", "CadDesktop", "sessions"))
+            .GetFiles("*_" + name, SearchOption.AllDirectories).OrderByDescending(f => f.LastWriteTimeUtc).First().FullName;
+
+    private static double Dimension(JsonNode doc, string feature, string name)
+        => (double)doc["features"]!.AsArray().First(f => (string)f!["name"]! == feature)!["dimensions"]!.AsArray().First(d => (string)d!["name"]! == name)!["value"]!;
+
+    [Fact]
+    public void QuickApply_WritesTheEnteredValueIntoAWorkingCopy()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("bracket.sldprt"));
+
+        Run("OnApply", form =>
+        {
+            if (form.Text != "Платформа CPQ · Применить" || Find<TextBox>(form) is not { } box) return CloseMessage(form);
+            box.Text = "25";
+            Find<Button>(form)!.PerformClick();
+            return true;
+        });
+
+        var copy = Json(NewestWorkingCopy("bracket.sldprt"));
+        Assert.Equal(25, Dimension(copy, "Boss-Extrude1", "D1"));
+        Assert.Equal(1, (int)copy["rebuilds"]!);
+        Assert.Equal(10, Dimension(Json(Model("bracket.sldprt")), "Boss-Extrude1", "D1"));
+        Assert.Contains("Применение выполнено", ApplyJobIO.ReadLastResult());
+    }
+
+    /// <summary>A pending apply job as Cpq.Cad writes it: capture, bindings, computed values, tasks.</summary>
+    private string WriteJob(string model, List<CadParameter> parameters, Dictionary<string, string> computed, List<CadGenTask>? tasks = null)
+    {
+        var doc = _host.Open(Model(model));
+        var graph = new SolidWorksCaptureSource(doc).CaptureStructure("p1");
+        var root = graph.Nodes.Single(n => n.ParentId == null);
+        root.Parameters = parameters;
+        var bindings = new BindingMap { ProjectId = "p1", CaptureId = graph.CaptureId };
+        foreach (var p in parameters)
+            bindings.Bindings.Add(new ParamBinding { Id = "b_" + p.Id, CaptureNodeId = root.Id, CadParameterId = p.Id, CadAddress = p.Name, ParamKind = p.CadType, TargetKind = "ui", TargetKey = p.Id, Health = BindingHealth.Ok });
+        var capturePath = Path.Combine(_tmp, "capture.json");
+        var bindingsPath = Path.Combine(_tmp, "bindings.json");
+        CaptureSerializer.WriteFile(capturePath, graph);
+        File.WriteAllText(bindingsPath, CaptureSerializer.ToJsonBindings(bindings));
+        return ApplyJobIO.WritePending(new ApplyJobDocument { ProjectId = "p1", CapturePath = capturePath, BindingsPath = bindingsPath, ComputedValues = computed, Tasks = tasks });
+    }
+
+    [Fact]
+    public void QueueJob_SetsDimensionPropertyConfigurationSuppression_MovesJobToDone()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        var job = WriteJob("bracket.sldprt", new List<CadParameter>
+        {
+            new() { Id = "len", Name = "D1@Sketch1", CadType = "dimension" },
+            new() { Id = "pn", Name = "PartNo", CadType = "customProperty" },
+            new() { Id = "cfg", Name = "Long", CadType = "configuration" },
+            new() { Id = "rib", Name = "Rib1", CadType = "suppress" },
+        }, new Dictionary<string, string> { ["ui:len"] = "150", ["ui:pn"] = "BR-150", ["ui:cfg"] = "Long", ["ui:rib"] = "true" });
+
+        Run("OnQueue", CloseMessage);
+
+        Assert.False(File.Exists(job));
+        var done = Path.Combine(ApplyJobIO.DoneDir, Path.GetFileName(job));
+        Assert.True(File.Exists(done));
+        Assert.Contains("Применение выполнено", File.ReadAllText(done + ".result.txt"));
+        Assert.Contains(Path.GetFileName(job), ApplyJobIO.ReadLastResult());
+        var copy = Json(NewestWorkingCopy("bracket.sldprt"));
+        Assert.Equal(150, Dimension(copy, "Sketch1", "D1"));
+        Assert.Equal("BR-150", (string)copy["properties"]![""]!["PartNo"]!);
+        Assert.Equal("Long", (string)copy["activeConfiguration"]!);
+        Assert.True((bool)copy["features"]!.AsArray().First(f => (string)f!["name"]! == "Rib1")!["suppressed"]!);
+    }
+
+    [Fact]
+    public void QueueJob_RunsDrawingTasksInPostDrive()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        CadGenTask Task(string type, string view, params (string, string)[] props)
+        {
+            var task = new CadGenTask { Id = type, Type = type, ComponentId = "n_root", Phase = "postDrive" };
+            task.Properties["viewName"] = view;
+            foreach (var (k, v) in props) task.Properties[k] = v;
+            return task;
+        }
+        WriteJob("frame.slddrw", new List<CadParameter>(), new Dictionary<string, string>(), new List<CadGenTask>
+        {
+            Task("AutoArrangeDimensions", "Drawing View2"),
+            Task("AutoBalloonView", "Drawing View1"),
+            Task("RescaleAndPositionView", "Drawing View2", ("scale", "0.25")),
+        });
+
+        Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
+
+        var views = Json(NewestWorkingCopy("frame.slddrw"))["sheets"]![0]!["views"]!.AsArray();
+        Assert.Equal(3, (int)views[0]!["balloons"]!);
+        Assert.Equal(4, (int)views[1]!["autoDimensions"]!);
+        Assert.Equal(0.25, (double)views[1]!["scaleDecimal"]!);
+        Assert.Equal(0, (int)views[1]!["useSheetScale"]!);
+        Assert.Contains("Применение выполнено", ApplyJobIO.ReadLastResult());
+    }
+
+    [Fact]
+    public void Export_WritesPackageWithTheModelsVisibleTriangles()
+    {
+        var outDir = Directory.CreateDirectory(Path.Combine(_tmp, "out")).FullName;
+        using (var key = Registry.CurrentUser.CreateSubKey(ExportSettingsKey))
+        {
+            key.SetValue("LastDir", outDir);
+            key.SetValue("OpenViewer", 0);
+        }
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("frame.sldasm"));
+
+        Run("OnExport", form =>
+        {
+            if (form.Text == "Экспорт") form.AcceptButton.PerformClick();
+            else form.Close();
+            return true;
+        });
+
+        var package = Cpq.Core.Archive.CpqPackage.Open(Path.Combine(outDir, "frame.cpq"));
+        Assert.Equal(48, package.Manifest.TriangleCount); // two brackets of 24; the hidden plate is left out
+        var glb = package.GlbBytes!;
+        var gltf = JsonNode.Parse(System.Text.Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)))!;
+        Assert.Contains(gltf["accessors"]!.AsArray(), a => (int)a!["count"]! == 48 * 3);
+    }
+
+    [Fact]
+    public void ExportSettings_KeepWhatWasSet()
+    {
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("bracket.sldprt"));
+        var outDir = Directory.CreateDirectory(Path.Combine(_tmp, "out")).FullName;
+        Run("OnExport", form =>
+        {
+            if (form.Text != "Экспорт") return CloseMessage(form);
+            Find<RadioButton>(form, r => r.Text.StartsWith("Среднее"))!.Checked = true;
+            Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked = false;
+            Find<TextBox>(form)!.Text = Path.Combine(outDir, "bracket.cpq");
+            form.AcceptButton.PerformClick();
+            return true;
+        });
+        Assert.True(File.Exists(Path.Combine(outDir, "bracket.cpq")));
+
+        var seen = "";
+        Run("OnExport", form =>
+        {
+            seen = string.Join("|", Find<RadioButton>(form, r => r.Checked)!.Text, Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked, Find<TextBox>(form)!.Text);
+            form.CancelButton.PerformClick();
+            return true;
+        });
+        Assert.Equal("Среднее — крупные сборки|False|" + Path.Combine(outDir, "bracket.cpq"), seen);
+    }
+
+    [Fact]
+    public void Capture_SavesTheComponentTreeAndCheckedParameters()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("frame.sldasm"));
+        Run("OnCapture", CloseMessage);
+
+        var panel = Find<CaptureModelsPanel>(_host.App.TaskPanes.Single().Window)!;
+        var link = Find<LinkLabel>(panel, l => l.Text.StartsWith("Захватить активную модель"))!;
+        typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+        Find<Button>(panel, b => b.Text == "Свойства")!.PerformClick();
+        var list = Find<CheckedListBox>(panel)!;
+        list.SetItemChecked(list.Items.Cast<object>().ToList().FindIndex(i => i.ToString()!.StartsWith("Designer")), true);
+        SwHostSession.Pump();
+
+        var model = Assert.Single(CaptureStore.LoadLibrary("p1").Models);
+        Assert.Equal("SOLIDWORKS", model.CadSystem);
+        Assert.Equal(new[] { "frame", "bracket-1", "bracket-2", "plate-1" }, model.Nodes.Select(n => n.Name));
+        Assert.Equal(new int?[] { null, 1, 2, null }, model.Nodes.Select(n => n.InstanceIndex));
+        Assert.Equal("CPQ", model.Nodes[0].Parameters.Single(p => p.Name == "Designer").Value);
+    }
+
+    [Fact]
+    public void ProjectPicker_OpensTheChosenProjectForTheSession()
+    {
+        var projectId = "sw-test-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var root = Path.Combine(Cpq.Core.Workspace.LocalProjectCatalog.ProjectsRoot, "sw-tests", projectId);
+        Cpq.Core.Workspace.ProjectLocalDb.CreateOrOpen(root, "sw-tests", projectId, projectId);
+        Cpq.Core.Workspace.ProjectWorkspace.SetRoot(null);
+        try
+        {
+            Assert.Null(DesktopSession.CurrentProjectId);
+            Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+            Run("OnProject", form =>
+            {
+                var row = Find<ListView>(form)!.Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == projectId);
+                row.Selected = true;
+                form.AcceptButton.PerformClick();
+                return true;
+            });
+            Assert.Equal(projectId, DesktopSession.CurrentProjectId);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(Path.GetDirectoryName(root)!, true);
+        }
+    }
+
+    [Fact]
+    public void DataManagement_KeepsPrimaryModelAndRemovedLinks()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        var library = CaptureStore.LoadLibrary("p1");
+        foreach (var name in new[] { "bracket.sldprt", "plate.sldprt" })
+            CaptureStore.UpsertModel(library, new SolidWorksCaptureSource(_host.Open(Model(name))).CaptureStructure("p1"));
+        CaptureStore.SaveLibrary(library);
+
+        void Click(Form form, string model, string button)
+        {
+            Find<ListView>(form)!.Items.Cast<ListViewItem>().First(i => i.Text.StartsWith(model)).Selected = true;
+            Find<Button>(form, b => b.Text == button)!.PerformClick();
+        }
+        Run("OnData", form =>
+        {
+            Click(form, "plate", "Сделать основной");
+            Click(form, "bracket", "Удалить ссылки");
+            form.Close();
+            return true;
+        });
+
+        var saved = CaptureStore.LoadLibrary("p1");
+        Assert.Equal("plate", Assert.Single(saved.Models).Master!.Name);
+        Assert.Equal(CaptureStore.NormPath(Model("plate.sldprt")), saved.PrimaryMasterPath);
+        var rows = "";
+        Run("OnData", form =>
+        {
+            rows = string.Join("|", Find<ListView>(form)!.Items.Cast<ListViewItem>().Select(i => i.Text));
+            form.Close();
+            return true;
+        });
+        Assert.Equal("plate  ★", rows);
+    }
+}
