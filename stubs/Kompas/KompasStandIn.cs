@@ -228,8 +228,9 @@ namespace Kompas.StandIn
             var dir = Path.GetDirectoryName(fileName) ?? "";
             foreach (var c in data.Components)
             {
-                // a component whose file is not found stays in the tree without a model, as KOMPAS shows it
-                var file = Path.GetFullPath(Path.Combine(dir, c.File ?? ""));
+                // the full path is kept (and saved); a component whose file is not found stays in the tree
+                // without a model, as KOMPAS shows it
+                var file = c.File = Path.GetFullPath(Path.Combine(dir, c.File ?? ""));
                 var found = File.Exists(file);
                 _children.Add(new ModelPart(doc, found ? KompasDocument.Load(file) : new ModelFile { Name = c.Name }, file, c) { Missing = !found });
             }

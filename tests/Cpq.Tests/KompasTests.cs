@@ -10,6 +10,7 @@ using Cpq.Core.Capture;
 using Cpq.Core.Generate;
 using Cpq.Core.GenerationTasks;
 using Cpq.Kompas.Addin;
+using Kompas.StandIn;
 using KompasAPI7;
 using KompasHost;
 using Microsoft.Win32;
@@ -108,6 +109,34 @@ public sealed class KompasTests : IDisposable
         Assert.Contains("Применение выполнено", File.ReadAllText(ApplyJobIO.LastResultPath));
         Assert.Equal(750, Variable(WorkingCopy(".a3d"), "Height"));
         Assert.Equal(600, Variable(Path.Combine(_dir, "Шкаф.a3d"), "Height"));
+    }
+
+    [Fact]
+    public void QuickApplyRefusesMasterWithUnsavedChanges()
+    {
+        var master = (KompasDocument)_host.Kompas.ActiveDocument;
+        ((object[])master.Top.get_Variables(true, true)).Cast<IVariable7>().First(v => v.Name == "Height").Value = 650;
+        RunAnswering(4, f => Find<TextBox>(f).Any(), f => f.AcceptButton.PerformClick());
+
+        Assert.Contains("master is open with unsaved changes", File.ReadAllText(ApplyJobIO.LastResultPath));
+    }
+
+    [Fact]
+    public void QueuedJobSetsComponentVariableThroughTheAssembly()
+    {
+        ((KompasDocument)_host.Kompas.ActiveDocument).Save();
+        var graph = CaptureRoot();
+        graph.Nodes[0].Parameters.Add(new CadParameter { Id = "shelf", Name = "Length", FragmentName = "Полка", CadType = "variable" });
+        var bindings = new BindingMap { ProjectId = ProjectId, CaptureId = graph.CaptureId };
+        bindings.Bindings.Add(new ParamBinding
+        {
+            Id = "b1", CaptureNodeId = "n_root", CadParameterId = "shelf", TargetKind = "ui", TargetKey = "ShelfLength", Health = BindingHealth.Ok,
+        });
+        var result = RunJob(graph, bindings, new Dictionary<string, string> { ["ui:ShelfLength"] = "390" }, null);
+
+        Assert.StartsWith("Применение выполнено", result);
+        using var asm = JsonDocument.Parse(File.ReadAllText(WorkingCopy(".a3d")));
+        Assert.Equal(390, asm.RootElement.GetProperty("components")[1].GetProperty("variables").GetProperty("Length").GetDouble());
     }
 
     [Fact]
