@@ -168,6 +168,10 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Equal("BR-150", (string)copy["properties"]![""]!["PartNo"]!);
         Assert.Equal("Long", (string)copy["activeConfiguration"]!);
         Assert.True((bool)copy["features"]!.AsArray().First(f => (string)f!["name"]! == "Rib1")!["suppressed"]!);
+
+        var shown = new List<string>();
+        Run("OnApplyFile", form => { shown.Add(form.Text); return CloseMessage(form); });
+        Assert.Equal(new[] { "Платформа CPQ · Применить" }, shown); // job files are run from the queue only now
     }
 
     [Fact]
