@@ -259,7 +259,7 @@ namespace SolidWorks.StandIn
         internal override void Bind()
         {
             base.Bind();
-            foreach (var c in All(Components))
+            foreach (var c in Components)
             {
                 c.Owner = this;
                 c.Path = c.FullPath; // references are kept absolute, so a copy saved elsewhere still finds them
@@ -502,8 +502,10 @@ namespace SolidWorks.StandIn
         public bool Visible { get; set; } = true;
         public bool Suppressed { get; set; }
         public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
-        public List<SwComponent> Children { get; set; } = new List<SwComponent>();
         internal SwAssemblyDoc Owner;
+
+        /// <summary>The components of a sub-assembly, read from its own file.</summary>
+        internal IEnumerable<SwComponent> Children => (Owner.Reference(FullPath) as SwAssemblyDoc)?.Components ?? new List<SwComponent>();
 
         internal string FullPath => System.IO.Path.IsPathRooted(Path) ? Path : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Owner.PathName) ?? "", Path);
 

@@ -196,7 +196,7 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
 
         var views = Json(NewestWorkingCopy("frame.slddrw"))["sheets"]![0]!["views"]!.AsArray();
-        Assert.Equal(3, (int)views[0]!["balloons"]!);
+        Assert.Equal(2, (int)views[0]!["balloons"]!);
         Assert.Equal(4, (int)views[1]!["autoDimensions"]!);
         Assert.Equal(0.25, (double)views[1]!["scaleDecimal"]!);
         Assert.Equal(0, (int)views[1]!["useSheetScale"]!);
@@ -223,7 +223,7 @@ public sealed class SolidWorksTests : IDisposable
         });
 
         var package = Cpq.Core.Archive.CpqPackage.Open(Path.Combine(outDir, "frame.cpq"));
-        Assert.Equal(48, package.Manifest.TriangleCount); // two brackets of 24; the hidden plate is left out
+        Assert.Equal(48, package.Manifest.TriangleCount); // two brackets of 24 in a sub-assembly; the hidden plate is left out
         var glb = package.GlbBytes!;
         var gltf = JsonNode.Parse(System.Text.Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)))!;
         Assert.Contains(gltf["accessors"]!.AsArray(), a => (int)a!["count"]! == 48 * 3);
@@ -275,8 +275,9 @@ public sealed class SolidWorksTests : IDisposable
 
         var model = Assert.Single(CaptureStore.LoadLibrary("p1").Models);
         Assert.Equal("SOLIDWORKS", model.CadSystem);
-        Assert.Equal(new[] { "frame", "bracket-1", "bracket-2", "plate-1" }, model.Nodes.Select(n => n.Name));
-        Assert.Equal(new int?[] { null, 1, 2, null }, model.Nodes.Select(n => n.InstanceIndex));
+        Assert.Equal(new[] { "frame", "brackets-1", "bracket-1", "bracket-2", "plate-1" }, model.Nodes.Select(n => n.Name));
+        Assert.Equal(new[] { null, "n_root", "n_comp_1", "n_comp_1", "n_root" }, model.Nodes.Select(n => n.ParentId));
+        Assert.Equal(new int?[] { null, null, 1, 2, null }, model.Nodes.Select(n => n.InstanceIndex));
         Assert.Equal("CPQ", model.Nodes[0].Parameters.Single(p => p.Name == "Designer").Value);
     }
 

@@ -104,7 +104,7 @@ public sealed class SolidWorksCaptureSource : ICaptureSource
         object?[]? topLevel = null;
         try
         {
-            topLevel = asm.GetComponents(false) as object[];
+            topLevel = asm.GetComponents(true) as object[];
         }
         catch { /* no components available */ }
 
