@@ -174,23 +174,23 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Equal(new[] { "Платформа CPQ · Применить" }, shown); // job files are run from the queue only now
     }
 
+    private static CadGenTask Task(string type, params (string, string)[] props)
+    {
+        var task = new CadGenTask { Id = type, Type = type, ComponentId = "n_root", Phase = "postDrive" };
+        foreach (var (k, v) in props) task.Properties[k] = v;
+        return task;
+    }
+
     [Fact]
     public void QueueJob_RunsDrawingTasksInPostDrive()
     {
         OpenProject();
         Assert.True(_host.Connect(typeof(SwAddin).Assembly));
-        CadGenTask Task(string type, string view, params (string, string)[] props)
-        {
-            var task = new CadGenTask { Id = type, Type = type, ComponentId = "n_root", Phase = "postDrive" };
-            task.Properties["viewName"] = view;
-            foreach (var (k, v) in props) task.Properties[k] = v;
-            return task;
-        }
         WriteJob("frame.slddrw", new List<CadParameter>(), new Dictionary<string, string>(), new List<CadGenTask>
         {
-            Task("AutoArrangeDimensions", "Drawing View2"),
-            Task("AutoBalloonView", "Drawing View1"),
-            Task("RescaleAndPositionView", "Drawing View2", ("scale", "0.25")),
+            Task("AutoArrangeDimensions", ("viewName", "Drawing View2")),
+            Task("AutoBalloonView", ("viewName", "Drawing View1")),
+            Task("RescaleAndPositionView", ("viewName", "Drawing View2"), ("scale", "0.25")),
         });
 
         Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
@@ -342,5 +342,32 @@ public sealed class SolidWorksTests : IDisposable
             return true;
         });
         Assert.Equal("plate  ★", rows);
+    }
+
+    [Fact]
+    public void QueueJob_RunsAssemblyTasksOnTheWorkingCopy()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        WriteJob("frame.sldasm", new List<CadParameter>(), new Dictionary<string, string>(), new List<CadGenTask>
+        {
+            Task("CreateConfiguration", ("name", "Wide")),
+            Task("InsertComponent", ("path", Model("plate.sldprt")), ("x", "0.5")),
+            Task("ReplaceComponent", ("component", "plate-1"), ("path", Model("bracket.sldprt")), ("replaceAll", "false")),
+            Task("CreateMates", ("entity1", "Front Plane"), ("entity2", "Top Plane"), ("mateType", "distance"), ("distance", "0.01")),
+            Task("ExportAdditionalFormat", ("format", "stl")),
+        });
+
+        Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
+
+        var path = NewestWorkingCopy("frame.sldasm");
+        var copy = Json(path);
+        Assert.Equal("Wide", (string)copy["activeConfiguration"]!);
+        var components = copy["components"]!.AsArray();
+        Assert.Equal(Model("bracket.sldprt"), (string)components.First(c => (string)c!["name"]! == "plate-1")!["path"]!);
+        Assert.Equal(0.5, (double)components.First(c => (string)c!["name"]! == "plate-2")!["transform"]![3]!);
+        Assert.Equal("swMateDISTANCE", (string)copy["mates"]![0]!["type"]!);
+        Assert.Contains("facet normal", File.ReadAllText(Path.ChangeExtension(path, ".stl")));
+        Assert.Equal("plate.sldprt", (string)Json(Model("frame.sldasm"))["components"]![1]!["path"]!); // the master is untouched
     }
 }
