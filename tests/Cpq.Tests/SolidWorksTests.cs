@@ -207,18 +207,16 @@ public sealed class SolidWorksTests : IDisposable
     public void Export_WritesPackageWithTheModelsVisibleTriangles()
     {
         var outDir = Directory.CreateDirectory(Path.Combine(_tmp, "out")).FullName;
-        using (var key = Registry.CurrentUser.CreateSubKey(ExportSettingsKey))
-        {
-            key.SetValue("LastDir", outDir);
-            key.SetValue("OpenViewer", 0);
-        }
         Assert.True(_host.Connect(typeof(SwAddin).Assembly));
         _host.Open(Model("frame.sldasm"));
 
         Run("OnExport", form =>
         {
-            if (form.Text == "Экспорт") form.AcceptButton.PerformClick();
-            else form.Close();
+            if (form.Text != "Экспорт") return CloseMessage(form);
+            Find<TextBox>(form)!.Text = Path.Combine(outDir, "frame.cpq");
+            Find<CheckBox>(form, c => c.Text.StartsWith("Включать скрытые"))!.Checked = false;
+            Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked = true;
+            form.AcceptButton.PerformClick();
             return true;
         });
 
@@ -227,6 +225,12 @@ public sealed class SolidWorksTests : IDisposable
         var glb = package.GlbBytes!;
         var gltf = JsonNode.Parse(System.Text.Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)))!;
         Assert.Contains(gltf["accessors"]!.AsArray(), a => (int)a!["count"]! == 48 * 3);
+
+        // «Открыть в Viewer после экспорта» started Cpq.Viewer with the package
+        var viewer = Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(d => d.All(char.IsDigit))
+            .FirstOrDefault(pid => { try { return File.ReadAllText("/proc/" + pid + "/cmdline").Replace('\0', ' ') is var c && c.Contains("Cpq.Viewer.exe") && c.Contains(Path.Combine(outDir, "frame.cpq")); } catch { return false; } });
+        Assert.NotNull(viewer);
+        System.Diagnostics.Process.GetProcessById(int.Parse(viewer)).Kill();
     }
 
     [Fact]
