@@ -20,7 +20,6 @@ namespace SolidWorks.StandIn
         public int Cookie { get; private set; }
         public SwCommandManager Commands { get; } = new SwCommandManager();
         public List<SwTaskpaneView> TaskPanes { get; } = new List<SwTaskpaneView>();
-        public IReadOnlyList<SwDoc> OpenDocuments => _open;
 
         public bool SetAddinCallbackInfo2(long ModuleHandle, object AddinCallbacks, int Cookie)
         {
@@ -127,8 +126,8 @@ namespace SolidWorks.StandIn
 
     public sealed class SwCommandItem
     {
-        public string Name, Hint, Callback, EnableMethod;
-        public int UserId, MenuTbOption, CommandId = -1;
+        public string Name, Callback, EnableMethod;
+        public int UserId, CommandId = -1;
     }
 
     public sealed class SwCommandGroup : CommandGroup
@@ -136,7 +135,6 @@ namespace SolidWorks.StandIn
         private readonly SwCommandManager _manager;
         public int UserId { get; }
         public string Title { get; }
-        public bool Active { get; private set; }
         public List<SwCommandItem> Items { get; } = new List<SwCommandItem>();
 
         internal SwCommandGroup(SwCommandManager manager, int userId, string title) { _manager = manager; UserId = userId; Title = title; }
@@ -152,7 +150,7 @@ namespace SolidWorks.StandIn
 
         public int AddCommandItem2(string Name, int Position, string HintString, string ToolTip, int ImageListIndex, string CallbackFunction, string EnableMethod, int UserID, int MenuTBOption)
         {
-            Items.Add(new SwCommandItem { Name = Name, Hint = HintString, Callback = CallbackFunction, EnableMethod = EnableMethod, UserId = UserID, MenuTbOption = MenuTBOption });
+            Items.Add(new SwCommandItem { Name = Name, Callback = CallbackFunction, EnableMethod = EnableMethod, UserId = UserID });
             return Items.Count - 1;
         }
 
@@ -160,7 +158,6 @@ namespace SolidWorks.StandIn
         public bool Activate()
         {
             foreach (var item in Items) item.CommandId = UserId * 100 + item.UserId;
-            Active = true;
             return true;
         }
 
