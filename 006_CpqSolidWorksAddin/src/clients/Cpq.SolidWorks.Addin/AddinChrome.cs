@@ -21,7 +21,14 @@ namespace Cpq.Addin.Gallery
 
         public static Control CreateHeader(string title, string? subtitle = null) => GalleryDialogShell.CreateHeader(title, subtitle);
         public static (Control host, FlowLayoutPanel body) CreateFormBody() => GalleryDialogShell.CreateFormBody(scroll: true);
-        public static Control CreateBorderedSection(string title, Control content) => WorkspaceChrome.CreateBoundedPane(title, content, content.PreferredSize.Height);
+        /// <summary>Рамка с заголовком по высоте содержимого (и когда оно меняется, например текст подсказки).</summary>
+        public static Control CreateBorderedSection(string title, Control content)
+        {
+            var pane = WorkspaceChrome.CreateBoundedPane(title, content, content.PreferredSize.Height);
+            var chrome = pane.Height - content.PreferredSize.Height;
+            content.Layout += (_, _) => pane.Height = content.PreferredSize.Height + chrome;
+            return pane;
+        }
         public static Control CreateFieldGroup(string caption, Control control, int height = 32) => WorkspaceChrome.CreateFieldGroup(caption, control, height);
 
         public static Control CreatePathPickerRow(string caption, out TextBox box, string value, Control browse)
