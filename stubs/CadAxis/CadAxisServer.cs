@@ -256,6 +256,7 @@ public sealed class CadAxisServer : IDisposable
         return action(project);
     }
 
+    /// <summary>Revision and snapshot; the pack's revision comes from GET pack only (the client keeps a sync packRev as its pulled one).</summary>
     private static (int, JsonObject) Sync(Project p, string? rev)
     {
         var snapshot = p.Snapshot?.ToJsonString() ?? "null";
@@ -265,7 +266,7 @@ public sealed class CadAxisServer : IDisposable
         {
             ["ok"] = true, ["projectId"] = p.ProjectId, ["projectRev"] = p.ProjectRev,
             ["unchanged"] = rev == p.ProjectRev,
-            ["packRev"] = p.PackRev.ToString(), ["templateVersion"] = p.TemplateVersion,
+            ["templateVersion"] = p.TemplateVersion,
             ["payloadHash"] = hash, ["snapshot"] = p.Snapshot?.DeepClone(),
         });
     }
