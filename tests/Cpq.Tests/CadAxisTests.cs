@@ -182,6 +182,42 @@ public class CadAxisTests
     }
 
     [Fact]
+    public void Sync_OnAStaleBasePackRev_AsksPullOrPush_AndPushOverwrites()
+    {
+        using var server = StartServer();
+        using var first = new CadHome();
+        using (var rpc = new CadRpc(first))
+        {
+            Pair(rpc, server);
+            OpenProjectWithCapture(rpc, first);
+            rpc.Call("cadSettingsAction", new { action = "sync" });
+        }
+
+        using var second = new CadHome();
+        using var rpc2 = new CadRpc(second);
+        Pair(rpc2, server);
+        OpenProjectWithCapture(rpc2, second);
+        // PackConflictDialog: a MessageBox Yes = Pull / No = Push / Cancel, answered as a user does.
+        var answer = Task.Run(() =>
+        {
+            for (var i = 0; i < 60; i++, Thread.Sleep(500))
+            {
+                using var find = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name ^No$") { UseShellExecute = false, RedirectStandardOutput = true })!;
+                var window = find.StandardOutput.ReadToEnd().Trim().Split('\n')[0];
+                if (window.Length == 0) continue;
+                Process.Start(new ProcessStartInfo("xdotool", "mousemove --window " + window + " 8 8 click 1") { UseShellExecute = false })!.WaitForExit();
+                return true;
+            }
+            return false;
+        });
+        var sync = rpc2.Call("cadSettingsAction", new { action = "sync" });
+
+        Assert.True(answer.Result);
+        Assert.Contains("push overwrite ok", CadRpc.Str(sync, "toast"));
+        Assert.Contains("pack 2", CadRpc.Str(sync.GetProperty("view"), "statusText"));
+    }
+
+    [Fact]
     public void GetProject_PairsSyncsAndOpensTheProjectFolderInTheLibraryFolder()
     {
         using var server = StartServer();
