@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
-using Cpq.Cad;
 using Cpq.Stubs.CadAxis;
 using Xunit;
 
@@ -18,7 +17,7 @@ internal sealed class CadHome : IDisposable
 
     public Process Start(string args, params (string Name, string Value)[] env)
     {
-        var psi = new ProcessStartInfo("mono", "\"" + typeof(CadAxisClient).Assembly.Location + "\" " + args)
+        var psi = new ProcessStartInfo("mono", "\"" + CadTests.CadExe + "\" " + args)
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
