@@ -152,6 +152,55 @@ public class CadAxisTests
         Assert.Equal("pc-test", Assert.Single(server.Devices).Name);
     }
 
+    private static string Xdotool(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output.Trim();
+    }
+
+    /// <summary>Clicks the visible window (button) with this exact name, as a user does under Xvfb.</summary>
+    private static bool Click(string name, int seconds = 15)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(500))
+        {
+            foreach (var window in Xdotool("search --onlyvisible --name .").Split('\n'))
+            {
+                if (window.Length == 0 || Xdotool("getwindowname " + window) != name) continue;
+                Xdotool("mousemove --window " + window + " 8 8 click 1");
+                return true;
+            }
+        }
+        return false;
+    }
+
+    [Fact]
+    public void SettingsPair_WithAnEmptyCodeAndTheApiUnreachable_StoresALocalToken()
+    {
+        using var home = new CadHome();
+        var profile = Path.Combine(home.DataDir, "CadDesktop", "device-profile.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(profile)!);
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var deadApi = "http://localhost:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        File.WriteAllText(profile, "{\"ApiBaseUrl\":\"" + deadApi + "\",\"OrgId\":\"org-demo\",\"ProjectId\":\"stairs-01\"}");
+        using var app = home.Start("--webview-ui");
+        try
+        {
+            Assert.True(Click("Настройки", 40));
+            Assert.True(Click("Привязать"));
+            Assert.True(Click("OK")); // CadAxisPairCodeDialog: the code left empty
+            Assert.True(Click("Отмена")); // WorkspaceWizardForm: no project folder now
+            Assert.True(CadHome.WaitFor(() => File.ReadAllText(profile).Contains("\"DeviceToken\": \"local-"), 10));
+        }
+        finally
+        {
+            app.Kill();
+        }
+    }
+
     [Fact]
     public void Sync_SavesTheSnapshot_PushesThePack_AndAnotherDevicePullsTheCapture()
     {
@@ -197,18 +246,7 @@ public class CadAxisTests
         Pair(rpc2, server);
         OpenProjectWithCapture(rpc2, second);
         // PackConflictDialog: a MessageBox Yes = Pull / No = Push / Cancel, answered as a user does.
-        var answer = Task.Run(() =>
-        {
-            for (var i = 0; i < 60; i++, Thread.Sleep(500))
-            {
-                using var find = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name ^No$") { UseShellExecute = false, RedirectStandardOutput = true })!;
-                var window = find.StandardOutput.ReadToEnd().Trim().Split('\n')[0];
-                if (window.Length == 0) continue;
-                Process.Start(new ProcessStartInfo("xdotool", "mousemove --window " + window + " 8 8 click 1") { UseShellExecute = false })!.WaitForExit();
-                return true;
-            }
-            return false;
-        });
+        var answer = Task.Run(() => Click("No", 30));
         var sync = rpc2.Call("cadSettingsAction", new { action = "sync" });
 
         Assert.True(answer.Result);
