@@ -75,10 +75,13 @@ public class LibraryFolderTests
         using var home = new CadHome();
         Assert.Equal(0, Provision(home, library.Server.BaseUrl, Password).Code);
 
+        using var polled = new ManualResetEventSlim();
+        library.Server.Log = line => { if (line.StartsWith("GET /sync/changes", StringComparison.Ordinal)) polled.Set(); };
         using var sync = home.Start("--folder-sync");
         try
         {
-            Thread.Sleep(3000);
+            Assert.True(polled.Wait(30_000), "no change-feed request"); // the loop runs, the folder watcher with it
+            Thread.Sleep(1000);
             File.WriteAllText(Path.Combine(library.Folder, "from-server.txt"), "server");
             File.WriteAllText(Path.Combine(home.LibraryFolder, "from-local.txt"), "local");
             File.Delete(Path.Combine(home.LibraryFolder, "readme.txt"));
