@@ -31,7 +31,7 @@ public sealed class CadTests : IDisposable
     }
 
     /// <summary>002_CpqCad/bin/&lt;same configuration as the tests&gt;/net48/Cpq.Cad.exe.</summary>
-    private static string CadExe
+    internal static string CadExe
     {
         get
         {

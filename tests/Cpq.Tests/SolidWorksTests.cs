@@ -168,6 +168,17 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Equal("BR-150", (string)copy["properties"]![""]!["PartNo"]!);
         Assert.Equal("Long", (string)copy["activeConfiguration"]!);
         Assert.True((bool)copy["features"]!.AsArray().First(f => (string)f!["name"]! == "Rib1")!["suppressed"]!);
+
+        var shown = new List<string>();
+        Run("OnApplyFile", form => { shown.Add(form.Text); return CloseMessage(form); });
+        Assert.Equal(new[] { "Платформа CPQ · Применить" }, shown); // job files are run from the queue only now
+    }
+
+    private static CadGenTask Task(string type, params (string, string)[] props)
+    {
+        var task = new CadGenTask { Id = type, Type = type, ComponentId = "n_root", Phase = "postDrive" };
+        foreach (var (k, v) in props) task.Properties[k] = v;
+        return task;
     }
 
     [Fact]
@@ -175,24 +186,17 @@ public sealed class SolidWorksTests : IDisposable
     {
         OpenProject();
         Assert.True(_host.Connect(typeof(SwAddin).Assembly));
-        CadGenTask Task(string type, string view, params (string, string)[] props)
-        {
-            var task = new CadGenTask { Id = type, Type = type, ComponentId = "n_root", Phase = "postDrive" };
-            task.Properties["viewName"] = view;
-            foreach (var (k, v) in props) task.Properties[k] = v;
-            return task;
-        }
         WriteJob("frame.slddrw", new List<CadParameter>(), new Dictionary<string, string>(), new List<CadGenTask>
         {
-            Task("AutoArrangeDimensions", "Drawing View2"),
-            Task("AutoBalloonView", "Drawing View1"),
-            Task("RescaleAndPositionView", "Drawing View2", ("scale", "0.25")),
+            Task("AutoArrangeDimensions", ("viewName", "Drawing View2")),
+            Task("AutoBalloonView", ("viewName", "Drawing View1")),
+            Task("RescaleAndPositionView", ("viewName", "Drawing View2"), ("scale", "0.25")),
         });
 
         Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
 
         var views = Json(NewestWorkingCopy("frame.slddrw"))["sheets"]![0]!["views"]!.AsArray();
-        Assert.Equal(3, (int)views[0]!["balloons"]!);
+        Assert.Equal(2, (int)views[0]!["balloons"]!);
         Assert.Equal(4, (int)views[1]!["autoDimensions"]!);
         Assert.Equal(0.25, (double)views[1]!["scaleDecimal"]!);
         Assert.Equal(0, (int)views[1]!["useSheetScale"]!);
@@ -203,26 +207,30 @@ public sealed class SolidWorksTests : IDisposable
     public void Export_WritesPackageWithTheModelsVisibleTriangles()
     {
         var outDir = Directory.CreateDirectory(Path.Combine(_tmp, "out")).FullName;
-        using (var key = Registry.CurrentUser.CreateSubKey(ExportSettingsKey))
-        {
-            key.SetValue("LastDir", outDir);
-            key.SetValue("OpenViewer", 0);
-        }
         Assert.True(_host.Connect(typeof(SwAddin).Assembly));
         _host.Open(Model("frame.sldasm"));
 
         Run("OnExport", form =>
         {
-            if (form.Text == "Экспорт") form.AcceptButton.PerformClick();
-            else form.Close();
+            if (form.Text != "Экспорт") return CloseMessage(form);
+            Find<TextBox>(form)!.Text = Path.Combine(outDir, "frame.cpq");
+            Find<CheckBox>(form, c => c.Text.StartsWith("Включать скрытые"))!.Checked = false;
+            Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked = true;
+            form.AcceptButton.PerformClick();
             return true;
         });
 
         var package = Cpq.Core.Archive.CpqPackage.Open(Path.Combine(outDir, "frame.cpq"));
-        Assert.Equal(48, package.Manifest.TriangleCount); // two brackets of 24; the hidden plate is left out
+        Assert.Equal(48, package.Manifest.TriangleCount); // two brackets of 24 in a sub-assembly; the hidden plate is left out
         var glb = package.GlbBytes!;
         var gltf = JsonNode.Parse(System.Text.Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)))!;
         Assert.Contains(gltf["accessors"]!.AsArray(), a => (int)a!["count"]! == 48 * 3);
+
+        // «Открыть в Viewer после экспорта» started Cpq.Viewer with the package
+        var viewer = Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(d => d.All(char.IsDigit))
+            .FirstOrDefault(pid => { try { return File.ReadAllText("/proc/" + pid + "/cmdline").Replace('\0', ' ') is var c && c.Contains("Cpq.Viewer.exe") && c.Contains(Path.Combine(outDir, "frame.cpq")); } catch { return false; } });
+        Assert.NotNull(viewer);
+        System.Diagnostics.Process.GetProcessById(int.Parse(viewer)).Kill();
     }
 
     [Fact]
@@ -271,8 +279,9 @@ public sealed class SolidWorksTests : IDisposable
 
         var model = Assert.Single(CaptureStore.LoadLibrary("p1").Models);
         Assert.Equal("SOLIDWORKS", model.CadSystem);
-        Assert.Equal(new[] { "frame", "bracket-1", "bracket-2", "plate-1" }, model.Nodes.Select(n => n.Name));
-        Assert.Equal(new int?[] { null, 1, 2, null }, model.Nodes.Select(n => n.InstanceIndex));
+        Assert.Equal(new[] { "frame", "brackets-1", "bracket-1", "bracket-2", "plate-1" }, model.Nodes.Select(n => n.Name));
+        Assert.Equal(new[] { null, "n_root", "n_comp_1", "n_comp_1", "n_root" }, model.Nodes.Select(n => n.ParentId));
+        Assert.Equal(new int?[] { null, null, 1, 2, null }, model.Nodes.Select(n => n.InstanceIndex));
         Assert.Equal("CPQ", model.Nodes[0].Parameters.Single(p => p.Name == "Designer").Value);
     }
 
@@ -337,5 +346,32 @@ public sealed class SolidWorksTests : IDisposable
             return true;
         });
         Assert.Equal("plate  ★", rows);
+    }
+
+    [Fact]
+    public void QueueJob_RunsAssemblyTasksOnTheWorkingCopy()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        WriteJob("frame.sldasm", new List<CadParameter>(), new Dictionary<string, string>(), new List<CadGenTask>
+        {
+            Task("CreateConfiguration", ("name", "Wide")),
+            Task("InsertComponent", ("path", Model("plate.sldprt")), ("x", "0.5")),
+            Task("ReplaceComponent", ("component", "plate-1"), ("path", Model("bracket.sldprt")), ("replaceAll", "false")),
+            Task("CreateMates", ("entity1", "Front Plane"), ("entity2", "Top Plane"), ("mateType", "distance"), ("distance", "0.01")),
+            Task("ExportAdditionalFormat", ("format", "stl")),
+        });
+
+        Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
+
+        var path = NewestWorkingCopy("frame.sldasm");
+        var copy = Json(path);
+        Assert.Equal("Wide", (string)copy["activeConfiguration"]!);
+        var components = copy["components"]!.AsArray();
+        Assert.Equal(Model("bracket.sldprt"), (string)components.First(c => (string)c!["name"]! == "plate-1")!["path"]!);
+        Assert.Equal(0.5, (double)components.First(c => (string)c!["name"]! == "plate-2")!["transform"]![3]!);
+        Assert.Equal("swMateDISTANCE", (string)copy["mates"]![0]!["type"]!);
+        Assert.Contains("facet normal", File.ReadAllText(Path.ChangeExtension(path, ".stl")));
+        Assert.Equal("plate.sldprt", (string)Json(Model("frame.sldasm"))["components"]![1]!["path"]!); // the master is untouched
     }
 }
