@@ -31,7 +31,7 @@ public static class Program
     }
 }
 
-public sealed class CadAxisServer : IDisposable
+public sealed class CadAxisServer : StubHttpServer
 {
     private sealed class Project
     {
@@ -71,18 +71,12 @@ public sealed class CadAxisServer : IDisposable
         public DateTimeOffset? CompletedUtc;
     }
 
-    private static readonly JsonSerializerOptions JsonOut = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-    private readonly object _gate = new();
     private readonly Dictionary<string, (string OrgId, string ProjectId)> _codes = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Project> _projects = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Device> _devices = new(StringComparer.Ordinal);
     private readonly List<Job> _jobs = new();
-    private HttpListener? _listener;
-    private Thread? _thread;
     private int _nextJob = 1;
 
-    public Action<string>? Log { get; set; }
-    public int Port { get; private set; }
     public string BaseUrl => "http://127.0.0.1:" + Port;
 
     /// <param name="dataJson">{ pairCodes:[{code, projectId}], projects:[{orgId, projectId, projectRev, templateVersion, snapshot, demoValues}] }</param>
@@ -111,72 +105,11 @@ public sealed class CadAxisServer : IDisposable
         }
     }
 
-    /// <summary>Listens on 127.0.0.1 and localhost at <paramref name="port"/> (0 = a free port).</summary>
-    public void Start(int port = 0)
-    {
-        if (port == 0)
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+    public IReadOnlyList<Job> Jobs { get { lock (Gate) return _jobs.ToList(); } }
 
-        Port = port;
-        _listener = new HttpListener();
-        _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        _listener.Prefixes.Add("http://localhost:" + port + "/");
-        _listener.Start();
-        _thread = new Thread(Serve) { IsBackground = true, Name = "cad-axis-stub" };
-        _thread.Start();
-    }
+    public IReadOnlyList<Device> Devices { get { lock (Gate) return _devices.Values.ToList(); } }
 
-    public void Dispose()
-    {
-        try { _listener?.Stop(); _listener?.Close(); } catch { }
-        _thread?.Join(2000);
-    }
-
-    public IReadOnlyList<Job> Jobs { get { lock (_gate) return _jobs.ToList(); } }
-
-    public IReadOnlyList<Device> Devices { get { lock (_gate) return _devices.Values.ToList(); } }
-
-    private void Serve()
-    {
-        while (_listener is { IsListening: true })
-        {
-            HttpListenerContext ctx;
-            try { ctx = _listener.GetContext(); } catch { break; }
-            int status;
-            JsonObject body;
-            try
-            {
-                lock (_gate)
-                    (status, body) = Handle(ctx.Request);
-            }
-            catch (Exception ex)
-            {
-                (status, body) = (500, Error(ex.Message));
-            }
-
-            Log?.Invoke($"{ctx.Request.HttpMethod} {ctx.Request.Url?.PathAndQuery} -> {status}");
-            try
-            {
-                var bytes = Encoding.UTF8.GetBytes(body.ToJsonString(JsonOut));
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = "application/json; charset=utf-8";
-                ctx.Response.ContentLength64 = bytes.Length;
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
-            }
-            catch
-            {
-                // client went away
-            }
-        }
-    }
-
-    private (int, JsonObject) Handle(HttpListenerRequest req)
+    protected override (int, object) Handle(HttpListenerRequest req)
     {
         var segs = (req.Url?.AbsolutePath ?? "").Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
         if (segs.Length < 2 || segs[0] != "cad-axis")
@@ -366,7 +299,7 @@ public sealed class CadAxisServer : IDisposable
         return string.IsNullOrWhiteSpace(text) ? new JsonObject() : JsonNode.Parse(text) as JsonObject ?? new JsonObject();
     }
 
-    private static JsonObject Error(string message) => new() { ["ok"] = false, ["message"] = message };
+    protected override JsonObject Error(string message) => new() { ["ok"] = false, ["message"] = message };
 
     private static string RandomHex(int bytes)
     {

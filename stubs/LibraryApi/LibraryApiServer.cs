@@ -31,15 +31,11 @@ public static class Program
     }
 }
 
-public sealed class LibraryApiServer : IDisposable
+public sealed class LibraryApiServer : StubHttpServer
 {
-    private static readonly JsonSerializerOptions JsonOut = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly string _email;
     private readonly string _password;
     private readonly HashSet<string> _tokens = new(StringComparer.Ordinal);
-    private readonly object _gate = new();
-    private HttpListener? _listener;
-    private Thread? _thread;
 
     public LibraryApiServer(string folder, string email, string password)
     {
@@ -49,72 +45,11 @@ public sealed class LibraryApiServer : IDisposable
     }
 
     public string Root { get; }
-    public int Port { get; private set; }
     public string BaseUrl => "http://127.0.0.1:" + Port;
-    public Action<string>? Log { get; set; }
 
-    /// <summary>Listens on 127.0.0.1 at <paramref name="port"/> (0 = a free port).</summary>
-    public void Start(int port = 0)
-    {
-        if (port == 0)
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+    protected override JsonObject Error(string message) => new() { ["message"] = message };
 
-        Port = port;
-        _listener = new HttpListener();
-        _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        _listener.Prefixes.Add("http://localhost:" + port + "/");
-        _listener.Start();
-        _thread = new Thread(Serve) { IsBackground = true, Name = "library-api-stub" };
-        _thread.Start();
-    }
-
-    public void Dispose()
-    {
-        try { _listener?.Stop(); _listener?.Close(); } catch { }
-        _thread?.Join(2000);
-    }
-
-    private void Serve()
-    {
-        while (_listener is { IsListening: true })
-        {
-            HttpListenerContext ctx;
-            try { ctx = _listener.GetContext(); } catch { break; }
-            int status;
-            object body;
-            try
-            {
-                lock (_gate)
-                    (status, body) = Handle(ctx.Request);
-            }
-            catch (Exception ex)
-            {
-                (status, body) = (500, new JsonObject { ["message"] = ex.Message });
-            }
-
-            Log?.Invoke($"{ctx.Request.HttpMethod} {ctx.Request.Url?.PathAndQuery} -> {status}");
-            try
-            {
-                var bytes = body as byte[] ?? Encoding.UTF8.GetBytes(((JsonNode)body).ToJsonString(JsonOut));
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = body is byte[] ? "application/octet-stream" : "application/json; charset=utf-8";
-                ctx.Response.ContentLength64 = bytes.Length;
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
-            }
-            catch
-            {
-                // client went away
-            }
-        }
-    }
-
-    private (int, object) Handle(HttpListenerRequest req)
+    protected override (int, object) Handle(HttpListenerRequest req)
     {
         var path = req.Url?.AbsolutePath ?? "";
         if (req.HttpMethod == "POST" && path == "/auth/login")
