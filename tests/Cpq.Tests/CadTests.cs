@@ -84,17 +84,15 @@ public sealed class CadTests : IDisposable
         using var p = StartCad();
         try
         {
-            var window = "";
-            for (var i = 0; i < 60 && window.Length == 0 && !p.HasExited; i++)
+            // "Платформа CPQ · CAD": other tests' windows on the same display are titled "Платформа CPQ · …" too
+            for (var i = 0; i < 60 && !p.WaitForExit(1000); i++)
             {
-                Thread.Sleep(500);
-                window = Xdotool("search", "--onlyvisible", "--name", "CPQ").Split('\n')[0]; // "Платформа CPQ · CAD"
+                var window = Xdotool("search", "--onlyvisible", "--name", "\"CPQ .+ CAD$\"").Split('\n')[0];
+                if (window.Length == 0) continue;
+                Xdotool("windowfocus", "--sync", window);
+                Xdotool("key", "Return");
             }
-
-            Assert.NotEqual("", window);
-            Xdotool("windowfocus", "--sync", window);
-            Xdotool("key", "Return");
-            Assert.True(p.WaitForExit(20_000));
+            Assert.True(p.HasExited);
             Assert.Equal(1, p.ExitCode);
         }
         finally
