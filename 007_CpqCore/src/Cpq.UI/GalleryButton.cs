@@ -19,7 +19,7 @@ public class GalleryButton : Button
     internal GalleryButton(string text, int width, int height, Color back, Color fore, Color border, Color hover) : this()
     {
         Text = text;
-        Size = new Size(width, height);
+        Size = new Size(Math.Max(width, TextRenderer.MeasureText(text, Font).Width + 24), height);
         BackColor = back;
         ForeColor = fore;
         FlatAppearance.BorderSize = border == back ? 0 : 1;

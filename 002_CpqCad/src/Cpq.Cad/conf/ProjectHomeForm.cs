@@ -67,7 +67,7 @@ public sealed class ProjectHomeForm : UserControl
         var r = Core.Workspace.LocalProjectCatalog.ProjectsRoot;
         var home = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         if (r.StartsWith(home, StringComparison.OrdinalIgnoreCase))
-            return "Documents" + r[home.Length..].TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return "Documents" + r[home.Length..];
         return r;
     }
 

@@ -52,7 +52,9 @@ public sealed class PropertyBuilderDialog : Form
     {
         try
         {
+            _host.Host.Visible = false; // Mono: a WebView2 that never starts must not get WM_PAINT (its BeginPaint is user32)
             await _host.EnsureReadyAsync();
+            _host.Host.Visible = true;
             var core = _host.WebView.CoreWebView2 ?? throw new InvalidOperationException("WebView2 not ready");
             core.Settings.AreDefaultContextMenusEnabled = false;
             core.Settings.AreDevToolsEnabled = false;

@@ -26,6 +26,7 @@ public sealed class MainForm : Form
     private readonly ConnectionMonitor _monitor;
     private readonly JobPollService _jobs;
     private ProjectHomeForm? _projectHome;
+    private SettingsForm? _settings;
     private bool _projectOpen;
 
     public MainForm()
@@ -227,7 +228,9 @@ public sealed class MainForm : Form
                 _projectHome?.SetProfile(_profile);
             });
 
+            _settings = f;
             f.ShowDialog(this);
+            _settings = null;
         }
         catch (Exception ex)
         {
@@ -307,6 +310,7 @@ public sealed class MainForm : Form
 
     private void OnConnectionState(ConnectionState state, string detail)
     {
+        _settings?.SetConnectionDetail(state, detail);
     }
 
     private void InvalidateWorkspaceTabs()
