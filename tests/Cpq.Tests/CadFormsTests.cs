@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading;
@@ -344,12 +345,12 @@ public sealed class CadFormsTests : IDisposable
                 });
                 Click(settings, "Папка проекта…");
 
-                Answer(alert =>
-                {
-                    Assert.Contains(All<Label>(alert), l => l.Text.StartsWith("Cpq.Viewer.exe не найден", StringComparison.Ordinal));
-                    Click(alert, "OK");
-                });
+                // Cpq.Viewer.exe stands beside the program (the tests' folder): it is started
+                var before = Viewers().Select(p => p.Id).ToList();
                 Click(settings, "Открыть Viewer");
+                Process? viewer = null;
+                Wait(() => (viewer = Viewers().FirstOrDefault(p => !before.Contains(p.Id))) != null);
+                viewer!.Kill();
                 Click(settings, "Готово");
             });
             Click(main, "Настройки");
@@ -465,6 +466,12 @@ public sealed class CadFormsTests : IDisposable
         };
         timer.Start();
     }
+
+    private static IEnumerable<Process> Viewers() => Process.GetProcesses().Where(p =>
+    {
+        try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains("Cpq.Viewer.exe"); }
+        catch { return false; }
+    });
 
     private static void Wait(Func<bool> condition)
     {
