@@ -12,7 +12,7 @@ public static class GalleryDialogShell
     {
         form.ClientSize = size switch
         {
-            DialogSize.Small => new Size(720, 460),
+            DialogSize.Small => new Size(720, 560),
             DialogSize.Narrow => new Size(520, 620),
             DialogSize.Form => new Size(580, 660),
             _ => new Size(660, 620),
