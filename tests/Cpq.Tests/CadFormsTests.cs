@@ -17,24 +17,12 @@ namespace Cpq.Tests;
 /// through the forms' own handlers; modal dialogs answered from a timer inside their modal loop, as a user would.
 /// </summary>
 [Collection("Workspace")]
-public sealed class CadFormsTests : IDisposable
+public sealed class CadFormsTests : TempProfileTests
 {
-    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "cpq-forms-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     private readonly string _pid = "stairs-" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
-    public CadFormsTests()
+    public CadFormsTests() : base("cpq-forms-")
     {
-        Directory.CreateDirectory(_tmp);
-        // device profile, apply-jobs and the capture/bindings fallbacks (ProductDirs.LocalAppData) in the temp folder
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_tmp, "appdata"));
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(_tmp, "appdata"));
-    }
-
-    public void Dispose()
-    {
-        ProjectWorkspace.SetRoot(null);
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_tmp, true); } catch { }
     }
 
     [Fact]
@@ -61,7 +49,7 @@ public sealed class CadFormsTests : IDisposable
             Assert.Equal((_pid, root), (DeviceProfileStore.Load().ProjectId, DeviceProfileStore.Load().WorkspaceRoot));
 
             // another project folder, opened through the folder picker
-            var other = Path.Combine(_tmp, "other");
+            var other = Path.Combine(Tmp, "other");
             ProjectLocalDb.CreateOrOpen(other, "org7", "door-7", "Дверь");
             var profile = DeviceProfileStore.Load();
             profile.WorkspaceRoot = other;
@@ -92,9 +80,9 @@ public sealed class CadFormsTests : IDisposable
     public void Capture_ImportShowsTreeAndParams_SaveAndExportWriteTheCapture()
     {
         OpenProject();
-        var file = Path.Combine(_tmp, "in.capture.json");
+        var file = Path.Combine(Tmp, "in.capture.json");
         File.WriteAllText(file, CaptureJson());
-        var export = Path.Combine(_tmp, "out.capture.json");
+        var export = Path.Combine(Tmp, "out.capture.json");
         Ui(() =>
         {
             var form = new CaptureForm(_pid);
@@ -320,7 +308,7 @@ public sealed class CadFormsTests : IDisposable
         var profile = DeviceProfileStore.Load();
         profile.DeviceToken = "local-0a1b"; // the local stub token: the monitor answers without the network
         DeviceProfileStore.Save(profile);
-        var ws = Path.Combine(_tmp, "ws-settings");
+        var ws = Path.Combine(Tmp, "ws-settings");
         var code = "";
         Ui(() =>
         {
@@ -399,7 +387,7 @@ public sealed class CadFormsTests : IDisposable
 
     private string Master(string name)
     {
-        var path = Path.Combine(_tmp, "masters", name);
+        var path = Path.Combine(Tmp, "masters", name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, "T-FLEX model " + name);
         return path;
@@ -408,7 +396,7 @@ public sealed class CadFormsTests : IDisposable
     /// <summary>A project folder opened as the workbench opens it; with <paramref name="seed"/> its capture, project entities and a Width rule.</summary>
     private void OpenProject(bool seed = false)
     {
-        var st = ProjectLocalDb.CreateOrOpen(Path.Combine(_tmp, "ws"), "org1", _pid, "Лестница");
+        var st = ProjectLocalDb.CreateOrOpen(Path.Combine(Tmp, "ws"), "org1", _pid, "Лестница");
         Assert.True(st.Ok && st.Open, st.Error);
         if (!seed)
             return;

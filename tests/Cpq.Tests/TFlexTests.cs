@@ -14,27 +14,19 @@ namespace Cpq.Tests;
 
 /// <summary>T-FLEX plug-in jobs against the T-FLEX stand-in (stubs/TFlex).</summary>
 [Collection("TFlex")]
-public sealed class TFlexTests : IDisposable
+public sealed class TFlexTests : TempProfileTests
 {
-    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "cpq-tf-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     private readonly string _model;
 
-    public TFlexTests()
+    public TFlexTests() : base("cpq-tf-")
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_tmp, "appdata"));
-        Directory.CreateDirectory(_tmp);
-        _model = Path.Combine(_tmp, "panel.grb");
+        _model = Path.Combine(Tmp, "panel.grb");
         File.WriteAllText(_model, """
             {"variables":[{"name":"width","expression":"120","external":true},{"name":"height","expression":"40"}],
              "operations":[{"name":"Плита","type":"Extrusion","box":["width","height","10"]},
                            {"name":"Ребро","type":"Extrusion","visible":false,"box":["10","height","30"]}],
              "fragments":[{"name":"Опора","filePath":"support.grb"}]}
             """);
-    }
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_tmp, true); } catch { }
     }
 
     [Fact]
@@ -51,7 +43,7 @@ public sealed class TFlexTests : IDisposable
     {
         var doc = global::TFlex.Application.OpenDocument(_model);
         var result = new ExportPipeline(new TFlexCadAdapter(doc), null, _ => null)
-            .Run(new ExportOptions { OutputPath = Path.Combine(_tmp, "panel.cpq"), Title = "panel" }, null);
+            .Run(new ExportOptions { OutputPath = Path.Combine(Tmp, "panel.cpq"), Title = "panel" }, null);
         doc.Close();
 
         Assert.True(result.Success, result.ErrorSummary);
@@ -78,14 +70,14 @@ public sealed class TFlexTests : IDisposable
     [Fact]
     public void QueueJob_SetsVariablesRunsDimensionTaskAndMovesJobToDone()
     {
-        DesktopSession.OpenLocalProject(Path.Combine(_tmp, "projects", "p1"), "org1", "p1", "P1");
+        DesktopSession.OpenLocalProject(Path.Combine(Tmp, "projects", "p1"), "org1", "p1", "P1");
         var doc = global::TFlex.Application.OpenDocument(_model);
         var graph = new TFlexCaptureSource(doc).CaptureStructure("p1");
         doc.Close();
         var bindings = new BindingMap { ProjectId = "p1", CaptureId = graph.CaptureId };
         bindings.Bindings.Add(new ParamBinding { Id = "b1", CaptureNodeId = "n_root", CadParameterId = "width", TargetKind = "ui", TargetKey = "width", Health = BindingHealth.Bound });
-        var capturePath = Path.Combine(_tmp, "capture.json");
-        var bindingsPath = Path.Combine(_tmp, "bindings.json");
+        var capturePath = Path.Combine(Tmp, "capture.json");
+        var bindingsPath = Path.Combine(Tmp, "bindings.json");
         CaptureSerializer.WriteFile(capturePath, graph);
         File.WriteAllText(bindingsPath, CaptureSerializer.ToJsonBindings(bindings));
         var task = new CadGenTask { Id = "t1", Type = "DriveMultipleDimensions", ComponentId = "n_root", Phase = "postDrive" };

@@ -7,29 +7,16 @@ namespace Cpq.Tests;
 
 /// <summary>Папка проекта + project.lfw.db (Cpq.Core.Workspace), CaptureStore и DesktopSession поверх неё.</summary>
 [Collection("Workspace")]
-public sealed class WorkspaceTests : IDisposable
+public sealed class WorkspaceTests : TempProfileTests
 {
-    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "cpq-ws-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-
-    public WorkspaceTests()
+    public WorkspaceTests() : base("cpq-ws-")
     {
-        Directory.CreateDirectory(_tmp);
-        // профиль DesktopSession (ProductDirs.LocalAppData) — во временной папке
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_tmp, "appdata"));
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(_tmp, "appdata"));
-    }
-
-    public void Dispose()
-    {
-        ProjectWorkspace.SetRoot(null);
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_tmp, true); } catch { }
     }
 
     [Fact]
     public void CreateOpenAndStatus()
     {
-        var root = Path.Combine(_tmp, "org1", "p1");
+        var root = Path.Combine(Tmp, "org1", "p1");
         var st = ProjectLocalDb.CreateOrOpen(root, "org1", "p1", "Проект 1");
         Assert.True(st.Ok && st.Open, st.Error);
         Assert.True(File.Exists(st.DbPath));
@@ -55,7 +42,7 @@ public sealed class WorkspaceTests : IDisposable
         Assert.False(status.LocalDirty);
         Assert.Equal(st.DbPath, status.DbPath);
 
-        var empty = Directory.CreateDirectory(Path.Combine(_tmp, "empty")).FullName;
+        var empty = Directory.CreateDirectory(Path.Combine(Tmp, "empty")).FullName;
         var missing = ProjectLocalDb.Open(empty);
         Assert.False(missing.Ok);
         Assert.NotNull(missing.Error);
@@ -64,7 +51,7 @@ public sealed class WorkspaceTests : IDisposable
     [Fact]
     public void CatalogScanAndFromFolder()
     {
-        var catalog = Path.Combine(_tmp, "catalog");
+        var catalog = Path.Combine(Tmp, "catalog");
         ProjectLocalDb.CreateOrOpen(Path.Combine(catalog, "orgA", "alpha"), "orgA", "alpha", "Альфа");
         var beta = Directory.CreateDirectory(Path.Combine(catalog, "orgB", "beta")).FullName;
         File.WriteAllText(Path.Combine(beta, "project.lfw.json"), "{\"OrgId\":\"orgB\",\"ProjectId\":\"p-beta\"}");
@@ -79,7 +66,7 @@ public sealed class WorkspaceTests : IDisposable
         var b = found.Single(p => p.ProjectId == "p-beta");
         Assert.Equal((beta, "orgB", false), (b.Root, b.OrgId, b.HasDb));
 
-        var plain = LocalProjectCatalog.FromFolder(Directory.CreateDirectory(Path.Combine(_tmp, "plain")).FullName + "/");
+        var plain = LocalProjectCatalog.FromFolder(Directory.CreateDirectory(Path.Combine(Tmp, "plain")).FullName + "/");
         Assert.Equal(("plain", "plain", false), (plain.ProjectId, plain.DisplayName, plain.HasDb));
         Assert.Null(plain.OrgId);
     }
@@ -87,9 +74,9 @@ public sealed class WorkspaceTests : IDisposable
     [Fact]
     public void CaptureKeptInWorkspaceAndDbAndRelocated()
     {
-        var root = Path.Combine(_tmp, "ws3");
+        var root = Path.Combine(Tmp, "ws3");
         Assert.True(ProjectLocalDb.CreateOrOpen(root, "org", "p3", null).Open);
-        var masters = Directory.CreateDirectory(Path.Combine(_tmp, "cad", "masters")).FullName;
+        var masters = Directory.CreateDirectory(Path.Combine(Tmp, "cad", "masters")).FullName;
         var master = Path.Combine(masters, "DemoAssembly.grb");
         var graph = DemoCaptureFactory.Create("p3", master);
         graph.Nodes.Single(n => n.Id == "n_sub").FilePath = Path.Combine(masters, "sub", "Frame.grb");
@@ -103,14 +90,14 @@ public sealed class WorkspaceTests : IDisposable
         File.Delete(CaptureStore.LibraryPathFor("p3")); // SQLite — основное хранилище
         Assert.Equal(graph.CaptureId, CaptureStore.Load("p3")!.CaptureId);
 
-        var moved = Path.Combine(_tmp, "usb", "masters", "DemoAssembly.grb");
+        var moved = Path.Combine(Tmp, "usb", "masters", "DemoAssembly.grb");
         var lib = CaptureStore.LoadLibrary("p3");
         Assert.True(CaptureStore.ChangeMasterLocation(lib, master, moved));
         CaptureStore.SaveLibrary(lib);
         var back = CaptureStore.Load("p3")!;
         Assert.Equal(moved, back.Master!.Path);
         Assert.Equal(moved, back.Nodes.Single(n => n.Id == "n_root").FilePath);
-        Assert.Equal(Path.Combine(_tmp, "usb", "masters", "sub", "Frame.grb"), back.Nodes.Single(n => n.Id == "n_sub").FilePath);
+        Assert.Equal(Path.Combine(Tmp, "usb", "masters", "sub", "Frame.grb"), back.Nodes.Single(n => n.Id == "n_sub").FilePath);
 
         CaptureStore.Clear("p3");
         Assert.Null(CaptureStore.Load("p3"));
@@ -120,13 +107,13 @@ public sealed class WorkspaceTests : IDisposable
     [Fact]
     public void PackIndexDirtyPushAndRemotePull()
     {
-        Assert.True(ProjectLocalDb.CreateOrOpen(Path.Combine(_tmp, "ws4"), "org", "p4", null).Open);
+        Assert.True(ProjectLocalDb.CreateOrOpen(Path.Combine(Tmp, "ws4"), "org", "p4", null).Open);
         ProjectIndexDb.EnsureOpened();
         Assert.False(ProjectIndexDb.IsLocalDirty("p4"));
         ProjectIndexDb.UpsertTasksJson("p4", "{\"tasks\":[]}", markDirty: false); // миграция файла — не изменение
         Assert.False(ProjectIndexDb.IsLocalDirty("p4"));
 
-        CaptureStore.Save(DemoCaptureFactory.Create("p4", Path.Combine(_tmp, "m", "A.grb")));
+        CaptureStore.Save(DemoCaptureFactory.Create("p4", Path.Combine(Tmp, "m", "A.grb")));
         ProjectIndexDb.UpsertBindingsJson("p4", "{\"bindings\":[1]}", setAsActive: true);
         Assert.True(ProjectLocalDb.StatusFor("p4").LocalDirty);
 
@@ -142,7 +129,7 @@ public sealed class WorkspaceTests : IDisposable
 
         // с сервера приходит библиотека, записанная ProjectPackSync без camelCase, и задачи; bindings нет
         var remote = new CaptureLibrary { ProjectId = "p4" };
-        remote.Models.Add(DemoCaptureFactory.Create("p4", Path.Combine(_tmp, "m", "Remote.grb")));
+        remote.Models.Add(DemoCaptureFactory.Create("p4", Path.Combine(Tmp, "m", "Remote.grb")));
         ProjectIndexDb.ApplyRemotePack("p4", "r2", JsonSerializer.Serialize(remote), null, "{\"tasks\":[2]}");
 
         Assert.Equal("r2", ProjectIndexDb.GetPackRev("p4"));
@@ -162,7 +149,7 @@ public sealed class WorkspaceTests : IDisposable
     [Fact]
     public void DesktopSessionOpensLocalProjectAndReappliesIt()
     {
-        var root = Path.Combine(_tmp, "Projects", "local", "shelf");
+        var root = Path.Combine(Tmp, "Projects", "local", "shelf");
         DesktopSession.OpenLocalProject(root, "", "", "Стеллаж");
 
         var prof = DesktopSession.Load();
