@@ -214,6 +214,16 @@ public class CadAxisTests
             var sync = rpc.Call("cadSettingsAction", new { action = "sync" });
             Assert.Contains("push ok", CadRpc.Str(sync, "toast"));
             Assert.Equal(4, sync.GetProperty("view").GetProperty("entities").GetArrayLength());
+            // no edit: the next sync pushes nothing and the server's pack stays at 1; a new capture is pushed
+            sync = rpc.Call("cadSettingsAction", new { action = "sync" });
+            Assert.DoesNotContain("push", CadRpc.Str(sync, "toast"));
+            Assert.Contains("pack 1 ", CadRpc.Str(sync.GetProperty("view"), "statusText"));
+            var capture = Path.Combine(first.Home, "stairs.capture.json");
+            File.WriteAllText(capture, File.ReadAllText(capture).Replace("1000", "1200"));
+            rpc.Call("tabAction", new { tab = "capture", action = "import", filePath = capture });
+            sync = rpc.Call("cadSettingsAction", new { action = "sync" });
+            Assert.Contains("push ok", CadRpc.Str(sync, "toast"));
+            Assert.Contains("pack 2 ", CadRpc.Str(sync.GetProperty("view"), "statusText"));
         }
         Assert.Contains("Лестница в помещении", File.ReadAllText(Path.Combine(root, "sync", "snapshot.json")));
 

@@ -216,6 +216,7 @@ public sealed class SolidWorksTests : IDisposable
             Find<TextBox>(form)!.Text = Path.Combine(outDir, "frame.cpq");
             Find<CheckBox>(form, c => c.Text.StartsWith("Включать скрытые"))!.Checked = false;
             Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked = true;
+            Find<ComboBox>(form)!.SelectedIndex = 1; // «Y вверх — glTF / Three.js»
             form.AcceptButton.PerformClick();
             return true;
         });
@@ -225,6 +226,7 @@ public sealed class SolidWorksTests : IDisposable
         var glb = package.GlbBytes!;
         var gltf = JsonNode.Parse(System.Text.Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)))!;
         Assert.Contains(gltf["accessors"]!.AsArray(), a => (int)a!["count"]! == 48 * 3);
+        Assert.Equal(new[] { 0, 0, -0.2, 0.12, 0.04, 0 }, PipelineTests.GlbBounds(glb)); // Z-up (0, 0, 0)…(0.12, 0.2, 0.04) turned: Z becomes Y
 
         // «Открыть в Viewer после экспорта» started Cpq.Viewer with the package
         var viewer = Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(d => d.All(char.IsDigit))

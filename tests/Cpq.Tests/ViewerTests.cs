@@ -83,6 +83,9 @@ public class ViewerTests
 
         Assert.True(File.Exists(path));
         Assert.Equal("Demo Assembly  ·  tris 24", Call(hub, "getViewerState").GetProperty("status").GetString());
+        var glb = Cpq.Core.Archive.CpqPackage.Open(path).GlbBytes!;
+        var gltf = System.Text.Json.Nodes.JsonNode.Parse(Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)))!;
+        Assert.Equal(new[] { "Steel", "Door" }, gltf["meshes"]!.AsArray().Select(m => (string)gltf["materials"]![(int)m!["primitives"]![0]!["material"]!]!["name"]!));
         var error = Assert.Throws<InvalidOperationException>(() => Call(hub, "exportDemo"));
         Assert.Contains("\"error\":", ViewerAppRpcHub.SerializeRpcError(2, error.Message));
         Assert.Equal("Укажите путь сохранения", error.Message);

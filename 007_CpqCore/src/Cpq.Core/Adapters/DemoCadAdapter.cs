@@ -26,7 +26,8 @@ public sealed class DemoCadAdapter : ICADAdapter
     public CadSceneIR ExtractScene(ExportOptions options, IProgress<ExportProgress>? progress)
     {
         progress?.Report(new ExportProgress { Percent = 18, Stage = "Демо-сборка", Detail = _name });
-        var box = new CadMeshPrototype { Id = "box", Geometry = Box(), BBox = new[] { -1.0, -1, -1, 1, 1, 1 } };
+        // материал сетки GLB берётся из AppearanceName прототипа: по кубу на материал деталей
+        var box = new CadMeshPrototype { Id = "Steel", Geometry = Box("Steel"), BBox = new[] { -1.0, -1, -1, 1, 1, 1 } };
         var root = new DriveNode
         {
             Name = _name,
@@ -54,7 +55,7 @@ public sealed class DemoCadAdapter : ICADAdapter
                 new DriveMaterial { Name = "Steel", Pbr = new DrivePbr { BaseColor = new[] { 0.55, 0.58, 0.62, 1.0 }, Metallic = 0.8, Roughness = 0.35 } },
                 new DriveMaterial { Name = "Door", Pbr = new DrivePbr { BaseColor = new[] { 0.71, 0.33, 0.04, 1.0 }, Metallic = 0, Roughness = 0.6 } },
             },
-            Prototypes = { box },
+            Prototypes = { box, new CadMeshPrototype { Id = "Door", Geometry = Box("Door"), BBox = box.BBox } },
             Root = root,
             TriangleCount = 2 * box.Geometry.Triangles.Length / 3,
             Metadata = { ["lod"] = options.Lod.ToString(), ["cad"] = "Demo" },
@@ -64,13 +65,13 @@ public sealed class DemoCadAdapter : ICADAdapter
     private static DriveNode Part(string name, string material, double sx, double sy, double sz, double tx, double ty, double tz) => new()
     {
         Name = name,
-        Model = "box",
+        Model = material,
         Appearance = material,
         Transform = new[] { sx, 0, 0, 0, 0, sy, 0, 0, 0, 0, sz, 0, tx, ty, tz, 1 },
     };
 
     /// <summary>Куб ±1: 24 вершины (нормали по граням), 12 треугольников против часовой стрелки снаружи.</summary>
-    private static DriveGeometry Box()
+    private static DriveGeometry Box(string appearance)
     {
         var pos = new List<float>();
         var nrm = new List<float>();
@@ -96,6 +97,6 @@ public sealed class DemoCadAdapter : ICADAdapter
             }
         }
 
-        return new DriveGeometry { Positions = pos.ToArray(), Normals = nrm.ToArray(), Triangles = tri.ToArray(), AppearanceName = "Default" };
+        return new DriveGeometry { Positions = pos.ToArray(), Normals = nrm.ToArray(), Triangles = tri.ToArray(), AppearanceName = appearance };
     }
 }

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text;
+using System.Text.Json.Nodes;
 using Cpq.Core.Adapters;
 using Cpq.Core.Archive;
 using Cpq.Core.Gltf;
@@ -13,6 +15,9 @@ namespace Cpq.Core.Pipeline;
 public sealed class ExportPipeline
 {
     public const string PreviewEntry = "preview/index.html";
+
+    /// <summary>«Y вверх»: поворот −90° вокруг X (столбцами, как матрица glTF) — Z сцены CAD становится Y glTF: (x, y, z) → (x, z, −y).</summary>
+    private static readonly double[] YUpTurn = { 1, 0, 0, 0, 0, 0, -1, 0, 0, 1, 0, 0, 0, 0, 0, 1 };
 
     private readonly ICADAdapter _adapter;
     private readonly GltfJsxRunner? _jsxRunner;
@@ -41,6 +46,12 @@ public sealed class ExportPipeline
             Report(progress, 5, "Документ CAD");
             var doc = _adapter.GetActiveDocument();
             var scene = _adapter.ExtractScene(options, progress!);
+            var yUp = options.CoordinateSystem == CoordinateSystemPreset.YUp;
+            if (yUp) // поворот к корню сцены: R · T (столбец (x, y, z, w) → (x, z, −y, w))
+            {
+                var t = scene.Root.Transform is { Length: 16 } rt ? rt : new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+                scene.Root.Transform = Enumerable.Range(0, 16).Select(i => (i % 4) switch { 1 => t[i + 1], 2 => -t[i - 1], _ => t[i] }).ToArray();
+            }
             if (scene.Metadata.TryGetValue("error", out var sceneError) && !string.IsNullOrEmpty(sceneError))
                 result.Warnings.Add(sceneError);
             var triangles = scene.TriangleCount > 0 ? scene.TriangleCount : scene.Prototypes.Sum(p => p.Geometry.Triangles.Length / 3);
@@ -58,6 +69,8 @@ public sealed class ExportPipeline
                 if (_adapter.TryNativeGltfExport(glbPath, options, out var nativeError) && File.Exists(glbPath))
                 {
                     package.GlbBytes = File.ReadAllBytes(glbPath);
+                    if (yUp)
+                        File.WriteAllBytes(glbPath, package.GlbBytes = TurnGlbYUp(package.GlbBytes));
                 }
                 else
                 {
@@ -126,6 +139,25 @@ public sealed class ExportPipeline
         }
 
         return result;
+    }
+
+    /// <summary>Нативный GLB адаптера (из своей сцены): корни сцены glTF — под узлом поворота «Y вверх».</summary>
+    private static byte[] TurnGlbYUp(byte[] glb)
+    {
+        var jsonLength = BitConverter.ToInt32(glb, 12);
+        var gltf = JsonNode.Parse(Encoding.UTF8.GetString(glb, 20, jsonLength))!.AsObject();
+        var bin = glb.Skip(28 + jsonLength).Take(BitConverter.ToInt32(glb, 20 + jsonLength)).ToArray();
+        var nodes = gltf["nodes"]!.AsArray();
+        var glScene = gltf["scenes"]![(int?)gltf["scene"] ?? 0]!.AsObject();
+        nodes.Add(new JsonObject
+        {
+            ["name"] = "YUp",
+            ["matrix"] = new JsonArray(YUpTurn.Select(v => (JsonNode?)v).ToArray()),
+            ["children"] = glScene["nodes"]!.DeepClone(),
+        });
+        glScene["nodes"] = new JsonArray(nodes.Count - 1);
+        gltf["buffers"]![0]!["uri"] = "model.bin";
+        return GltfToGlbConverter.FromGltfJson(gltf.ToJsonString(), null, _ => bin);
     }
 
     private string? RunGltfJsx(string glbPath, ExportOptions options, List<string> warnings)

@@ -129,12 +129,14 @@ public static class ProjectIndexDb
         return cmd.ExecuteScalar() as string;
     }
 
-    /// <summary>Записать колонки строки проекта ($a, $b); markDirty ставит флаг локальных изменений (не снимает его).</summary>
+    /// <summary>Записать колонки строки проекта ($a, $b); markDirty ставит флаг локальных изменений (не снимает его),
+    /// если первая колонка ($a) в самом деле меняется.</summary>
     private static void Update(string projectId, string set, bool markDirty, string? a, string? b)
     {
         using var conn = ProjectLocalDb.Connect();
         using (var cmd = Cmd(conn, EnsureRow + "UPDATE project_pack SET " + set + ", updated_utc = $now" +
-                                   (markDirty ? ", local_dirty = 1" : "") + " WHERE project_id = $p", projectId))
+                                   (markDirty ? ", local_dirty = CASE WHEN " + set.Substring(0, set.IndexOf(' ')) + " IS $a THEN local_dirty ELSE 1 END" : "") +
+                                   " WHERE project_id = $p", projectId))
         {
             cmd.Parameters.AddWithValue("$a", NullIfBlank(a));
             cmd.Parameters.AddWithValue("$b", (object?)b ?? DBNull.Value);

@@ -13,6 +13,7 @@ public sealed class PropertyBuilderDialog : Form
 {
     private readonly CadWebViewHost _host;
     private readonly string _initial;
+    private readonly IReadOnlyList<ProjectEntityRef> _entities;
     private readonly string? _projectId;
     private bool _closing;
 
@@ -22,6 +23,7 @@ public sealed class PropertyBuilderDialog : Form
         string? projectId = null)
     {
         _initial = initialExpression ?? "";
+        _entities = entities;
         Expression = _initial;
         _projectId = projectId;
 
@@ -64,10 +66,8 @@ public sealed class PropertyBuilderDialog : Form
             var indexPath = ResolveShellIndexPath();
             if (indexPath == null || !File.Exists(indexPath))
             {
-                UiMsg.Alert(this, "Не найден Assets/rule-editor-shell/index.html.\nСоберите оболочку: pnpm --filter @cpq/cad-rule-editor-shell build", Text);
-                DialogResult = DialogResult.Cancel;
-                _closing = true;
-                Close();
+                // нет собранной оболочки: встроенная страница редактора (те же сообщения ready / cancel / apply)
+                await _host.NavigateHtmlAsync(RuleBuilderHtml.Build(_initial, RuleBuilderHtml.BuildCatalog(_entities)));
                 return;
             }
             await _host.NavigateFileAsync(indexPath);
