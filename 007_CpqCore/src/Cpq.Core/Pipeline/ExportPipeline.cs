@@ -47,10 +47,10 @@ public sealed class ExportPipeline
             var doc = _adapter.GetActiveDocument();
             var scene = _adapter.ExtractScene(options, progress!);
             var yUp = options.CoordinateSystem == CoordinateSystemPreset.YUp;
-            if (yUp) // поворот к корню сцены: R · T (столбец (x, y, z, w) → (x, z, −y, w))
+            if (yUp) // поворот к корню сцены: YUpTurn · T
             {
                 var t = scene.Root.Transform is { Length: 16 } rt ? rt : new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-                scene.Root.Transform = Enumerable.Range(0, 16).Select(i => (i % 4) switch { 1 => t[i + 1], 2 => -t[i - 1], _ => t[i] }).ToArray();
+                scene.Root.Transform = Enumerable.Range(0, 16).Select(i => Enumerable.Range(0, 4).Sum(k => YUpTurn[k * 4 + i % 4] * t[i / 4 * 4 + k])).ToArray();
             }
             if (scene.Metadata.TryGetValue("error", out var sceneError) && !string.IsNullOrEmpty(sceneError))
                 result.Warnings.Add(sceneError);
