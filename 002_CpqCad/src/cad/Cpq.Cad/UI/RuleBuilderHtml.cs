@@ -154,7 +154,7 @@ tabFn.textContent='Функции ('+((CATALOG.functions||[]).length)+')';
 function post(msg){
   try{
     if(window.chrome&&chrome.webview&&chrome.webview.postMessage)
-      chrome.webview.postMessage(msg);
+      chrome.webview.postMessage(JSON.stringify(msg));
   }catch(_){}
 }
 function caretForInsert(insert){
