@@ -216,6 +216,9 @@ public sealed class CoreEngineTests : IDisposable
         session.Continue();
         Assert.Equal(DebugPhase.Aborted, session.Phase);
         Assert.Contains("DemoAssembly", session.LastMessage);
+        session.RetryCurrent(null, new RecordingHost()); // задача исправлена — упавший узел применяется заново
+        Assert.Equal(DebugPhase.Aggregate, session.Phase);
+        Assert.Equal(NodeApplyStatus.Simulated, session.AppliedNodes.Single(n => n.NodeId == "n_root").Status);
         foreach (var dir in session.AppliedNodes.Select(n => Path.GetDirectoryName(n.WorkingCopyPath!)).Distinct())
             Directory.Delete(dir!, true);
 
@@ -345,5 +348,25 @@ public sealed class CoreEngineTests : IDisposable
         var manifest = File.ReadAllText(Path.Combine(extracted, "manifest.json"));
         Assert.Contains("\"triangleCount\": 1", manifest);
         Assert.Equal("preview/index.html", CpqJson.Deserialize<CpqManifest>(manifest)!.PreviewEntry);
+
+        var broken = new CpqPackage { Manifest = new CpqManifest { Title = "Broken" }, Scene = new DriveScene { Materials = { new DriveMaterial { Pbr = new DrivePbr { Metallic = double.NaN } } } } };
+        Assert.ThrowsAny<Exception>(() => broken.Save(path)); // сцена не пишется — прежний пакет цел
+        Assert.Equal("Demo", CpqPackage.Open(path).Manifest.Title);
+    }
+
+    [Fact]
+    public void ConvertsGltfWithEncodedBufferNameAndWritesGlbWithoutMaterials()
+    {
+        File.WriteAllBytes(Path.Combine(_dir, "деталь 1.bin"), new byte[12]);
+        File.WriteAllText(Path.Combine(_dir, "part.gltf"), "{\"asset\":{\"version\":\"2.0\"},\"buffers\":[{\"uri\":\"" + Uri.EscapeDataString("деталь 1.bin")
+            + "\",\"byteLength\":12}],\"bufferViews\":[{\"buffer\":0,\"byteLength\":12}]}");
+        Assert.Equal(12, GlbJson(GltfToGlbConverter.FromFile(Path.Combine(_dir, "part.gltf"))).GetProperty("buffers")[0].GetProperty("byteLength").GetInt32());
+
+        var ir = Triangle();
+        ir.Materials.Clear();
+        var json = GlbJson(SimpleGlbWriter.FromScene(ir));
+        var materials = json.GetProperty("materials").GetArrayLength();
+        Assert.All(json.GetProperty("meshes").EnumerateArray().SelectMany(m => m.GetProperty("primitives").EnumerateArray()),
+            p => Assert.True(!p.TryGetProperty("material", out var i) || i.GetInt32() < materials));
     }
 }

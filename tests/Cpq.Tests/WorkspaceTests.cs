@@ -105,6 +105,29 @@ public sealed class WorkspaceTests : TempProfileTests
     }
 
     [Fact]
+    public void LoadRealDropsOnlyTheDemoAndSaveTellsWhenTheDbRefuses()
+    {
+        var root = Path.Combine(Tmp, "ws5");
+        Assert.True(ProjectLocalDb.CreateOrOpen(root, "org", "p5", null).Open);
+        var real = DemoCaptureFactory.Create("p5", Path.Combine(Tmp, "m", "Shelf.grb"));
+        real.Nodes.Single(n => n.Id == "n_root").Name = "Shelf";
+        CaptureStore.Save(real);
+        CaptureStore.Save(DemoCaptureFactory.Create("p5")); // демо-заглушка стала основной моделью
+        Assert.Equal(real.CaptureId, CaptureStore.LoadReal("p5")!.CaptureId);
+        Assert.Equal(real.CaptureId, CaptureStore.LoadLibrary("p5").Models.Single().CaptureId);
+
+        using (var conn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(root, ProjectWorkspace.DbFileName)))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "CREATE TRIGGER read_only BEFORE UPDATE ON project_pack BEGIN SELECT RAISE(ABORT, 'read-only'); END";
+            cmd.ExecuteNonQuery();
+        }
+        real.Nodes[0].Parameters[0].Value = "1500";
+        Assert.ThrowsAny<Exception>(() => CaptureStore.Save(real)); // в БД осталась прежняя библиотека — сохранение не выдаётся за успех
+    }
+
+    [Fact]
     public void PackIndexDirtyPushAndRemotePull()
     {
         Assert.True(ProjectLocalDb.CreateOrOpen(Path.Combine(Tmp, "ws4"), "org", "p4", null).Open);

@@ -70,6 +70,8 @@ public static class ApplyRuntime
             }
             catch (Exception ex)
             {
+                if (cad != null && nodeResult.Status == NodeApplyStatus.Opened)
+                    cad.Close(nodeResult.WorkingCopyPath!); // исключение прервало жизненный цикл — открытую копию закрыть
                 Fail(nodeResult, ex.Message, result, request);
                 if (request.Policy == ErrorPolicy.Strict)
                 {

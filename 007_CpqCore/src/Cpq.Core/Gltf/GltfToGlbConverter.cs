@@ -153,6 +153,7 @@ public static class GltfToGlbConverter
         }
         if (uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
             return DecodeDataUri(uri);
+        uri = Uri.UnescapeDataString(uri); // внешний uri в glTF — с %-кодированием (пробелы, кириллица)
         if (resolveExternal != null)
         {
             byte[]? ext = resolveExternal(uri);

@@ -39,6 +39,8 @@ public static class SimpleGlbWriter
                 },
             });
         }
+        if (matsJson.Count == 0)
+            matsJson.Add(new { name = "Default" }); // ResolveMaterial без материалов даёт 0 — индекс должен быть в массиве
 
         foreach (CadMeshPrototype proto in ir.Prototypes)
         {

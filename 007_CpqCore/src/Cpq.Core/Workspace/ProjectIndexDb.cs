@@ -115,8 +115,9 @@ public static class ProjectIndexDb
         }
 
         var root = ProjectWorkspace.Root!;
-        var m = ProjectWorkspace.TryLoadManifest(root) ?? new WorkspaceManifest { ProjectId = projectId };
-        if (!string.Equals(m.ProjectId, projectId, StringComparison.OrdinalIgnoreCase)) return;
+        var m = ProjectWorkspace.TryLoadManifest(root)
+                ?? (File.Exists(Path.Combine(root, ProjectWorkspace.ManifestFileName)) ? null : new WorkspaceManifest { ProjectId = projectId });
+        if (m == null || !string.Equals(m.ProjectId, projectId, StringComparison.OrdinalIgnoreCase)) return; // нечитаемый манифест не затираем
         if (!string.IsNullOrWhiteSpace(projectRev)) m.LastProjectRev = projectRev;
         if (!string.IsNullOrWhiteSpace(orgId)) m.OrgId = orgId;
         ProjectWorkspace.SaveManifest(root, m);

@@ -58,9 +58,10 @@ CREATE TABLE IF NOT EXISTS project_entity (
             var existed = File.Exists(Path.Combine(full, ProjectWorkspace.DbFileName));
             ProjectWorkspace.EnsureLayout(full);
 
-            // Манифест: заполняем только то, чего в нём ещё нет.
-            var m = ProjectWorkspace.TryLoadManifest(full) ?? new WorkspaceManifest();
-            if (string.IsNullOrWhiteSpace(m.ProjectId) || string.IsNullOrWhiteSpace(m.OrgId) || string.IsNullOrWhiteSpace(m.DisplayName))
+            // Манифест: заполняем только то, чего в нём ещё нет; нечитаемый (повреждён, занят) не затираем.
+            var m = ProjectWorkspace.TryLoadManifest(full)
+                    ?? (File.Exists(Path.Combine(full, ProjectWorkspace.ManifestFileName)) ? null : new WorkspaceManifest());
+            if (m != null && (string.IsNullOrWhiteSpace(m.ProjectId) || string.IsNullOrWhiteSpace(m.OrgId) || string.IsNullOrWhiteSpace(m.DisplayName)))
             {
                 var pid = string.IsNullOrWhiteSpace(projectId) ? new DirectoryInfo(full).Name : projectId!.Trim();
                 m.ProjectId = string.IsNullOrWhiteSpace(m.ProjectId) ? pid : m.ProjectId;

@@ -75,10 +75,12 @@ public sealed class CpqPackage
         if (!string.IsNullOrEmpty(dir))
             Directory.CreateDirectory(dir);
 
-        if (File.Exists(path))
-            File.Delete(path);
+        // Пакет пишется целиком во временный файл и только потом подменяет прежний.
+        var tmp = path + ".tmp";
+        if (File.Exists(tmp))
+            File.Delete(tmp);
 
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        using var zip = ZipFile.Open(tmp, ZipArchiveMode.Create);
 
         WriteJson(zip, "manifest.json", Manifest);
         if (Scene != null)
@@ -94,6 +96,12 @@ public sealed class CpqPackage
 
         foreach (var kvp in ExtraFiles)
             WriteBytes(zip, kvp.Key.Replace('\\', '/'), kvp.Value);
+
+        zip.Dispose();
+        if (File.Exists(path))
+            File.Replace(tmp, path, null);
+        else
+            File.Move(tmp, path);
     }
 
     public static string ExtractToDirectory(string archivePath, string? targetDirectory = null)

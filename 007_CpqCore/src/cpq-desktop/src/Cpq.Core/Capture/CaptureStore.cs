@@ -158,9 +158,9 @@ public static class CaptureStore
                 library.PrimaryMasterPath,
                 syncPending: true);
         }
-        catch
+        catch when (!ProjectLocalDb.IsOpen)
         {
-            // не ломаем UI
+            // без БД — только файлы; ошибку открытой БД не глотаем: Load читает её первой и вернул бы прежнюю библиотеку
         }
 
         var primary = FindByMasterPath(library, library.PrimaryMasterPath)
@@ -226,7 +226,7 @@ public static class CaptureStore
         if (File.Exists(lib)) File.Delete(lib);
 
         try { ProjectIndexDb.UpsertCapturesJson(projectId, "", null, syncPending: false); }
-        catch { /* без БД — только файлы */ }
+        catch when (!ProjectLocalDb.IsOpen) { /* без БД — только файлы */ }
     }
 
     /// <summary>Синтетика с демо-пути (не продукт).</summary>
@@ -238,12 +238,19 @@ public static class CaptureStore
             string.Equals(n.Name, "DemoAssembly", StringComparison.OrdinalIgnoreCase));
     }
 
-    /// <summary>Реальный capture или null; удаляет демо-файл с диска.</summary>
+    /// <summary>Реальный capture или null; убирает демо-модель из библиотеки (остальные модели остаются).</summary>
     public static CaptureGraph? LoadReal(string projectId)
     {
         var graph = Load(projectId);
         if (graph == null) return null;
         if (!IsDemoStub(graph)) return graph;
+        var lib = LoadLibrary(projectId);
+        RemoveModel(lib, graph.Master?.Path ?? "", removeChildrenInfo: false);
+        if (lib.Models.Count > 0)
+        {
+            SaveLibrary(lib);
+            return LoadReal(projectId);
+        }
         Clear(projectId);
         return null;
     }

@@ -140,6 +140,21 @@ public static class DemoCaptureFactory
             return false;
         }
 
+        // от корня должны достигаться все узлы (иначе цикл или оторванная ветка)
+        var reached = 0;
+        var queue = new Queue<string>(graph.Nodes.Where(n => string.IsNullOrEmpty(n.ParentId)).Select(n => n.Id));
+        while (queue.Count > 0)
+        {
+            reached++;
+            foreach (var child in ChildrenOf(graph, queue.Dequeue()))
+                queue.Enqueue(child.Id);
+        }
+        if (reached != graph.Nodes.Count)
+        {
+            error = "cycle or unreachable nodes";
+            return false;
+        }
+
         return true;
     }
 

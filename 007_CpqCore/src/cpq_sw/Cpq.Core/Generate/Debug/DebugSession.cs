@@ -175,16 +175,19 @@ namespace Cpq.Core.Generate
             LastMessage = reason ?? "Aborted by user";
         }
 
-        /// <summary>Re-apply current node after fixing CAD.</summary>
+        /// <summary>Re-apply current node after fixing CAD (the last applied one, or the one whose apply failed).</summary>
         public void RetryCurrent(ICadApply? cadApply = null, ICadGenTaskHost? taskHost = null)
         {
-            if (Phase != DebugPhase.ApplyNode || Plan == null || ApplyIndex <= 0)
+            var failed = Phase == DebugPhase.Aborted && Plan != null && ApplyIndex < Plan.Ordered.Count
+                         && AppliedNodes.Any(n => n.NodeId == Plan.Ordered[ApplyIndex].NodeId && n.Status == NodeApplyStatus.Failed);
+            if (!failed && (Phase != DebugPhase.ApplyNode || Plan == null || ApplyIndex <= 0))
             {
                 LastMessage = "Retry only during Apply";
                 return;
             }
-            ApplyIndex--;
-            AppliedNodes.RemoveAll(n => n.NodeId == Plan.Ordered[ApplyIndex].NodeId);
+            if (!failed) ApplyIndex--;
+            Phase = DebugPhase.ApplyNode;
+            AppliedNodes.RemoveAll(n => n.NodeId == Plan!.Ordered[ApplyIndex].NodeId);
             StepApplyOne(cadApply, taskHost);
         }
 
@@ -271,7 +274,7 @@ namespace Cpq.Core.Generate
                 {
                     CaptureNodeId = b.CaptureNodeId,
                     CadElement = node?.Name ?? b.CaptureNodeId,
-                    CadParameter = BindingResolve.ResolveCadAddress(b),
+                    CadParameter = b.CadParameterId,
                     ParamKind = b.ParamKind ?? "dimension",
                     CadAddress = BindingResolve.ResolveCadAddress(b),
                     TargetKind = b.TargetKind,
