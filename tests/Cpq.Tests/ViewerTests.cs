@@ -108,12 +108,14 @@ public class ViewerTests
         File.WriteAllText(Path.Combine(root, "preview", "index.html"), "<html></html>");
         File.WriteAllText(Path.Combine(root, "app.js"), "export {}");
         File.WriteAllText(Path.Combine(dir, "secret.txt"), "secret");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "root-old")).FullName, "app.js"), "old");
         using var server = new LocalStaticServer(root);
         var baseUrl = server.Start();
 
         Assert.Equal((200, "text/html; charset=utf-8"), (Get(baseUrl).Status, Get(baseUrl).ContentType));
         Assert.Equal("text/javascript; charset=utf-8", Get(baseUrl + "app.js").ContentType);
         Assert.Equal(404, Get(baseUrl + "..%252fsecret.txt").Status);
+        Assert.Equal(404, Get(baseUrl + "..%252froot-old%252fapp.js").Status); // sibling folder whose name starts with the root's
         Assert.Equal(404, Get(baseUrl + "missing.glb").Status);
     }
 }

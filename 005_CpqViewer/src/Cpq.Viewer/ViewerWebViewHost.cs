@@ -34,7 +34,8 @@ internal sealed class ViewerWebViewHost : IDisposable
     {
         if (_disposed || WebView.CoreWebView2 is not null)
             return;
-        _init ??= InitAsync();
+        if (_init is null || _init.IsFaulted)
+            _init = InitAsync();
         await _init;
     }
 
@@ -53,11 +54,12 @@ internal sealed class ViewerWebViewHost : IDisposable
         {
             core.SetVirtualHostNameToFolderMapping(_virtualHost, dir, CoreWebView2HostResourceAccessKind.Allow);
         }
-        catch (ArgumentException)
+        catch (ArgumentException ex)
         {
+            throw new InvalidOperationException("Folder mapping failed: " + dir + " (" + ex.Message + ")", ex);
         }
 
-        core.Navigate($"https://{_virtualHost}/{file.Replace('\\', '/')}");
+        core.Navigate($"https://{_virtualHost}/{Uri.EscapeDataString(file)}");
     }
 
     public void PostJsonToPage(string json) =>
