@@ -203,15 +203,12 @@ public class AutopilotTests
         }
     }
 
-    [Fact]
-    public void Queue_RunsDocumentsCadAndEmailJobs_AndCompletesEachOnTheServer()
+    /// <summary>Workspace as Cpq.Cad leaves it (a document template, the captured master and its bindings) and a paired profile on it; returns the workspace and the device token.</summary>
+    private static (string Ws, string Token) PairedWorkspace(CadAxisServer server, AutopilotHome home)
     {
-        using var server = StartServer();
-        using var home = new AutopilotHome();
-        // workspace as Cpq.Cad leaves it: a document template, the captured master and its bindings
         var ws = Path.Combine(home.Home, "ws");
         var master = Path.Combine(ws, "masters", "Stair.SLDASM");
-        foreach (var dir in new[] { "docs", "masters", "captures", "bindings" })
+        foreach (var dir in new[] { "docs", "masters", "captures", "bindings", "tasks" })
             Directory.CreateDirectory(Path.Combine(ws, dir));
         File.WriteAllText(Path.Combine(ws, "docs", "offer.docx"), "template");
         File.WriteAllText(master, "master");
@@ -228,12 +225,25 @@ public class AutopilotTests
         {
             ApiBaseUrl = server.BaseUrl, DeviceToken = token, DeviceName = "Стенд-1", WorkspaceRoot = ws, ProjectId = "stairs-01",
         }));
-        foreach (var kind in new[] { "documents", "cad", "email" })
+        return (ws, token);
+    }
+
+    private static void Enqueue(CadAxisServer server, string token, params string[] kinds)
+    {
+        foreach (var kind in kinds)
         {
             using var web = new WebClient();
             web.Headers.Add("x-cad-device-token", token);
             web.UploadString(server.BaseUrl + "/cad-axis/jobs/enqueue-demo", "{\"kind\":\"" + kind + "\"}");
         }
+    }
+
+    [Fact]
+    public void Queue_RunsDocumentsCadAndEmailJobs_AndCompletesEachOnTheServer()
+    {
+        using var server = StartServer();
+        using var home = new AutopilotHome();
+        Enqueue(server, PairedWorkspace(server, home).Token, "documents", "cad", "email");
 
         home.Call("setQueue", new { mode = "run" });
         string Log() => string.Join("\n", home.Call("getAutopilotState").Result.GetProperty("log").EnumerateArray().Select(l => l.GetString()));
@@ -253,6 +263,24 @@ public class AutopilotTests
         Assert.Contains("success: documents: 1 file(s)", log);
         Assert.Contains("Job job_2 · cad", log);
         Assert.Contains("failure: нет CAD host — симуляция не считается успехом", log);
+    }
+
+    [Fact]
+    public void Queue_JobThatCannotBeRun_IsCompletedWithFailureOnTheServer()
+    {
+        using var server = StartServer();
+        using var home = new AutopilotHome();
+        var (ws, token) = PairedWorkspace(server, home);
+        File.WriteAllText(Path.Combine(ws, "tasks", "stairs-01.tasks.json"), "{\"projectId\":\"stairs-01\",\"tasks\":["); // tasks map cut short
+        Enqueue(server, token, "cad");
+
+        home.Call("setQueue", new { mode = "run" });
+        string[] Log() => home.Call("getAutopilotState").Result.GetProperty("log").EnumerateArray().Select(l => l.GetString()!).ToArray();
+        Assert.True(AutopilotHome.WaitFor(() => Log().SkipWhile(l => !l.Contains("Job job_1 · cad")).Count() > 1, 60), string.Join("\n", Log()));
+
+        var job = Assert.Single(server.Jobs);
+        Assert.Equal("failure", job.Status);
+        Assert.EndsWith("failure: " + job.Detail, Log().Last());
     }
 
     [Fact]

@@ -95,7 +95,16 @@ public sealed class AutopilotHost : IDisposable
                 return;
 
             _log("Job " + job.JobId + " · " + AutopilotJobRunner.ReadKind(job.Raw));
-            var (status, detail) = AutopilotJobRunner.Run(job, profile);
+            string status, detail;
+            try
+            {
+                (status, detail) = AutopilotJobRunner.Run(job, profile);
+            }
+            catch (Exception ex)
+            {
+                (status, detail) = ("failure", ex.Message);
+            }
+
             await client.CompleteJobAsync(profile.DeviceToken!, job.JobId, status, detail).ConfigureAwait(true);
             _log(status + ": " + detail);
         }

@@ -55,7 +55,19 @@ public sealed class AutopilotSettingsForm : Form
         body.Controls.Add(WorkspaceChrome.CreateFieldGroup("Код привязки из Кабинета", out _code, out _, ""));
 
         var btnPair = WorkspaceChrome.PrimaryButton("Привязать", 140, 32);
-        btnPair.Click += async (_, _) => await PairAsync().ConfigureAwait(true);
+        btnPair.Click += async (_, _) =>
+        {
+            btnPair.Enabled = false;
+            try
+            {
+                await PairAsync().ConfigureAwait(true);
+            }
+            finally
+            {
+                btnPair.Enabled = true;
+            }
+        };
+        FormClosing += (_, e) => e.Cancel |= !btnPair.Enabled;
         var btnReset = WorkspaceChrome.TertiaryButton("Сбросить токен", 140, 32);
         btnReset.Click += (_, _) =>
         {
