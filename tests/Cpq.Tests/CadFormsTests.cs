@@ -168,6 +168,15 @@ public sealed class CadFormsTests : TempProfileTests
             Click(form, "Удалить");
             Click(form, "Сохранить");
             Assert.Equal(new[] { "p_w" }, BindingsStore.Load(_pid)!.Bindings.Select(b => b.CadParameterId));
+
+            // rename the file name row of Stairs: the rule stays on its row, so "Удалить" removes it
+            foreach (ListViewItem i in grid.Items)
+                i.Selected = i.Text == "Имя файла" && i.SubItems[1].Text.StartsWith("Stairs", StringComparison.Ordinal);
+            Answer(f => { All<TextBox>(f).Single().Text = "Stairs-L"; Click(f, "OK"); });
+            Click(form, "Имя…");
+            Assert.Contains(map().Bindings, b => b.CadAddress == "Stairs-L");
+            Click(form, "Удалить");
+            Assert.DoesNotContain(map().Bindings, b => b.CadAddress == "Stairs-L");
         });
     }
 
@@ -187,11 +196,14 @@ public sealed class CadFormsTests : TempProfileTests
                 toolbox.SelectedIndex = RowIndex(toolbox, task);
                 Raise(toolbox, "OnDoubleClick");
             }
+            var context = All<ListBox>(form).Single(b => b.Items.Cast<object>().Any(i => $"{i}".StartsWith("Режим:", StringComparison.Ordinal)));
+            context.SelectedIndex = RowIndex(context, "step ·"); // the tasks are the Step part's
             Add("preDrive", "Parts · Drive Multiple Dimensions");
             Add("preDrive", "Parts · Create Configuration");
             Add("postDrive", "Parts · Drive Multiple Dimensions");
             var map = () => (GenerationTaskMap)typeof(GenerationTasksForm).GetField("_map", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
             Assert.Equal(new[] { "preDrive", "preDrive", "postDrive" }, map().Tasks.Select(t => t.Phase));
+            Assert.Equal(new[] { "step", "step", "step" }, map().Tasks.Select(t => t.ComponentId));
 
             sequence.SelectedIndex = RowIndex(sequence, "CreateConfiguration");
             All<NumericUpDown>(form).Single().Value = 3;
@@ -206,25 +218,33 @@ public sealed class CadFormsTests : TempProfileTests
                 var fields = All<TextBox>(dlg).OrderBy(t => t.Top).ToList(); // kind, source, expected, expression
                 fields[1].Text = "ui:width";
                 fields[2].Text = "900";
+                Click(dlg, "Применить");
+                fields[1].Text = "ui:height"; // still shown: edited on, then OK
                 Click(dlg, "OK");
             });
             Click(form, "Условия");
             Click(form, "▲");
             Click(form, "Копия");
-            sequence.SelectedIndex = RowIndex(sequence, "── postClose");
+            sequence.SelectedIndex = RowIndex(sequence, "── postDrive");
             Click(form, "Вставка");
             sequence.SelectedIndex = RowIndex(sequence, "── postDrive") + 1;
             Click(form, "Удалить");
             Click(form, "Сохранить");
 
             var saved = GenerationTasksStore.Load(_pid)!.Tasks;
-            Assert.Equal(new[] { "CreateConfiguration@preDrive", "DriveMultipleDimensions@preDrive", "CreateConfiguration@postClose" },
+            Assert.Equal(new[] { "CreateConfiguration@preDrive", "DriveMultipleDimensions@preDrive", "CreateConfiguration@postDrive" },
                 saved.Select(t => t.Type + "@" + t.Phase));
             var cfg = saved[0];
             Assert.Equal((3, "Cfg-1", "_L"), (cfg.LoopCount, cfg.Properties["name"], cfg.Properties["suffix"]));
-            Assert.Equal(("valueEquals", "ui:width", "900"), (cfg.Conditions[0].Kind, cfg.Conditions[0].SourceKey, cfg.Conditions[0].Expected));
+            Assert.Equal(("valueEquals", "ui:height", "900"), (cfg.Conditions[0].Kind, cfg.Conditions[0].SourceKey, cfg.Conditions[0].Expected));
             Assert.NotEqual(cfg.Id, saved[2].Id);
             Assert.Equal(cfg.Conditions.Count, saved[2].Conditions.Count);
+
+            // type context: a task for all parts
+            Click(form, "Тип");
+            context.SelectedIndex = RowIndex(context, "Все детали");
+            Add("postDrive", "Parts · Create Configuration");
+            Assert.Equal(("typeSpecific", "part"), (map().Tasks.Last().ContextKind, map().Tasks.Last().TargetType));
         });
     }
 
@@ -244,7 +264,9 @@ public sealed class CadFormsTests : TempProfileTests
             Assert.Contains("Stairs [assembly]", Log());
 
             Click(form, "Запуск (сим)");
-            var done = log.Items.Cast<object>().Select(o => o.ToString()!).Single(l => l.StartsWith("ГОТОВО", StringComparison.Ordinal));
+            var lines = log.Items.Cast<object>().Select(o => o.ToString()!).ToList();
+            var done = lines.Single(l => l.StartsWith("ГОТОВО", StringComparison.Ordinal));
+            Assert.Contains(lines.Take(lines.IndexOf(done)), l => l.Contains(" bindings=")); // node lines come before the summary
             var session = done.Substring(done.LastIndexOf(" · ", StringComparison.Ordinal) + 3);
             try
             {
@@ -299,6 +321,13 @@ public sealed class CadFormsTests : TempProfileTests
             using var doc = JsonDocument.Parse(File.ReadAllText(job));
             Assert.Equal("debug", doc.RootElement.GetProperty("mode").GetString());
             Assert.Equal("full", doc.RootElement.GetProperty("scope").GetString());
+
+            // the checked node is the one the part scope starts from
+            All<CheckedListBox>(form).Single().SetItemChecked(0, true); // Stairs [assembly]
+            All<ComboBox>(form).Single().SelectedIndex = 3;              // Деталь
+            Click(form, "Старт");
+            var log = All<ListBox>(form).Single(l => l is not CheckedListBox);
+            Assert.Contains(log.Items.Cast<object>(), l => $"{l}".EndsWith(" nodes=asm", StringComparison.Ordinal));
         });
     }
 

@@ -192,7 +192,9 @@ public sealed class GenerationTasksForm : UserControl
         }
 
         RefreshStatus();
+        var ctx = _context.SelectedIndex;
         RefreshContext();
+        if (ctx < _context.Items.Count) _context.SelectedIndex = ctx;
     }
 
     private void RefreshStatus()
@@ -279,7 +281,7 @@ public sealed class GenerationTasksForm : UserControl
             Id = $"t_{Guid.NewGuid():N}"[..10],
             Type = entry.Type,
             ContextKind = _contextMode,
-            TargetType = _contextMode == "typeSpecific" ? "assembly" : null,
+            TargetType = _contextMode == "typeSpecific" ? (Equals(_context.SelectedItem, "Все детали") ? "part" : "assembly") : null,
             ComponentId = _contextMode == "modelSpecific" ? compId : null,
             Phase = TaskPhaseUtil.ToWire(phase),
             LoopCount = 1,
@@ -364,7 +366,14 @@ public sealed class GenerationTasksForm : UserControl
         if (clone is null) return;
         clone.Id = $"t_{Guid.NewGuid():N}"[..10];
         if (_sequence.SelectedItem is SeqRow sr)
+        {
+            if (!TaskCatalog.IsPhaseAllowed(clone.Type, TaskPhaseUtil.Parse(sr.Phase)))
+            {
+                UiMsg.Snack(this, "Задачу нельзя поместить в эту фазу", duration: 2.5f);
+                return;
+            }
             clone.Phase = sr.Phase;
+        }
         _map.Tasks.Add(clone);
         RefreshSequence();
     }

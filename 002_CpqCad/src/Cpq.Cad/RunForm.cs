@@ -342,7 +342,7 @@ public sealed class RunForm : UserControl
     {
         var policy = _policy.SelectedIndex == 1 ? ErrorPolicy.Continue : ErrorPolicy.FailFast;
         _log.Items.Add("--- Применение (симуляция) ---");
-        var progress = new Progress<ApplyNodeResult>(n =>
+        var progress = new SyncProgress<ApplyNodeResult>(n =>
         {
             if (InvokeRequired) { BeginInvoke(new Action(() => Append(n))); }
             else Append(n);
@@ -357,7 +357,7 @@ public sealed class RunForm : UserControl
             ComputedValues = EmptyValues(),
             Tasks = GenerationTasksStore.Load(_projectId) ?? new GenerationTaskMap { ProjectId = _projectId, CaptureId = capture.CaptureId }
         };
-        req.LifecycleProgress = new Progress<LifecycleEvent>(ev =>
+        req.LifecycleProgress = new SyncProgress<LifecycleEvent>(ev =>
         {
             if (InvokeRequired) { BeginInvoke(new Action(() => _log.Items.Add($"  [{ev.Phase}] {ev.Status}: {ev.Message}"))); }
             else _log.Items.Add($"  [{ev.Phase}] {ev.Status}: {ev.Message}");
@@ -411,4 +411,12 @@ public static class RunOutcomeUi
             return false;
         return true;
     }
+}
+
+/// <summary>Прогресс ApplyRuntime, записываемый сразу (Progress&lt;T&gt; отложил бы строки узлов за итог запуска).</summary>
+internal sealed class SyncProgress<T> : IProgress<T>
+{
+    private readonly Action<T> _report;
+    public SyncProgress(Action<T> report) => _report = report;
+    public void Report(T value) => _report(value);
 }

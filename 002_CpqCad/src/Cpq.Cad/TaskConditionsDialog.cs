@@ -160,13 +160,15 @@ public sealed class TaskConditionsDialog : Form
 
     private void SaveSelected()
     {
-        if (_list.SelectedIndex < 0 || _list.SelectedIndex >= _task.Conditions.Count)
+        var index = _list.SelectedIndex;
+        if (index < 0 || index >= _task.Conditions.Count)
             return;
-        var c = _task.Conditions[_list.SelectedIndex];
+        var c = _task.Conditions[index];
         c.Kind = string.IsNullOrWhiteSpace(_kind.Text) ? "valueNotEmpty" : _kind.Text.Trim();
         c.SourceKey = string.IsNullOrWhiteSpace(_source.Text) ? null : _source.Text.Trim();
         c.Expected = string.IsNullOrWhiteSpace(_expected.Text) ? null : _expected.Text.Trim();
         c.Expression = string.IsNullOrWhiteSpace(_expr.Text) ? null : _expr.Text.Trim();
         RefreshList();
+        _list.SelectedIndex = index;
     }
 }

@@ -116,11 +116,12 @@ public sealed class DebugForm : UserControl
 
     private void ReloadNodes()
     {
+        var checkedIds = _nodes.CheckedItems.OfType<NodeItem>().Select(n => n.Id).ToList();
         _nodes.Items.Clear();
         var cap = CaptureStore.Load(_projectId);
         if (cap == null) return;
         foreach (var n in cap.Nodes.OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
-            _nodes.Items.Add(new NodeItem(n), false);
+            _nodes.Items.Add(new NodeItem(n), checkedIds.Contains(n.Id));
     }
 
     private PlanRequest BuildPlanRequest(CaptureGraph capture)

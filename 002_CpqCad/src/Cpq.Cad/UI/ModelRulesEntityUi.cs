@@ -173,11 +173,12 @@ internal static class ModelRulesEntityUi
             case 4: // 속성 — 태그
                 using (var brush = new SolidBrush(Color.FromArgb(254, 243, 199)))
                 using (var pen = new Pen(cyan, 1.2f))
+                using (var dot = new SolidBrush(cyan))
                 {
                     var pts = new[] { new Point(3, 4), new Point(10, 4), new Point(14, 8), new Point(10, 12), new Point(3, 12) };
                     g.FillPolygon(brush, pts);
                     g.DrawPolygon(pen, pts);
-                    g.FillEllipse(new SolidBrush(cyan), 5, 7, 2, 2);
+                    g.FillEllipse(dot, 5, 7, 2, 2);
                 }
                 break;
             case 5: // 파일 — 문서

@@ -432,9 +432,9 @@ namespace Cpq.Cad
                     ProjectId = ProjectId,
                     CaptureId = capture.CaptureId,
                 },
-                Progress = new Progress<ApplyNodeResult>(n =>
+                Progress = new SyncProgress<ApplyNodeResult>(n =>
                     RunLog.Add($"  {n.Status}: {n.Name} bindings={n.BindingsApplied} {n.Detail}")),
-                LifecycleProgress = new Progress<LifecycleEvent>(ev =>
+                LifecycleProgress = new SyncProgress<LifecycleEvent>(ev =>
                     RunLog.Add($"  [{ev.Phase}] {ev.Status}: {ev.Message}")),
             });
             var outcomeOk = RunOutcomeUi.TreatAsSuccess(outcome.Ok, outcome.OutcomeStatus);

@@ -91,8 +91,7 @@ internal sealed class CadSettingsOperations
                 return PickWorkspace(folderPath);
 
             case "viewer":
-                LaunchViewer();
-                return new CadSettingsActionResultDto { View = BuildView(), Toast = "Viewer запущен" };
+                return new CadSettingsActionResultDto { View = BuildView(), Toast = LaunchViewer() ? "Viewer запущен" : null };
 
             case "clearToken":
                 return ClearToken();
@@ -369,7 +368,7 @@ internal sealed class CadSettingsOperations
         return result;
     }
 
-    private void LaunchViewer()
+    private bool LaunchViewer()
     {
         var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         var candidates = new[]
@@ -386,10 +385,11 @@ internal sealed class CadSettingsOperations
             UiMsg.Alert(_owner,
                 "Cpq.Viewer.exe не найден. Установите модуль Viewer.",
                 "Платформа CPQ · CAD");
-            return;
+            return false;
         }
 
-        Process.Start(new ProcessStartInfo { FileName = viewer, UseShellExecute = true });
+        Process.Start(new ProcessStartInfo { FileName = viewer, UseShellExecute = true })?.Dispose();
+        return true;
     }
 
     private bool EnsureProjectWorkspace(DeviceProfile p)

@@ -84,7 +84,9 @@ public sealed class CadShellForm : Form
     {
         try
         {
-            var raw = e.TryGetWebMessageAsString() ?? e.WebMessageAsJson;
+            string? raw;
+            try { raw = e.TryGetWebMessageAsString() ?? e.WebMessageAsJson; }
+            catch (ArgumentException) { raw = e.WebMessageAsJson; } // posted as an object, not a string
             if (string.IsNullOrWhiteSpace(raw)) return;
             using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;

@@ -41,7 +41,7 @@ public sealed class CadWebViewHost : IDisposable
     public async Task EnsureReadyAsync()
     {
         if (_disposed || WebView.CoreWebView2 is not null) return;
-        if (_init is not null)
+        if (_init is { IsFaulted: false })
         {
             await _init;
             return;
@@ -77,10 +77,15 @@ public sealed class CadWebViewHost : IDisposable
         }
         catch (ArgumentException)
         {
-            // already mapped
+            // already mapped (to an earlier file's folder): map it to this one
+            core.ClearVirtualHostNameToFolderMapping(hostName);
+            core.SetVirtualHostNameToFolderMapping(
+                hostName,
+                directory,
+                CoreWebView2HostResourceAccessKind.Allow);
         }
 
-        core.Navigate($"https://{hostName}/{file.Replace('\\', '/')}");
+        core.Navigate($"https://{hostName}/{Uri.EscapeDataString(file).Replace("%5C", "/")}");
     }
 
     public void PostJsonToPage(string json)

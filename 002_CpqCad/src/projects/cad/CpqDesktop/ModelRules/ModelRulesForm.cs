@@ -407,6 +407,7 @@ public sealed class ModelRulesForm : UserControl
             menu.Items.Add(empty);
         }
 
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Show(Cursor.Position);
     }
 
@@ -683,7 +684,7 @@ public sealed class ModelRulesForm : UserControl
             return;
         binding.CadAddress = name;
         if (row.Param == null)
-            binding.CadParameterId = name;
+            binding.CadParameterId = row.Address;
         RefreshGrid();
     }
 
