@@ -3,6 +3,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Cpq.Cad;
+using Cpq.Core.Capture;
+using Cpq.Core.Workspace;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Cpq.Tests;
@@ -200,7 +204,9 @@ public sealed class CadTests : IDisposable
                 var ctx = listener.GetContext();
                 var body = ctx.Request.Url!.AbsolutePath.EndsWith("/devices/pair")
                     ? "{\"ok\":true,\"deviceToken\":\"tok-rpc\",\"orgId\":\"o1\",\"projectId\":\"p1\",\"projectRev\":\"1\"}"
-                    : "{\"ok\":true,\"message\":\"ok\"}";
+                    : ctx.Request.Url!.AbsolutePath.EndsWith("/jobs/next") // the demo job as enqueued: its scope a plain string
+                        ? "{\"ok\":true,\"job\":{\"jobId\":\"job_1\",\"mode\":\"run\",\"scope\":\"full\"}}"
+                        : "{\"ok\":true,\"message\":\"ok\"}";
                 var bytes = Encoding.UTF8.GetBytes(body);
                 ctx.Response.ContentType = "application/json";
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -220,8 +226,37 @@ public sealed class CadTests : IDisposable
         Assert.True(pair.GetProperty("result").GetProperty("view").GetProperty("paired").GetBoolean(), pair.ToString());
         var queued = rpc.Call("cadSettingsAction", new { action = "queueDemo" }, seconds: 20);
         Assert.Equal("Демо-задание добавлено", queued.GetProperty("result").GetProperty("toast").GetString());
+        var polled = rpc.Call("cadSettingsAction", new { action = "pollJob" }, seconds: 20).GetProperty("result");
+        Assert.StartsWith("Задание: job_1 · ", polled.GetProperty("view").GetProperty("jobInfo").GetString());
         rpc.Close();
         api.Stop();
+    }
+
+    [Fact]
+    public void BindingsStore_SaveWhileTheProjectDbIsLockedByAnotherWriter_ReportsTheFailure()
+    {
+        var ws = Path.Combine(_home, "ws");
+        var st = ProjectLocalDb.CreateOrOpen(ws, "org1", "p-bind", "Проект");
+        try
+        {
+            Assert.True(st.Ok && st.Open, st.Error);
+            BindingMap Map(string key) => new()
+            {
+                ProjectId = "p-bind",
+                Bindings = [new ParamBinding { Id = "b1", CaptureNodeId = "n1", CadParameterId = "p_w", ParamKind = "dimension", TargetKind = "ui", TargetKey = key }],
+            };
+            BindingsStore.Save(Map("ui:width"));
+            // another program (the CAD add-in, a second Cpq.Cad) holds the project DB's write lock
+            using var other = new SqliteConnection("Data Source=" + Path.Combine(ws, "project.lfw.db"));
+            other.Open();
+            using (other.BeginTransaction())
+                Assert.ThrowsAny<SqliteException>(() => BindingsStore.Save(Map("ui:height")));
+        }
+        finally
+        {
+            ProjectWorkspace.SetRoot(null);
+            SqliteConnection.ClearAllPools();
+        }
     }
 
     [Fact]

@@ -97,6 +97,46 @@ public class LibraryFolderTests
     }
 
     [Fact]
+    public void FolderSync_KeepsTheServerInStep_OnASameSizeEdit_ANewFileDeleted_AndAnUploadWhileOffline()
+    {
+        using var library = new Library();
+        using var home = new CadHome();
+        Assert.Equal(0, Provision(home, library.Server.BaseUrl, Password).Code);
+
+        using var polled = new ManualResetEventSlim();
+        library.Server.Log = line => { if (line.StartsWith("GET /sync/changes", StringComparison.Ordinal)) polled.Set(); };
+        using var sync = home.Start("--folder-sync");
+        LibraryApiServer? again = null;
+        try
+        {
+            Assert.True(polled.Wait(30_000), "no change-feed request");
+            Thread.Sleep(1000);
+            var local = Path.Combine(home.LibraryFolder, "Лестница в помещении", "stairs.grb");
+            File.WriteAllText(Path.Combine(library.Folder, "Лестница в помещении", "stairs.grb"), "STAIRS MODEL");
+            Assert.True(CadHome.WaitFor(() => File.ReadAllText(local) == "STAIRS MODEL", 45), "same-size server edit");
+
+            File.WriteAllText(Path.Combine(home.LibraryFolder, "new.txt"), "new");
+            Assert.True(CadHome.WaitFor(() => File.Exists(Path.Combine(library.Folder, "new.txt")), 20), "new file upload");
+            File.Delete(Path.Combine(home.LibraryFolder, "new.txt"));
+            Assert.True(CadHome.WaitFor(() => !File.Exists(Path.Combine(library.Folder, "new.txt")), 20), "new file deleted");
+
+            // the server goes away (and forgets its sessions): a file saved meanwhile is uploaded once it is back
+            var port = library.Server.Port;
+            library.Server.Dispose();
+            File.WriteAllText(Path.Combine(home.LibraryFolder, "offline.txt"), "offline");
+            Thread.Sleep(4000);
+            again = new LibraryApiServer(library.Folder, Email, Password);
+            again.Start(port);
+            Assert.True(CadHome.WaitFor(() => File.Exists(Path.Combine(library.Folder, "offline.txt")), 60), "upload after offline");
+        }
+        finally
+        {
+            sync.Kill();
+            again?.Dispose();
+        }
+    }
+
+    [Fact]
     public void FolderRpc_LoginFailsWithTheServersMessage_ThenSignsIn_AndOpenHasNoExplorerHere()
     {
         using var library = new Library();

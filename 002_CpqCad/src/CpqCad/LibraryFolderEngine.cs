@@ -34,6 +34,7 @@ internal static class LibraryFolderEngine {
     };
 
     private static readonly object Gate = new();
+    private static readonly object IndexGate = new();
     private static LibraryFolderStatus _status = new();
     private static int _loopStarted;
     private static FileSystemWatcher? _watcher;
@@ -333,9 +334,11 @@ internal static class LibraryFolderEngine {
                 }
 
                 if (sync.Reset) {
-                    index.Cursor = sync.Cursor;
-                    index.Files = sync.Files!;
-                    SaveIndex(index);
+                    lock (IndexGate) {
+                        index.Cursor = sync.Cursor;
+                        index.Files = sync.Files!;
+                        SaveIndex(index);
+                    }
                 }
 
                 secret.AccessToken = token;
@@ -392,6 +395,8 @@ internal static class LibraryFolderEngine {
             }
 
             var gate = new SemaphoreSlim(3);
+            Dictionary<string, IndexFile> known;
+            lock (IndexGate) known = LoadIndex().Files;
             var index = new Dictionary<string, IndexFile>(StringComparer.OrdinalIgnoreCase);
             var tasks = new List<Task>();
             foreach (var file in payload.Files ?? new List<SyncFile>()) {
@@ -403,7 +408,7 @@ internal static class LibraryFolderEngine {
                 };
                 tasks.Add(Task.Run(() => {
                     gate.Wait();
-                    try { DownloadFile(apiUrl, token, root, file); }
+                    try { DownloadFile(apiUrl, token, root, file, known.TryGetValue(rel, out var had) ? had.Etag : null); }
                     finally { gate.Release(); }
                 }));
             }
@@ -417,7 +422,7 @@ internal static class LibraryFolderEngine {
         }
     }
 
-    private static void DownloadFile(string apiUrl, string token, string root, SyncFile file)
+    private static void DownloadFile(string apiUrl, string token, string root, SyncFile file, string? knownEtag)
     {
         var rel = (file.Path ?? "").Replace('\\', '/');
         var local = ToLocal(root, rel);
@@ -425,7 +430,7 @@ internal static class LibraryFolderEngine {
 
         if (File.Exists(local)) {
             var info = new FileInfo(local);
-            if (info.Length == file.Size && info.Length > 0) return;
+            if (info.Length == file.Size && info.Length > 0 && (file.Etag ?? "") == knownEtag) return;
         }
 
         var name = Path.GetFileName(local);
@@ -472,7 +477,10 @@ internal static class LibraryFolderEngine {
             _watcher.Created += handler;
             _watcher.Changed += handler;
             _watcher.Deleted += handler;
-            _watcher.Renamed += (_, e) => QueueUpload(e.FullPath, false);
+            _watcher.Renamed += (_, e) => {
+                QueueUpload(e.OldFullPath, true);
+                QueueUpload(e.FullPath, false);
+            };
         } catch {
         }
     }
@@ -508,7 +516,8 @@ internal static class LibraryFolderEngine {
             if (secret == null) return;
             var rel = RelativeOf(DefaultRoot, item.Path);
             if (rel == null) return;
-            var index = LoadIndex();
+            LibraryIndex index;
+            lock (IndexGate) index = LoadIndex();
             index.Files.TryGetValue(rel, out var existing);
             var token = string.IsNullOrWhiteSpace(secret.AccessToken)
                 ? RequestToken(secret.ApiUrl, secret.Email, secret.Password)
@@ -520,8 +529,11 @@ internal static class LibraryFolderEngine {
                     secret.ApiUrl.TrimEnd('/') + "/sync/files/" + Uri.EscapeDataString(existing.Id));
                 del.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using var r = Http.Send(del);
-                if (r.IsSuccessStatusCode) index.Files.Remove(rel);
-                SaveIndex(index);
+                lock (IndexGate) {
+                    index = LoadIndex();
+                    if (r.IsSuccessStatusCode) index.Files.Remove(rel);
+                    SaveIndex(index);
+                }
                 return;
             }
 
@@ -536,15 +548,27 @@ internal static class LibraryFolderEngine {
             put.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             put.Content = content;
             using var resp = Http.Send(put);
-            if (!resp.IsSuccessStatusCode) return;
+            if (!resp.IsSuccessStatusCode) {
+                throw new InvalidOperationException("Файл " + Path.GetFileName(item.Path) + " — HTTP " + (int)resp.StatusCode);
+            }
 
-            index.Files[rel] = new IndexFile {
-                Id = existing?.Id ?? "",
-                Etag = existing?.Etag ?? "",
-                Size = stream.Length
-            };
-            SaveIndex(index);
-        } catch {
+            var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            using var uploaded = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+            lock (IndexGate) {
+                index = LoadIndex();
+                index.Files[rel] = new IndexFile {
+                    Id = uploaded.RootElement.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String
+                        ? id.GetString()! : existing?.Id ?? "",
+                    Etag = existing?.Etag ?? "",
+                    Size = stream.Length
+                };
+                SaveIndex(index);
+            }
+        } catch (Exception ex) {
+            // не выгружено (нет сети, сессия истекла): сказать и повторить позже
+            SetStatus("offline", ex.Message, DefaultRoot, null, Status.CfApi);
+            item.At = DateTime.UtcNow.AddSeconds(15);
+            Uploads.Enqueue(item);
         }
     }
 

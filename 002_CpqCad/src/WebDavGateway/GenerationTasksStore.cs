@@ -64,7 +64,7 @@ public static class GenerationTasksStore
         {
             ProjectIndexDb.UpsertTasksJson(map.ProjectId, json, markDirty: true);
         }
-        catch { /* ignore */ }
+        catch (InvalidOperationException) { /* БД проекта не открыта — только файл */ }
     }
 
     public static GenerationTaskMap CreateDemo(string projectId, string? captureId = null)

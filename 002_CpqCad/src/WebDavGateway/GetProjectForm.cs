@@ -151,7 +151,7 @@ public sealed class GetProjectForm : Form
 
         RefreshDavFolderList(dav);
 
-        if (dav is null)
+        if (dav is null || offline)
         {
             UiMsg.Alert(this,
                 "Диск Платформы CPQ (WebDAV) не найден.\n\nПодключите диск Платформы CPQ и повторите.",
@@ -266,7 +266,10 @@ public sealed class GetProjectForm : Form
             }
             catch (Exception exPack)
             {
+                UiMsg.Alert(this, $"Pack: {exPack.Message}", Text);
+                _status.ForeColor = CpqTheme.Danger;
                 _status.Text = $"Pack: {exPack.Message}";
+                return;
             }
 
             UiMsg.Snack(this, $"Проект получен · {Path.GetFileName(workspace)}", "", 3f);

@@ -57,9 +57,9 @@ internal sealed class JobPollService : IDisposable
                 job);
 
             var reportStatus = status is "failed" or "failure" ? "failure" : "partial";
-            await JobClient.CompleteAsync(client, profile.DeviceToken, job, reportStatus, detail).ConfigureAwait(true);
+            var (reported, reportMsg) = await JobClient.CompleteAsync(client, profile.DeviceToken, job, reportStatus, detail).ConfigureAwait(true);
             var launch = TFlexLauncher.TryStart() ? " · T-FLEX запущен" : " · откройте T-FLEX (Add-in подхватит Apply)";
-            _onStatus($"Задание {job.JobId}: {reportStatus} → {path}{launch}");
+            _onStatus(reported ? $"Задание {job.JobId}: {reportStatus} → {path}{launch}" : $"Задание {job.JobId}: {reportMsg}");
         }
         catch (Exception ex)
         {

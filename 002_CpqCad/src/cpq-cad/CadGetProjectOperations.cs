@@ -91,7 +91,7 @@ namespace Cpq.Cad
             _setProfile(p);
 
             WebDavDriveState.Info dav = WebDavDriveState.TryResolveLive(true);
-            if (dav == null)
+            if (dav == null || !WebDavDriveState.IsDriveReady(dav))
             {
                 result.Alert = "Диск Платформы CPQ (WebDAV) не найден.\n\nПодключите диск Платформы CPQ и повторите.";
                 result.State = BuildState();
@@ -213,7 +213,10 @@ namespace Cpq.Cad
                 }
                 catch (Exception packEx)
                 {
+                    result.Alert = "Pack: " + packEx.Message;
                     result.Status = "Pack: " + packEx.Message;
+                    result.State = BuildState();
+                    return result;
                 }
 
                 _onOpened(p);

@@ -341,10 +341,18 @@ public sealed class SettingsForm : Form
                 UiMsg.Snack(this, "Привязка выполнена", "", 2.5f);
                 return;
             }
+
+            UiMsg.Alert(this, "Привязка не удалась:\n" + (pair.Message ?? pair.Raw), "Платформа CPQ · CAD");
+            return;
         }
-        catch
+        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException)
         {
             /* API недоступен — ниже локальный токен, только для сценария без регулярной связи */
+        }
+        catch (Exception ex)
+        {
+            UiMsg.Alert(this, ex.Message, "Платформа CPQ · CAD");
+            return;
         }
         finally
         {
@@ -576,6 +584,6 @@ public sealed class SettingsForm : Form
         {
             FileName = candidates,
             UseShellExecute = true,
-        });
+        })?.Dispose();
     }
 }

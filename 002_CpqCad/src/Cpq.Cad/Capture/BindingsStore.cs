@@ -63,9 +63,9 @@ public static class BindingsStore
         {
             ProjectIndexDb.UpsertBindingsJson(map.ProjectId, json, setAsActive: true);
         }
-        catch
+        catch (InvalidOperationException)
         {
-            /* ignore */
+            /* БД проекта не открыта — только файл */
         }
     }
 
@@ -73,5 +73,13 @@ public static class BindingsStore
     {
         string path = PathFor(projectId);
         if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
+        try
+        {
+            ProjectIndexDb.UpsertBindingsJson(projectId, "", setAsActive: false);
+        }
+        catch (InvalidOperationException)
+        {
+            /* БД проекта не открыта — только файл */
+        }
     }
 }

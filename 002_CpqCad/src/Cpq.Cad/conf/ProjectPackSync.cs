@@ -103,7 +103,7 @@ public static class ProjectPackSync
                 if (lib != null)
                 {
                     lib.ProjectId = projectId;
-                    File.WriteAllText(CaptureStore.LibraryPathFor(projectId), json);
+                    File.WriteAllText(CaptureStore.LibraryPathFor(projectId), System.Text.Json.JsonSerializer.Serialize(lib, Core.Archive.CpqJson.Options));
                     var primary = CaptureStore.FindByMasterPath(lib, lib.PrimaryMasterPath)
                                   ?? lib.Models?.FirstOrDefault();
                     if (primary != null)

@@ -197,7 +197,9 @@ public sealed class CadAxisClient : IDisposable
         if (root.TryGetProperty("job", out var j) && j.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined))
         {
             var scope = "full";
-            if (j.TryGetProperty("scope", out var sc) && sc.TryGetProperty("type", out var st) && st.ValueKind == JsonValueKind.String)
+            if (j.TryGetProperty("scope", out var sc) && sc.ValueKind == JsonValueKind.String)
+                scope = sc.GetString() ?? "full";
+            else if (sc.ValueKind == JsonValueKind.Object && sc.TryGetProperty("type", out var st) && st.ValueKind == JsonValueKind.String)
                 scope = st.GetString() ?? "full";
             job = new JobClient.JobInfo
             {
