@@ -101,6 +101,44 @@ public sealed class TFlexTests : TempProfileTests
     }
 
     [Fact]
+    public void QueueJob_ThatFailsIsMarkedDoneWithItsErrorAndTheQueueMovesOn()
+    {
+        DesktopSession.OpenLocalProject(Path.Combine(Tmp, "projects", "p1"), "org1", "p1", "P1");
+        File.WriteAllText(Path.Combine(Tmp, "bad.capture.json"), "{ not a capture");
+        ApplyJobIO.WritePending(new ApplyJobDocument { JobId = "job_1", ProjectId = "p1", CapturePath = Path.Combine(Tmp, "missing.capture.json") });
+        ApplyJobIO.WritePending(new ApplyJobDocument { JobId = "job_2", ProjectId = "p1", CapturePath = Path.Combine(Tmp, "bad.capture.json") });
+
+        var rounds = new[] { TFlexApplyCommands.ProcessPendingJobsSilent(), TFlexApplyCommands.ProcessPendingJobsSilent(), TFlexApplyCommands.ProcessPendingJobsSilent() };
+
+        Assert.Equal(new[] { 1, 1, 0 }, rounds);
+        Assert.Empty(Directory.GetFiles(ApplyJobIO.PendingDir));
+        Assert.Contains("Нет Capture", File.ReadAllText(Path.Combine(ApplyJobIO.DoneDir, "job_1.apply.json.result.txt")));
+        Assert.Contains("Не удалось разобрать Capture", File.ReadAllText(Path.Combine(ApplyJobIO.DoneDir, "job_2.apply.json.result.txt")));
+    }
+
+    [Fact]
+    public void SetParameter_OnAFragment_IsSavedWithTheDocumentAndClosedAfterwards()
+    {
+        var support = Path.Combine(Tmp, "support.grb");
+        File.WriteAllText(support, """{"variables":[{"name":"depth","expression":"30"},{"name":"length","expression":"200"}]}""");
+        global::TFlex.Model.Document fragment;
+        using (var apply = new TFlexCadApply())
+        {
+            Assert.True(apply.TryOpen(_model, out var err), err);
+            Assert.True(apply.TrySetParameter(_model, "depth", "50", false, out err, "Опора"), err);
+            Assert.True(apply.TrySetParameter(_model, "length", "250", false, out err, "Опора"), err);
+            fragment = global::TFlex.Application.OpenDocument(support);
+            Assert.True(apply.TrySave(_model, out err), err);
+        }
+
+        var vars = JsonNode.Parse(File.ReadAllText(support))!["variables"]!.AsArray();
+        Assert.Equal(new[] { "50", "250" }, vars.Select(v => (string)v!["expression"]!));
+        var reopened = global::TFlex.Application.OpenDocument(support);
+        reopened.Close();
+        Assert.NotSame(fragment, reopened);
+    }
+
+    [Fact]
     public void TaskHost_FailsHonestlyWhereTFlexHasNoSupport()
     {
         var ctx = new TaskRunContext { CadApply = new TFlexCadApply(), WorkingCopyPath = _model };

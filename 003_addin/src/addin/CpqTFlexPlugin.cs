@@ -66,6 +66,11 @@ public sealed class CpqTFlexPlugin : Plugin
             MessageBox.Show("Нет активного документа.", Title);
             return;
         }
+        if (string.IsNullOrWhiteSpace(doc.FileName))
+        {
+            MessageBox.Show("Сохраните документ на диск перед экспортом.", Title);
+            return;
+        }
         var name = Path.GetFileNameWithoutExtension(doc.FileName);
         var options = new ExportOptions
         {
@@ -75,8 +80,16 @@ public sealed class CpqTFlexPlugin : Plugin
         using var progressForm = new ExportProgressForm();
         progressForm.Show();
         var result = new ExportPipeline(new TFlexCadAdapter(doc), GltfJsxLocator.CreateRunner(ToolPaths.InstallRoot),
-            ToolPaths.LoadPreviewAsset).Run(options, new Progress<ExportProgress>(progressForm.Apply));
+            ToolPaths.LoadPreviewAsset).Run(options, new FormProgress(progressForm));
         progressForm.Close();
         MessageBox.Show(result.Success ? "Экспорт завершён:\n" + result.ArchivePath : result.ErrorSummary ?? "Ошибка экспорта", Title);
+    }
+
+    /// <summary>Ход экспорта сразу в окно: конвейер идёт в потоке UI, и Progress отложил бы сообщения до закрытия окна.</summary>
+    private sealed class FormProgress : IProgress<ExportProgress>
+    {
+        private readonly ExportProgressForm _form;
+        public FormProgress(ExportProgressForm form) => _form = form;
+        public void Report(ExportProgress value) => _form.Apply(value);
     }
 }

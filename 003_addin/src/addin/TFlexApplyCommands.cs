@@ -316,7 +316,10 @@ public static class TFlexApplyCommands
             if (string.IsNullOrWhiteSpace(job.CapturePath) || !File.Exists(job.CapturePath))
             {
                 var m0 = "Нет Capture: " + job.CapturePath;
-                ApplyJobIO.WriteLastResult(m0);
+                if (moveToDone)
+                    ApplyJobIO.MarkDone(path, m0);
+                else
+                    ApplyJobIO.WriteLastResult(m0);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(m0, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -327,7 +330,10 @@ public static class TFlexApplyCommands
             if (capture == null)
             {
                 var m0 = "Не удалось разобрать Capture";
-                ApplyJobIO.WriteLastResult(m0);
+                if (moveToDone)
+                    ApplyJobIO.MarkDone(path, m0);
+                else
+                    ApplyJobIO.WriteLastResult(m0);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(m0, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -343,7 +349,10 @@ public static class TFlexApplyCommands
             if (!plan.Ok)
             {
                 var m1 = "План: " + plan.Error;
-                ApplyJobIO.WriteLastResult(m1);
+                if (moveToDone)
+                    ApplyJobIO.MarkDone(path, m1);
+                else
+                    ApplyJobIO.WriteLastResult(m1);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(m1, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -354,7 +363,10 @@ public static class TFlexApplyCommands
             var taskMap = LoadTasks(job);
             if (!ApplyCadPreflight.Allow(capture, bindings, out var preflightErr))
             {
-                ApplyJobIO.WriteLastResult(preflightErr);
+                if (moveToDone)
+                    ApplyJobIO.MarkDone(path, preflightErr);
+                else
+                    ApplyJobIO.WriteLastResult(preflightErr);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(preflightErr, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -389,7 +401,10 @@ public static class TFlexApplyCommands
         catch (Exception ex)
         {
             var msg = "Ошибка: " + ex.Message;
-            ApplyJobIO.WriteLastResult(msg);
+            if (moveToDone && File.Exists(path))
+                ApplyJobIO.MarkDone(path, msg);
+            else
+                ApplyJobIO.WriteLastResult(msg);
             if (!silent)
                 System.Windows.Forms.MessageBox.Show(msg, Title,
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -436,9 +451,9 @@ public static class TFlexApplyCommands
                     File.ReadAllText(job.TasksPath),
                     new System.Text.Json.JsonSerializerOptions { PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase });
             }
-            catch
+            catch (Exception ex)
             {
-                return null;
+                throw new InvalidDataException("Задачи генерации " + job.TasksPath + ": " + ex.Message, ex);
             }
         }
 

@@ -56,12 +56,13 @@ public sealed class TFlexCadApply : ICadApply, IDisposable
         if (!string.IsNullOrWhiteSpace(fragmentName))
         {
             var frag = Document3D.GetFragments3D(doc).FirstOrDefault(f => string.Equals(f.Name, fragmentName, StringComparison.OrdinalIgnoreCase));
-            doc = frag?.FilePath == null ? null : TfApp.OpenDocument(frag.FilePath);
+            doc = frag?.FilePath == null ? null : _open.TryGetValue(frag.FilePath, out var fragDoc) ? fragDoc : TfApp.OpenDocument(frag.FilePath);
             if (doc == null)
             {
                 error = "fragment not found: " + fragmentName;
                 return false;
             }
+            _open[frag!.FilePath] = doc; // сохраняется вместе с рабочей копией (TrySave), закрывается в Dispose
         }
         var variable = doc.FindVariable(parameterName);
         if (variable == null)
@@ -91,7 +92,7 @@ public sealed class TFlexCadApply : ICadApply, IDisposable
     }
 
     public bool TrySave(string workingCopyPath, out string? error) =>
-        TryGet(workingCopyPath, out var doc, out error) && (doc.Save() || Fail("Save returned false", out error));
+        TryGet(workingCopyPath, out var doc, out error) && SaveFragments(doc, out error) && (doc.Save() || Fail("Save returned false", out error));
 
     public bool TrySetConfiguration(string workingCopyPath, string configurationName, out string? error) =>
         Fail("configurations are not supported on T-FLEX: " + configurationName, out error);
@@ -128,6 +129,16 @@ public sealed class TFlexCadApply : ICadApply, IDisposable
             return true;
         error = "document not open: " + workingCopyPath;
         return false;
+    }
+
+    /// <summary>Фрагменты рабочей копии, открытые для записи переменных (TrySetParameter).</summary>
+    private bool SaveFragments(Document doc, out string? error)
+    {
+        error = null;
+        foreach (var frag in Document3D.GetFragments3D(doc))
+            if (frag.FilePath != null && _open.TryGetValue(frag.FilePath, out var fragDoc) && !fragDoc.Save())
+                return Fail("Save returned false: " + frag.FilePath, out error);
+        return true;
     }
 
     private static bool Fail(string message, out string? error)

@@ -81,7 +81,8 @@ namespace Cpq.TFlex.Addin
                         var produced = Directory.GetFiles(tempDir)
                             .Select(p => new FileInfo(p))
                             .Where(fi => fi.Length > 32)
-                            .OrderByDescending(fi => fi.Length)
+                            .OrderByDescending(fi => string.Equals(fi.FullName, outPath, StringComparison.OrdinalIgnoreCase))
+                            .ThenByDescending(fi => fi.Length)
                             .FirstOrDefault();
                         if (produced == null)
                         {
