@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Cpq.Core.Archive;
 using Cpq.Core.Capture;
 using Cpq.Core.Generate;
+using Cpq.Core.Pipeline;
 using Cpq.Core.GenerationTasks;
 using Cpq.Kompas.Addin;
 using Kompas.StandIn;
@@ -78,6 +79,30 @@ public sealed class KompasTests : IDisposable
             .SelectMany(m => m.GetProperty("primitives").EnumerateArray())
             .Sum(p => json.RootElement.GetProperty("accessors")[p.GetProperty("attributes").GetProperty("POSITION").GetInt32()].GetProperty("count").GetInt32());
         Assert.Equal(5 * 12 * 3, vertices); // 3 boxes of the body, 2 shelves
+    }
+
+    [Fact]
+    public void ExportProgressWindowShowsThePipelineStagesWhileItIsOpen()
+    {
+        using (var rk = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\PlatformaCPQ\CadDesktop\ExportSettings"))
+        {
+            rk.SetValue("LastDir", _dir);
+            rk.SetValue("OpenViewer", 0);
+        }
+        var stages = new List<string>();
+        using var watch = new System.Windows.Forms.Timer { Interval = 1 }; // ticks in the DoEvents right after the window is shown
+        watch.Tick += (_, _) =>
+        {
+            var form = Application.OpenForms.OfType<ExportProgressForm>().FirstOrDefault();
+            if (form == null || stages.Count > 0)
+                return;
+            stages.Add(Find<Label>(form).First().Text);
+            form.FormClosing += (_, _) => stages.Add(Find<Label>(form).First().Text);
+        };
+        watch.Start();
+        RunAnswering(1, f => f.GetType().Name == "ExportSettingsForm", f => f.AcceptButton.PerformClick());
+
+        Assert.Equal(new[] { "Старт экспорта", "Готово" }, stages);
     }
 
     [Fact]
@@ -153,6 +178,20 @@ public sealed class KompasTests : IDisposable
 
         Assert.StartsWith("Применение выполнено", result);
         Assert.Equal(720, Variable(WorkingCopy(".a3d"), "Height"));
+    }
+
+    [Fact]
+    public void QueuedJobWithoutCaptureIsMarkedDoneAndTheNextJobRuns()
+    {
+        var broken = ApplyJobIO.WritePending(new ApplyJobDocument
+        {
+            JobId = "a_" + Guid.NewGuid().ToString("N"), ProjectId = ProjectId, CapturePath = Path.Combine(_dir, "нет.json"),
+        });
+        var result = RunJob(CaptureRoot(), null, new Dictionary<string, string>(), null);
+
+        Assert.StartsWith("Применение выполнено", result);
+        Assert.False(File.Exists(broken));
+        Assert.StartsWith("Нет Capture", File.ReadAllText(Path.Combine(ApplyJobIO.DoneDir, Path.GetFileName(broken) + ".result.txt")));
     }
 
     [Fact]

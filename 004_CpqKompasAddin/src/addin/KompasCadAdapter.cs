@@ -149,6 +149,8 @@ namespace Cpq.Kompas.Addin
                         warning += "; " + apiWarn;
                         return null;
                     }
+
+                    warning = null;
                 }
 
                 var geom = StlReader.Read(File.ReadAllBytes(stl));

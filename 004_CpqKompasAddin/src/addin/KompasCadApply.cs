@@ -33,16 +33,16 @@ namespace Cpq.Kompas.Addin
                     Directory.CreateDirectory(dir);
                 }
 
-                if (File.Exists(workingCopyPath))
-                {
-                    File.Delete(workingCopyPath);
-                }
-
                 var activeDoc = KompasHost.ActiveDocument;
                 if (activeDoc != null && SamePath(KompasHost.PathOf(activeDoc), masterPath) && IsChanged(activeDoc))
                 {
                     error = "master is open with unsaved changes — save it in КОМПАС-3D first";
                     return false;
+                }
+
+                if (File.Exists(workingCopyPath))
+                {
+                    File.Delete(workingCopyPath);
                 }
 
                 File.Copy(masterPath, workingCopyPath, overwrite: true);
@@ -301,8 +301,11 @@ namespace Cpq.Kompas.Addin
                 }
 
                 var markings = KompasModel.EmbodimentMarkings(top);
-                var idx = markings.FindIndex(m => string.Equals(m, name, StringComparison.OrdinalIgnoreCase)
-                                                 || m.EndsWith(name, StringComparison.OrdinalIgnoreCase));
+                var idx = markings.FindIndex(m => string.Equals(m, name, StringComparison.OrdinalIgnoreCase));
+                if (idx < 0)
+                {
+                    idx = markings.FindIndex(m => m.EndsWith(name, StringComparison.OrdinalIgnoreCase));
+                }
                 if (idx < 0 && int.TryParse(name, NumberStyles.Integer, CultureInfo.InvariantCulture, out var index)
                     && index >= 0 && index < markings.Count)
                 {

@@ -58,7 +58,7 @@ namespace Cpq.Kompas.Addin
             foreach (var kv in task.Properties.Where(p =>
                 p.Key.StartsWith("Dim.", StringComparison.OrdinalIgnoreCase)
                 || p.Key.StartsWith("dim.", StringComparison.OrdinalIgnoreCase)))
-                map[kv.Key.Substring(4)] = ResolveProp(kv.Value, ctx);
+                map[kv.Key.Substring(4)] = kv.Value;
 
             if (map.Count == 0)
                 return Fail("DriveMultipleDimensions: no dimensions in properties");

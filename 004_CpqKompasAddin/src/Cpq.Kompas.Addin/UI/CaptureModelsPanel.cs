@@ -85,30 +85,42 @@ namespace Cpq.Kompas.Addin
 
                 _suppressChecks = true;
                 _tree.BeginUpdate();
-                _tree.Nodes.Clear();
-                if (_activeGraph != null)
+                try
                 {
-                    var root = _tree.Nodes.Add(_activeRoot?.Name ?? _activeGraph.Master?.Name);
-                    root.Tag = _activeRoot;
-                    root.Checked = _activeRoot?.Captured ?? false;
-                    foreach (var n in _activeGraph.Nodes.Where(n => !string.IsNullOrEmpty(n.ParentId)))
+                    _tree.Nodes.Clear();
+                    if (_activeGraph != null)
                     {
-                        var item = root.Nodes.Add(n.Name + (n.InstanceIndex.HasValue ? " [" + n.InstanceIndex + "]" : "") + " · " + n.Kind);
-                        item.Tag = n;
-                        item.Checked = n.Captured;
+                        var root = _tree.Nodes.Add(_activeRoot?.Name ?? _activeGraph.Master?.Name);
+                        root.Tag = _activeRoot;
+                        root.Checked = _activeRoot?.Captured ?? false;
+                        foreach (var n in _activeGraph.Nodes.Where(n => !string.IsNullOrEmpty(n.ParentId)))
+                        {
+                            var item = root.Nodes.Add(n.Name + (n.InstanceIndex.HasValue ? " [" + n.InstanceIndex + "]" : "") + " · " + n.Kind);
+                            item.Tag = n;
+                            item.Checked = n.Captured;
+                        }
+                        root.Expand();
                     }
-                    root.Expand();
                 }
-                _tree.EndUpdate();
+                finally
+                {
+                    _tree.EndUpdate();
+                }
 
                 _variables.BeginUpdate();
-                _variables.Items.Clear();
-                if (_activeRoot != null)
+                try
                 {
-                    foreach (var item in KompasParameterCatalog.Dimensions(doc))
-                        _variables.Items.Add(new ItemView(item), CaptureStore.IsParameterCaptured(_activeRoot, item.Id, item.CadType));
+                    _variables.Items.Clear();
+                    if (_activeRoot != null)
+                    {
+                        foreach (var item in KompasParameterCatalog.Dimensions(doc))
+                            _variables.Items.Add(new ItemView(item), CaptureStore.IsParameterCaptured(_activeRoot, item.Id, item.CadType));
+                    }
                 }
-                _variables.EndUpdate();
+                finally
+                {
+                    _variables.EndUpdate();
+                }
                 _suppressChecks = false;
 
                 _status.Text = _activeGraph == null
