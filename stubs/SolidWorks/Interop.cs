@@ -18,6 +18,7 @@ namespace SolidWorks.Interop.swconst
     public enum swDocumentTypes_e { swDocNONE = 0, swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
     [Flags] public enum swCommandItemType_e { swMenuItem = 1, swToolbarItem = 2 }
     public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentFullyResolved = 2 }
+    public enum swSuppressionError_e { swSuppressionBadComponent = 0, swSuppressionBadState = 1, swSuppressionChangeOk = 2, swSuppressionChangeFailed = 3 }
     public enum swBodyType_e { swSolidBody = 0 }
     public enum swSaveAsVersion_e { swSaveAsCurrentVersion = 0 }
     [Flags] public enum swSaveAsOptions_e { swSaveAsOptions_Silent = 1, swSaveAsOptions_Copy = 2 }

@@ -3,8 +3,9 @@
 // custom properties, equations, configurations, mates, drawing sheets with views), kept in a JSON file
 // under the SolidWorks extension (.sldprt / .sldasm / .slddrw), opened by SwApp.OpenDoc6 and written
 // back by Save3 / Extension.SaveAs. Lengths: dimensions in mm, geometry and transforms in metres.
-// A component transform is 12 numbers, row by row [r00 r01 r02 tx; r10 r11 r12 ty; r20 r21 r22 tz],
-// the layout SolidWorksCadAdapter reads.
+// A component transform is 12 numbers, row by row [r00 r01 r02 tx; r10 r11 r12 ty; r20 r21 r22 tz];
+// GetTotalTransform / Transform2 hand it out as SolidWorks' MathTransform.ArrayData does: 16 numbers,
+// the rotation's X, Y, Z axes (r00 r10 r20, r01 r11 r21, r02 r12 r22), translation, scale 1, three unused.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -343,7 +344,8 @@ namespace SolidWorks.StandIn
         }
 
         public object GetSheetNames() => Sheets.Select(s => s.Name).ToArray();
-        public object GetViews() => Sheets.Select(s => (object)s.GetViews()).ToArray();
+        /// <summary>As in SolidWorks: one array per sheet, the sheet's own view first, then its drawing views.</summary>
+        public object GetViews() => Sheets.Select(s => (object)new object[] { new SwView { Name = s.Name } }.Concat((object[])s.GetViews()).ToArray()).ToArray();
         public Sheet IGetCurrentSheet() => Sheets.ElementAtOrDefault(CurrentSheet);
 
         public bool ActivateView(string ViewName)
@@ -526,14 +528,26 @@ namespace SolidWorks.StandIn
 
         public int GetSuppression() => Suppressed ? (int)swComponentSuppressionState_e.swComponentSuppressed : (int)swComponentSuppressionState_e.swComponentFullyResolved;
 
+        /// <summary>As in SolidWorks: swSuppressionChangeOk, or swSuppressionChangeFailed when a component whose file is missing is to be resolved.</summary>
         public int SetSuppression2(int State)
         {
+            if (State != (int)swComponentSuppressionState_e.swComponentSuppressed && Owner.Reference(FullPath) == null)
+                return (int)swSuppressionError_e.swSuppressionChangeFailed;
             Suppressed = State == (int)swComponentSuppressionState_e.swComponentSuppressed;
-            return State;
+            return (int)swSuppressionError_e.swSuppressionChangeOk;
         }
 
-        public MathTransform GetTotalTransform(bool BRelativeToRoot) => new SwTransform { ArrayData = Transform.ToArray() };
-        MathTransform IComponent2.Transform2 { get => GetTotalTransform(true); set => Transform = (double[])value.ArrayData; }
+        public MathTransform GetTotalTransform(bool BRelativeToRoot)
+        {
+            var m = Transform;
+            return new SwTransform { ArrayData = new[] { m[0], m[4], m[8], m[1], m[5], m[9], m[2], m[6], m[10], m[3], m[7], m[11], 1.0, 0, 0, 0 } };
+        }
+
+        MathTransform IComponent2.Transform2
+        {
+            get => GetTotalTransform(true);
+            set { var a = (double[])value.ArrayData; Transform = new[] { a[0], a[3], a[6], a[9], a[1], a[4], a[7], a[10], a[2], a[5], a[8], a[11] }; }
+        }
         public object GetModelDoc2() => Owner.Reference(FullPath);
         public object GetModelDoc() => GetModelDoc2();
         public string GetPathName() => FullPath;

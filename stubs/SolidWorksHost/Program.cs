@@ -43,7 +43,9 @@ namespace SolidWorksHost
                 var type = addinAssembly.GetTypes().FirstOrDefault(t => t.IsClass && string.Equals("{" + t.GUID + "}", clsid, StringComparison.OrdinalIgnoreCase));
                 if (type == null) continue;
                 Addin = (ISwAddin)Activator.CreateInstance(type);
-                return Addin.ConnectToSW(App, Cookie);
+                var connected = Addin.ConnectToSW(App, Cookie);
+                Pump();
+                return connected;
             }
             return false;
         }

@@ -376,4 +376,112 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Contains("facet normal", File.ReadAllText(Path.ChangeExtension(path, ".stl")));
         Assert.Equal("plate.sldprt", (string)Json(Model("frame.sldasm"))["components"]![1]!["path"]!); // the master is untouched
     }
+
+    [Fact]
+    public void QueueJob_AFailedJobLeavesTheQueueSoTheNextOneRuns()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        var bad = ApplyJobIO.WritePending(new ApplyJobDocument { JobId = "job_0", ProjectId = "p1", CapturePath = Path.Combine(_tmp, "missing.json") });
+        var good = WriteJob("bracket.sldprt", new List<CadParameter> { new() { Id = "len", Name = "D1@Sketch1", CadType = "dimension" } },
+            new Dictionary<string, string> { ["ui:len"] = "150" });
+
+        Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
+        Assert.False(File.Exists(bad));
+        Assert.Contains("Нет Capture", File.ReadAllText(Path.Combine(ApplyJobIO.DoneDir, "job_0.apply.json.result.txt")));
+        Assert.Equal(1, SolidWorksApplyCommands.ProcessPendingJobsSilent());
+        Assert.False(File.Exists(good));
+        Assert.Equal(150, Dimension(Json(NewestWorkingCopy("bracket.sldprt")), "Sketch1", "D1"));
+    }
+
+    [Fact]
+    public void Export_PlacesTurnedAndOffsetComponents()
+    {
+        var outDir = Directory.CreateDirectory(Path.Combine(_tmp, "out")).FullName;
+        // bracket (0, 0, 0)…(0.12, 0.04, 0.04) turned 90° about Z and moved 0.5 along X
+        File.WriteAllText(Model("turned.sldasm"), """{ "type": "assembly", "components": [ { "name": "bracket-1", "path": "bracket.sldprt", "transform": [ 0, -1, 0, 0.5, 1, 0, 0, 0, 0, 0, 1, 0 ] } ] }""");
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("turned.sldasm"));
+
+        Run("OnExport", form =>
+        {
+            if (form.Text != "Экспорт") return CloseMessage(form);
+            Find<TextBox>(form)!.Text = Path.Combine(outDir, "turned.cpq");
+            Find<CheckBox>(form, c => c.Text.StartsWith("Открыть в Viewer"))!.Checked = false;
+            Find<ComboBox>(form)!.SelectedIndex = 0; // «Z вверх»
+            form.AcceptButton.PerformClick();
+            return true;
+        });
+
+        var package = Cpq.Core.Archive.CpqPackage.Open(Path.Combine(outDir, "turned.cpq"));
+        Assert.Equal(new[] { 0.46, 0, 0, 0.5, 0.12, 0.04 }, PipelineTests.GlbBounds(package.GlbBytes!));
+    }
+
+    [Fact]
+    public void Commands_RunOnTheMessagePumpAfterTheCallbackReturns()
+    {
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        var returned = false;
+        var shownAfterReturn = new List<bool>();
+        using var timer = new Timer { Interval = 150 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+            {
+                shownAfterReturn.Add(returned);
+                form.Close();
+            }
+        };
+        timer.Start();
+        Assert.True(_host.App.RunCommand("OnApplyFile"));
+        returned = true;
+        SwHostSession.Pump(30);
+        timer.Stop();
+        Assert.Equal(new[] { true }, shownAfterReturn);
+    }
+
+    [Fact]
+    public void CadApply_DrivesAComponentsDimension_ReportsAFailedSuppression()
+    {
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        File.Delete(Model("plate.sldprt"));
+        var work = Model("work.sldasm");
+        using var apply = new SolidWorksCadApply();
+        Assert.True(apply.TryClone(Model("frame.sldasm"), work, out _));
+        Assert.True(apply.TryOpen(work, out _));
+
+        Assert.True(apply.TrySetParameter(work, "D1@Sketch1", "150", false, out _, "bracket-2"));
+        var asm = (global::SolidWorks.Interop.sldworks.AssemblyDoc)_host.App.GetOpenDocument(work);
+        var bracket = ((object[])asm.GetComponents(false)).Cast<global::SolidWorks.Interop.sldworks.Component2>().First(c => c.Name2 == "bracket-2");
+        var part = (global::SolidWorks.Interop.sldworks.ModelDoc2)bracket.GetModelDoc2();
+        Assert.Equal(0.15, ((global::SolidWorks.Interop.sldworks.Dimension)part.Parameter("D1@Sketch1")).SystemValue, 6);
+
+        Assert.True(apply.TrySetSuppress(work, "plate-1", true, out _));
+        Assert.False(apply.TrySetSuppress(work, "plate-1", false, out var error)); // plate.sldprt is gone: it can't be resolved
+        Assert.Contains("plate-1", error);
+    }
+
+    [Fact]
+    public void CapturePanel_RefreshKeepsExpandedBranchesAndFreesOldButtons()
+    {
+        OpenProject();
+        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
+        _host.Open(Model("frame.sldasm"));
+        Run("OnCapture", CloseMessage);
+        var panel = Find<CaptureModelsPanel>(_host.App.TaskPanes.Single().Window)!;
+        var link = Find<LinkLabel>(panel, l => l.Text.StartsWith("Захватить активную модель"))!;
+        typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+
+        static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
+        var tree = Find<TreeView>(panel)!;
+        All(tree.Nodes).First(n => n.Text.StartsWith("brackets-1")).Expand();
+        var nav = Find<Button>(panel, b => b.Text == "Размеры")!;
+
+        panel.RefreshState();
+
+        Assert.True(All(tree.Nodes).First(n => n.Text.StartsWith("brackets-1")).IsExpanded);
+        Assert.True(nav.IsDisposed);
+        Assert.NotNull(Find<Button>(panel, b => b.Text == "Размеры"));
+    }
 }

@@ -351,7 +351,7 @@ namespace Cpq.SolidWorks.Addin
                 if (job == null)
                 {
                     var bad = "Повреждённый файл задания: " + path;
-                    ApplyJobIO.WriteLastResult(bad);
+                    Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -362,7 +362,7 @@ namespace Cpq.SolidWorks.Addin
                 if (string.IsNullOrWhiteSpace(job.CapturePath) || !File.Exists(job.CapturePath))
                 {
                     var bad = "Нет Capture: " + job.CapturePath;
-                    ApplyJobIO.WriteLastResult(bad);
+                    Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -374,7 +374,7 @@ namespace Cpq.SolidWorks.Addin
                 if (graph == null)
                 {
                     var bad = "Не удалось разобрать Capture";
-                    ApplyJobIO.WriteLastResult(bad);
+                    Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -393,7 +393,7 @@ namespace Cpq.SolidWorks.Addin
                 if (!plan.Ok)
                 {
                     var bad = "План: " + plan.Error;
-                    ApplyJobIO.WriteLastResult(bad);
+                    Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -406,7 +406,7 @@ namespace Cpq.SolidWorks.Addin
                     var tasks = LoadTasks(job);
                     if (!ApplyCadPreflight.Allow(graph, bindings, out var preflightMessage))
                     {
-                        ApplyJobIO.WriteLastResult(preflightMessage);
+                        Finish(path, moveToDone, preflightMessage);
                         if (!silent)
                         {
                             MessageBox.Show(preflightMessage, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -448,12 +448,25 @@ namespace Cpq.SolidWorks.Addin
             catch (Exception ex)
             {
                 var bad = "Ошибка: " + ex.Message;
-                ApplyJobIO.WriteLastResult(bad);
+                Finish(path, moveToDone, bad);
                 if (!silent)
                 {
                     MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 return bad;
+            }
+        }
+
+        /// <summary>Итог задания: из очереди — в выполненные (и при ошибке, чтобы не блокировать следующие), иначе только lastResult.</summary>
+        private static void Finish(string path, bool moveToDone, string note)
+        {
+            if (moveToDone)
+            {
+                ApplyJobIO.MarkDone(path, note);
+            }
+            else
+            {
+                ApplyJobIO.WriteLastResult(note);
             }
         }
 
@@ -507,9 +520,9 @@ namespace Cpq.SolidWorks.Addin
                         PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase
                     });
             }
-            catch
+            catch (Exception ex)
             {
-                return null;
+                throw new InvalidDataException("Файл задач " + job.TasksPath + ": " + ex.Message, ex);
             }
         }
 

@@ -337,7 +337,7 @@ namespace Cpq.SolidWorks.Addin
                     return null;
                 }
 
-                if (!(xformObj.ArrayData is double[] xform) || xform.Length < 12)
+                if (!(xformObj.ArrayData is double[] xform) || xform.Length < 13)
                 {
                     return null;
                 }
@@ -488,9 +488,10 @@ namespace Cpq.SolidWorks.Addin
             var px = x;
             var py = y;
             var pz = z;
-            x = (float)(m[0] * px + m[1] * py + m[2] * pz + m[3]);
-            y = (float)(m[4] * px + m[5] * py + m[6] * pz + m[7]);
-            z = (float)(m[8] * px + m[9] * py + m[10] * pz + m[11]);
+            // MathTransform.ArrayData: поворот 0–8 (оси X, Y, Z по строкам), перенос 9–11, масштаб 12.
+            x = (float)((m[0] * px + m[3] * py + m[6] * pz) * m[12] + m[9]);
+            y = (float)((m[1] * px + m[4] * py + m[7] * pz) * m[12] + m[10]);
+            z = (float)((m[2] * px + m[5] * py + m[8] * pz) * m[12] + m[11]);
         }
 
         private static void TransformNormal(double[] m, ref float nx, ref float ny, ref float nz)
@@ -498,9 +499,9 @@ namespace Cpq.SolidWorks.Addin
             var x = nx;
             var y = ny;
             var z = nz;
-            nx = (float)(m[0] * x + m[1] * y + m[2] * z);
-            ny = (float)(m[4] * x + m[5] * y + m[6] * z);
-            nz = (float)(m[8] * x + m[9] * y + m[10] * z);
+            nx = (float)(m[0] * x + m[3] * y + m[6] * z);
+            ny = (float)(m[1] * x + m[4] * y + m[7] * z);
+            nz = (float)(m[2] * x + m[5] * y + m[8] * z);
             var len = Math.Sqrt(nx * nx + ny * ny + nz * nz);
             if (len > 1e-12)
             {

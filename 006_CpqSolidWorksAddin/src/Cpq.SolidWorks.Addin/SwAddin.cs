@@ -508,6 +508,10 @@ namespace Cpq.SolidWorks.Addin
                 return;
             }
 
+            // Прежние панель и хост (вид не создан или хост закрыт) — освободить перед новыми.
+            try { _taskPane?.DeleteView(); } catch { /* ignore */ }
+            _taskPane = null;
+            _taskPaneHost?.Dispose();
             _taskPaneHost = new TaskPaneHostControl();
             _taskPaneHost.SetBuildStamp(BuildStamp);
             if (!_taskPaneHost.IsHandleCreated)
@@ -636,7 +640,7 @@ namespace Cpq.SolidWorks.Addin
                 FileName = viewerExe,
                 Arguments = args,
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
 
         [ComRegisterFunction]

@@ -18,7 +18,7 @@ namespace Cpq.SolidWorks.Addin
             try
             {
                 var pump = EnsurePump();
-                if (pump.IsHandleCreated && pump.InvokeRequired)
+                if (pump.IsHandleCreated)
                 {
                     pump.BeginInvoke(new Action(delegate()
                     {

@@ -275,7 +275,7 @@ namespace Cpq.SolidWorks.Addin
                         }
                         continue;
                     }
-                    foreach (var v in viewsOnSheet)
+                    foreach (var v in viewsOnSheet.Skip(1)) // первый элемент — вид самого листа
                     {
                         if (!(v is View view)) continue;
                         index++;

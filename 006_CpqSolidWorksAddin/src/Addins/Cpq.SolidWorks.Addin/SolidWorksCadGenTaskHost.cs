@@ -123,7 +123,7 @@ public sealed class SolidWorksCadGenTaskHost : ICadGenTaskHost
             if (!exists)
             {
                 object? added = doc.AddConfiguration3(name, "", "", 128);
-                if (added == null)
+                if (added is null or false)
                     added = doc.ConfigurationManager?.AddConfiguration2(name, "", "", 0, "", "", true);
                 if (added == null)
                     return Fail("CreateConfiguration: AddConfiguration failed for " + name);
@@ -369,7 +369,8 @@ public sealed class SolidWorksCadGenTaskHost : ICadGenTaskHost
     private static string ExtForFormat(string format) => format switch
     {
         "iges" or "igs" => ".igs",
-        "x_t" or "x_b" or "parasolid" => ".x_t",
+        "x_t" or "parasolid" => ".x_t",
+        "x_b" => ".x_b",
         "stl" => ".stl",
         "step" or "stp" => ".step",
         _ => "." + format,

@@ -169,17 +169,13 @@ public sealed class SolidWorksCadApply : ICadApply, IDisposable
                   || n.EndsWith("/" + componentName, StringComparison.OrdinalIgnoreCase)))
                 continue;
 
-            // Component custom property
+            // Component custom property (existing one; a new text property only when no dimension/equation matches)
+            CustomPropertyManager? cpm = null;
             try
             {
-                var cpm = c.CustomPropertyManager[""] as CustomPropertyManager;
-                if (cpm != null)
-                {
-                    var set = cpm.Set(parameterName, value ?? "");
-                    if (set == 0 || cpm.Add3(parameterName, (int)swCustomInfoType_e.swCustomInfoText, value ?? "",
-                            (int)swCustomPropertyAddOption_e.swCustomPropertyDeleteAndAdd) == 0)
-                        return true;
-                }
+                cpm = c.CustomPropertyManager[""] as CustomPropertyManager;
+                if (cpm != null && cpm.Set(parameterName, value ?? "") == 0)
+                    return true;
             }
             catch { /* continue */ }
 
@@ -189,6 +185,14 @@ public sealed class SolidWorksCadApply : ICadApply, IDisposable
                 if (TrySetDimension(child, parameterName, value ?? "", out error)) return true;
                 if (TrySetEquation(child, parameterName, value ?? "", isText, out error)) return true;
             }
+
+            try
+            {
+                if (cpm != null && cpm.Add3(parameterName, (int)swCustomInfoType_e.swCustomInfoText, value ?? "",
+                        (int)swCustomPropertyAddOption_e.swCustomPropertyDeleteAndAdd) == 0)
+                    return true;
+            }
+            catch { /* continue */ }
         }
         error = $"component parameter not found: {componentName}.{parameterName}";
         return false;
@@ -215,7 +219,14 @@ public sealed class SolidWorksCadApply : ICadApply, IDisposable
             }
 
             try { dim.SetUserValueIn2(doc, num, (int)swSetValueInConfiguration_e.swSetValue_InThisConfiguration); return true; }
-            catch { dim.SystemValue = num; return true; }
+            catch
+            {
+                // SystemValue — в единицах системы (м, рад): пересчёт по текущему значению размера.
+                var user = dim.GetUserValueIn(doc);
+                if (user == 0) { error = $"dimension: cannot set {name} in user units"; return false; }
+                dim.SystemValue = num * dim.SystemValue / user;
+                return true;
+            }
         }
         catch (Exception ex)
         {
@@ -421,12 +432,13 @@ public sealed class SolidWorksCadApply : ICadApply, IDisposable
                         var state = suppress ? (int)swComponentSuppressionState_e.swComponentSuppressed
                             : (int)swComponentSuppressionState_e.swComponentFullyResolved;
                         var rc = c.SetSuppression2(state);
-                        if (rc >= 0)
+                        if (rc == (int)swSuppressionError_e.swSuppressionChangeOk)
                             return true;
+                        error = $"suppression change failed: {n} rc={rc}";
                     }
                 }
             }
-            error = $"suppress target not found: {target}";
+            error ??= $"suppress target not found: {target}";
             return false;
         }
         catch (Exception ex)

@@ -149,7 +149,7 @@ namespace Cpq.SolidWorks.Addin
             tools.Controls.Add(MkTool("Импорт…", delegate { DoImportComponents(); }));
             tools.Controls.Add(MkTool("Папка", delegate
             {
-                try { System.Diagnostics.Process.Start("explorer.exe", CaptureStore.RootDir); } catch { }
+                try { System.Diagnostics.Process.Start("explorer.exe", CaptureStore.RootDir)?.Dispose(); } catch { }
             }));
 
             _modeLabel = new Label
@@ -287,7 +287,9 @@ namespace Cpq.SolidWorks.Addin
 
         private void RebuildNav(CaptureDocMode docMode, bool modelCaptured)
         {
+            var oldNav = _explorerNav.Controls.Cast<Control>().ToArray();
             _explorerNav.Controls.Clear();
+            foreach (var b in oldNav) b.Dispose();
             _explorerNav.Controls.Add(MkNav("Модели", ExplorerMode.CapturedModels));
             if (!modelCaptured)
             {
@@ -520,6 +522,25 @@ namespace Cpq.SolidWorks.Addin
                 return;
             _tree.BeginUpdate();
             _suppressTreeCheck = true;
+            // Раскрытые пользователем ветви — восстановить после перестроения.
+            var expanded = new HashSet<string>(StringComparer.Ordinal);
+            void Collect(TreeNodeCollection nodes)
+            {
+                foreach (TreeNode n in nodes)
+                {
+                    if (n.IsExpanded) expanded.Add(n.FullPath);
+                    Collect(n.Nodes);
+                }
+            }
+            void Restore(TreeNodeCollection nodes)
+            {
+                foreach (TreeNode n in nodes)
+                {
+                    if (expanded.Contains(n.FullPath)) n.Expand();
+                    Restore(n.Nodes);
+                }
+            }
+            Collect(_tree.Nodes);
             _tree.Nodes.Clear();
 
             foreach (var graph in _library.Models)
@@ -542,6 +563,7 @@ namespace Cpq.SolidWorks.Addin
                 AddChildren(root, graph, master.Id);
                 _tree.Nodes.Add(root);
                 root.Expand();
+                Restore(root.Nodes);
             }
 
             if (!string.IsNullOrWhiteSpace(restorePath))
@@ -911,12 +933,12 @@ namespace Cpq.SolidWorks.Addin
             try
             {
                 if (File.Exists(path))
-                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\"");
+                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\"")?.Dispose();
                 else
                 {
                     var dir = Path.GetDirectoryName(path);
                     if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
-                        System.Diagnostics.Process.Start("explorer.exe", dir);
+                        System.Diagnostics.Process.Start("explorer.exe", dir)?.Dispose();
                     else
                         MessageBox.Show("Файл и папка не найдены:\n" + path, "Платформа CPQ", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
