@@ -78,6 +78,7 @@ public class LibraryFolderTests
         using var polled = new ManualResetEventSlim();
         library.Server.Log = line => { if (line.StartsWith("GET /sync/changes", StringComparison.Ordinal)) polled.Set(); };
         using var sync = home.Start("--folder-sync");
+        LibraryApiServer? again = null;
         try
         {
             Assert.True(polled.Wait(30_000), "no change-feed request"); // the loop runs, the folder watcher with it
@@ -89,28 +90,7 @@ public class LibraryFolderTests
             Assert.True(CadHome.WaitFor(() => File.Exists(Path.Combine(library.Folder, "from-local.txt")), 20), "upload");
             Assert.True(CadHome.WaitFor(() => !File.Exists(Path.Combine(library.Folder, "readme.txt")), 20), "delete");
             Assert.True(CadHome.WaitFor(() => File.Exists(Path.Combine(home.LibraryFolder, "from-server.txt")), 45), "download");
-        }
-        finally
-        {
-            sync.Kill();
-        }
-    }
 
-    [Fact]
-    public void FolderSync_KeepsTheServerInStep_OnASameSizeEdit_ANewFileDeleted_AndAnUploadWhileOffline()
-    {
-        using var library = new Library();
-        using var home = new CadHome();
-        Assert.Equal(0, Provision(home, library.Server.BaseUrl, Password).Code);
-
-        using var polled = new ManualResetEventSlim();
-        library.Server.Log = line => { if (line.StartsWith("GET /sync/changes", StringComparison.Ordinal)) polled.Set(); };
-        using var sync = home.Start("--folder-sync");
-        LibraryApiServer? again = null;
-        try
-        {
-            Assert.True(polled.Wait(30_000), "no change-feed request");
-            Thread.Sleep(1000);
             var local = Path.Combine(home.LibraryFolder, "Лестница в помещении", "stairs.grb");
             File.WriteAllText(Path.Combine(library.Folder, "Лестница в помещении", "stairs.grb"), "STAIRS MODEL");
             Assert.True(CadHome.WaitFor(() => File.ReadAllText(local) == "STAIRS MODEL", 45), "same-size server edit");

@@ -285,6 +285,18 @@ public sealed class SolidWorksTests : IDisposable
         Assert.Equal(new[] { null, "n_root", "n_comp_1", "n_comp_1", "n_root" }, model.Nodes.Select(n => n.ParentId));
         Assert.Equal(new int?[] { null, null, 1, 2, null }, model.Nodes.Select(n => n.InstanceIndex));
         Assert.Equal("CPQ", model.Nodes[0].Parameters.Single(p => p.Name == "Designer").Value);
+
+        // a refresh keeps the branches the user opened and frees the navigation buttons it replaces
+        static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
+        var tree = Find<TreeView>(panel)!;
+        All(tree.Nodes).First(n => n.Text.StartsWith("brackets-1")).Expand();
+        var nav = Find<Button>(panel, b => b.Text == "Размеры")!;
+
+        panel.RefreshState();
+
+        Assert.True(All(tree.Nodes).First(n => n.Text.StartsWith("brackets-1")).IsExpanded);
+        Assert.True(nav.IsDisposed);
+        Assert.NotNull(Find<Button>(panel, b => b.Text == "Размеры"));
     }
 
     [Fact]
@@ -459,29 +471,5 @@ public sealed class SolidWorksTests : IDisposable
         Assert.True(apply.TrySetSuppress(work, "plate-1", true, out _));
         Assert.False(apply.TrySetSuppress(work, "plate-1", false, out var error)); // plate.sldprt is gone: it can't be resolved
         Assert.Contains("plate-1", error);
-    }
-
-    [Fact]
-    public void CapturePanel_RefreshKeepsExpandedBranchesAndFreesOldButtons()
-    {
-        OpenProject();
-        Assert.True(_host.Connect(typeof(SwAddin).Assembly));
-        _host.Open(Model("frame.sldasm"));
-        Run("OnCapture", CloseMessage);
-        var panel = Find<CaptureModelsPanel>(_host.App.TaskPanes.Single().Window)!;
-        var link = Find<LinkLabel>(panel, l => l.Text.StartsWith("Захватить активную модель"))!;
-        typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-
-        static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
-        var tree = Find<TreeView>(panel)!;
-        All(tree.Nodes).First(n => n.Text.StartsWith("brackets-1")).Expand();
-        var nav = Find<Button>(panel, b => b.Text == "Размеры")!;
-
-        panel.RefreshState();
-
-        Assert.True(All(tree.Nodes).First(n => n.Text.StartsWith("brackets-1")).IsExpanded);
-        Assert.True(nav.IsDisposed);
-        Assert.NotNull(Find<Button>(panel, b => b.Text == "Размеры"));
     }
 }

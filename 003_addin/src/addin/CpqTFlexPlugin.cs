@@ -80,16 +80,8 @@ public sealed class CpqTFlexPlugin : Plugin
         using var progressForm = new ExportProgressForm();
         progressForm.Show();
         var result = new ExportPipeline(new TFlexCadAdapter(doc), GltfJsxLocator.CreateRunner(ToolPaths.InstallRoot),
-            ToolPaths.LoadPreviewAsset).Run(options, new FormProgress(progressForm));
+            ToolPaths.LoadPreviewAsset).Run(options, progressForm);
         progressForm.Close();
         MessageBox.Show(result.Success ? "Экспорт завершён:\n" + result.ArchivePath : result.ErrorSummary ?? "Ошибка экспорта", Title);
-    }
-
-    /// <summary>Ход экспорта сразу в окно: конвейер идёт в потоке UI, и Progress отложил бы сообщения до закрытия окна.</summary>
-    private sealed class FormProgress : IProgress<ExportProgress>
-    {
-        private readonly ExportProgressForm _form;
-        public FormProgress(ExportProgressForm form) => _form = form;
-        public void Report(ExportProgress value) => _form.Apply(value);
     }
 }

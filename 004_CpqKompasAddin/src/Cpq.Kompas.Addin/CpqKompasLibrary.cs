@@ -285,7 +285,7 @@ namespace Cpq.Kompas.Addin
                     GltfJsxLocator.CreateRunner(ToolPaths.InstallRoot),
                     ToolPaths.LoadPreviewAsset);
 
-                var progress = new ImmediateProgress(progressForm.Apply);
+                IProgress<ExportProgress> progress = progressForm;
                 ExportResult result;
                 try
                 {
@@ -353,19 +353,6 @@ namespace Cpq.Kompas.Addin
                 Arguments = arguments,
                 UseShellExecute = true,
             });
-        }
-
-        /// <summary>Ход экспорта сразу в окно: конвейер идёт в потоке UI, и отложенный вызов дошёл бы до окна лишь после его закрытия.</summary>
-        private sealed class ImmediateProgress : IProgress<ExportProgress>
-        {
-            private readonly Action<ExportProgress> _apply;
-
-            public ImmediateProgress(Action<ExportProgress> apply)
-            {
-                _apply = apply;
-            }
-
-            public void Report(ExportProgress value) => _apply(value);
         }
 
         #endregion

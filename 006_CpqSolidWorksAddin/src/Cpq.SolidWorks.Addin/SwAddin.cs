@@ -588,7 +588,7 @@ namespace Cpq.SolidWorks.Addin
                 progress.Apply(new ExportProgress { Percent = 1, Stage = "Старт экспорта", Detail = "LOD: " + options.Lod });
                 Application.DoEvents();
 
-                var progressRef = new Progress<ExportProgress>(progress.Apply);
+                IProgress<ExportProgress> progressRef = progress;
                 var pipeline = new ExportPipeline(
                     new SolidWorksCadAdapter(doc),
                     GltfJsxLocator.CreateRunner(new[] { ToolPaths.InstallRoot }),

@@ -4,8 +4,9 @@ using Cpq.Core.Models;
 
 namespace Cpq.Core.Pipeline;
 
-/// <summary>Окно хода экспорта .cpq в add-in: этап, подробности, полоса процентов.</summary>
-public sealed class ExportProgressForm : Form
+/// <summary>Окно хода экспорта .cpq в add-in: этап, подробности, полоса процентов.
+/// Как IProgress показывает ход сразу: конвейер идёт в потоке UI, и Progress&lt;T&gt; донёс бы его лишь после закрытия окна.</summary>
+public sealed class ExportProgressForm : Form, IProgress<ExportProgress>
 {
     private readonly Label _stage;
     private readonly Label _detail;
@@ -40,4 +41,6 @@ public sealed class ExportProgressForm : Form
         _bar.Value = Math.Max(0, Math.Min(100, p.Percent));
         Refresh();
     }
+
+    void IProgress<ExportProgress>.Report(ExportProgress p) => Apply(p);
 }
