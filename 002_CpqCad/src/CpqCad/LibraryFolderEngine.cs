@@ -319,12 +319,12 @@ internal static class LibraryFolderEngine {
                 }
 
                 var index = LoadIndex();
-                var sync = SyncOnce(secret.ApiUrl, token, DefaultRoot, index.Cursor);
+                var sync = SyncOnce(secret.ApiUrl, token, DefaultRoot, index.Cursor, index.Files);
                 if (!sync.Ok && sync.Unauthorized) {
                     secret.AccessToken = RequestToken(secret.ApiUrl, secret.Email, secret.Password);
                     SaveSecret(secret);
                     token = secret.AccessToken;
-                    sync = SyncOnce(secret.ApiUrl, secret.AccessToken, DefaultRoot, index.Cursor);
+                    sync = SyncOnce(secret.ApiUrl, secret.AccessToken, DefaultRoot, index.Cursor, index.Files);
                 }
 
                 if (!sync.Ok) {
@@ -353,7 +353,7 @@ internal static class LibraryFolderEngine {
         }
     }
 
-    internal static SyncOnceResult SyncOnce(string apiUrl, string token, string root, string? cursor)
+    internal static SyncOnceResult SyncOnce(string apiUrl, string token, string root, string? cursor, Dictionary<string, IndexFile>? known = null)
     {
         var result = new SyncOnceResult();
         try {
@@ -395,8 +395,6 @@ internal static class LibraryFolderEngine {
             }
 
             var gate = new SemaphoreSlim(3);
-            Dictionary<string, IndexFile> known;
-            lock (IndexGate) known = LoadIndex().Files;
             var index = new Dictionary<string, IndexFile>(StringComparer.OrdinalIgnoreCase);
             var tasks = new List<Task>();
             foreach (var file in payload.Files ?? new List<SyncFile>()) {
@@ -408,7 +406,7 @@ internal static class LibraryFolderEngine {
                 };
                 tasks.Add(Task.Run(() => {
                     gate.Wait();
-                    try { DownloadFile(apiUrl, token, root, file, known.TryGetValue(rel, out var had) ? had.Etag : null); }
+                    try { DownloadFile(apiUrl, token, root, file, known != null && known.TryGetValue(rel, out var had) ? had.Etag : null); }
                     finally { gate.Release(); }
                 }));
             }
