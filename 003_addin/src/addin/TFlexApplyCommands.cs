@@ -316,10 +316,7 @@ public static class TFlexApplyCommands
             if (string.IsNullOrWhiteSpace(job.CapturePath) || !File.Exists(job.CapturePath))
             {
                 var m0 = "Нет Capture: " + job.CapturePath;
-                if (moveToDone)
-                    ApplyJobIO.MarkDone(path, m0);
-                else
-                    ApplyJobIO.WriteLastResult(m0);
+                ApplyJobIO.Finish(path, moveToDone, m0);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(m0, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -330,10 +327,7 @@ public static class TFlexApplyCommands
             if (capture == null)
             {
                 var m0 = "Не удалось разобрать Capture";
-                if (moveToDone)
-                    ApplyJobIO.MarkDone(path, m0);
-                else
-                    ApplyJobIO.WriteLastResult(m0);
+                ApplyJobIO.Finish(path, moveToDone, m0);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(m0, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -349,10 +343,7 @@ public static class TFlexApplyCommands
             if (!plan.Ok)
             {
                 var m1 = "План: " + plan.Error;
-                if (moveToDone)
-                    ApplyJobIO.MarkDone(path, m1);
-                else
-                    ApplyJobIO.WriteLastResult(m1);
+                ApplyJobIO.Finish(path, moveToDone, m1);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(m1, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -363,10 +354,7 @@ public static class TFlexApplyCommands
             var taskMap = LoadTasks(job);
             if (!ApplyCadPreflight.Allow(capture, bindings, out var preflightErr))
             {
-                if (moveToDone)
-                    ApplyJobIO.MarkDone(path, preflightErr);
-                else
-                    ApplyJobIO.WriteLastResult(preflightErr);
+                ApplyJobIO.Finish(path, moveToDone, preflightErr);
                 if (!silent)
                     System.Windows.Forms.MessageBox.Show(preflightErr, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -401,10 +389,7 @@ public static class TFlexApplyCommands
         catch (Exception ex)
         {
             var msg = "Ошибка: " + ex.Message;
-            if (moveToDone && File.Exists(path))
-                ApplyJobIO.MarkDone(path, msg);
-            else
-                ApplyJobIO.WriteLastResult(msg);
+            ApplyJobIO.Finish(path, moveToDone && File.Exists(path), msg);
             if (!silent)
                 System.Windows.Forms.MessageBox.Show(msg, Title,
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);

@@ -362,7 +362,7 @@ public static class KompasApplyCommands
             if (string.IsNullOrWhiteSpace(job.CapturePath) || !File.Exists(job.CapturePath))
             {
                 var noCap = "Нет Capture: " + job.CapturePath;
-                if (moveToDone) ApplyJobIO.MarkDone(path, noCap); else ApplyJobIO.WriteLastResult(noCap);
+                ApplyJobIO.Finish(path, moveToDone, noCap);
                 if (!silent)
                 {
                     MessageBox.Show(noCap, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -375,7 +375,7 @@ public static class KompasApplyCommands
             if (graph == null)
             {
                 var bad2 = "Не удалось разобрать Capture";
-                if (moveToDone) ApplyJobIO.MarkDone(path, bad2); else ApplyJobIO.WriteLastResult(bad2);
+                ApplyJobIO.Finish(path, moveToDone, bad2);
                 if (!silent)
                 {
                     MessageBox.Show(bad2, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -395,7 +395,7 @@ public static class KompasApplyCommands
             if (!plan.Ok)
             {
                 var err = "План: " + plan.Error;
-                if (moveToDone) ApplyJobIO.MarkDone(path, err); else ApplyJobIO.WriteLastResult(err);
+                ApplyJobIO.Finish(path, moveToDone, err);
                 if (!silent)
                 {
                     MessageBox.Show(err, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -408,7 +408,7 @@ public static class KompasApplyCommands
             var tasks = LoadTasks(job);
             if (!ApplyCadPreflight.Allow(graph, bindings, out var restriction))
             {
-                if (moveToDone) ApplyJobIO.MarkDone(path, restriction); else ApplyJobIO.WriteLastResult(restriction);
+                ApplyJobIO.Finish(path, moveToDone, restriction);
                 if (!silent)
                 {
                     MessageBox.Show(restriction, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -449,7 +449,7 @@ public static class KompasApplyCommands
         catch (Exception ex)
         {
             var err = "Ошибка: " + ex.Message;
-            if (moveToDone) ApplyJobIO.MarkDone(path, err); else ApplyJobIO.WriteLastResult(err);
+            ApplyJobIO.Finish(path, moveToDone, err);
             if (!silent)
             {
                 MessageBox.Show(err, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -351,7 +351,7 @@ namespace Cpq.SolidWorks.Addin
                 if (job == null)
                 {
                     var bad = "Повреждённый файл задания: " + path;
-                    Finish(path, moveToDone, bad);
+                    ApplyJobIO.Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -362,7 +362,7 @@ namespace Cpq.SolidWorks.Addin
                 if (string.IsNullOrWhiteSpace(job.CapturePath) || !File.Exists(job.CapturePath))
                 {
                     var bad = "Нет Capture: " + job.CapturePath;
-                    Finish(path, moveToDone, bad);
+                    ApplyJobIO.Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -374,7 +374,7 @@ namespace Cpq.SolidWorks.Addin
                 if (graph == null)
                 {
                     var bad = "Не удалось разобрать Capture";
-                    Finish(path, moveToDone, bad);
+                    ApplyJobIO.Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -393,7 +393,7 @@ namespace Cpq.SolidWorks.Addin
                 if (!plan.Ok)
                 {
                     var bad = "План: " + plan.Error;
-                    Finish(path, moveToDone, bad);
+                    ApplyJobIO.Finish(path, moveToDone, bad);
                     if (!silent)
                     {
                         MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -406,7 +406,7 @@ namespace Cpq.SolidWorks.Addin
                     var tasks = LoadTasks(job);
                     if (!ApplyCadPreflight.Allow(graph, bindings, out var preflightMessage))
                     {
-                        Finish(path, moveToDone, preflightMessage);
+                        ApplyJobIO.Finish(path, moveToDone, preflightMessage);
                         if (!silent)
                         {
                             MessageBox.Show(preflightMessage, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -448,25 +448,12 @@ namespace Cpq.SolidWorks.Addin
             catch (Exception ex)
             {
                 var bad = "Ошибка: " + ex.Message;
-                Finish(path, moveToDone, bad);
+                ApplyJobIO.Finish(path, moveToDone, bad);
                 if (!silent)
                 {
                     MessageBox.Show(bad, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 return bad;
-            }
-        }
-
-        /// <summary>Итог задания: из очереди — в выполненные (и при ошибке, чтобы не блокировать следующие), иначе только lastResult.</summary>
-        private static void Finish(string path, bool moveToDone, string note)
-        {
-            if (moveToDone)
-            {
-                ApplyJobIO.MarkDone(path, note);
-            }
-            else
-            {
-                ApplyJobIO.WriteLastResult(note);
             }
         }
 

@@ -122,6 +122,15 @@ public static class ApplyJobIO
         }
     }
 
+    /// <summary>Итог задания: из очереди — в выполненные (и при ошибке, чтобы не блокировать следующие), иначе только lastResult.</summary>
+    public static void Finish(string pendingPath, bool moveToDone, string note)
+    {
+        if (moveToDone)
+            MarkDone(pendingPath, note);
+        else
+            WriteLastResult(note);
+    }
+
     /// <summary>Last engine apply result. `cad-desktop pending-last-result`.</summary>
     public static string LastResultPath
     {
