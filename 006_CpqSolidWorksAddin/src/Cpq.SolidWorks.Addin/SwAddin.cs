@@ -377,15 +377,15 @@ namespace Cpq.SolidWorks.Addin
                 {
                     // Убираем любые свои вкладки под старыми именами (даже при forceRebuild)
                     var existing = cm.GetCommandTab(docType, "Платформа CPQ");
-                    foreach (var leg in new[] { "Платформа CPQ · CAD", "Platforma CPQ", "Платформа CPQ · CAD" })
+                    foreach (var legacyName in new[] { "Платформа CPQ · CAD", "Platforma CPQ", "Платформа CPQ · CAD" })
                     {
                         try
                         {
-                            var legacy = cm.GetCommandTab(docType, leg);
+                            var legacy = cm.GetCommandTab(docType, legacyName);
                             if (legacy != null && !ReferenceEquals(legacy, existing))
                             {
                                 cm.RemoveCommandTab(legacy);
-                                log.AppendLine($"Removed legacy tab '{leg}' docType={docType}");
+                                log.AppendLine($"Removed legacy tab '{legacyName}' docType={docType}");
                             }
                         }
                         catch { /* ignore */ }
@@ -588,7 +588,6 @@ namespace Cpq.SolidWorks.Addin
                 progress.Apply(new ExportProgress { Percent = 1, Stage = "Старт экспорта", Detail = "LOD: " + options.Lod });
                 Application.DoEvents();
 
-                IProgress<ExportProgress> progressRef = progress;
                 var pipeline = new ExportPipeline(
                     new SolidWorksCadAdapter(doc),
                     GltfJsxLocator.CreateRunner(new[] { ToolPaths.InstallRoot }),
@@ -597,7 +596,7 @@ namespace Cpq.SolidWorks.Addin
                 ExportResult result;
                 try
                 {
-                    result = pipeline.Run(options, progressRef);
+                    result = pipeline.Run(options, progress);
                 }
                 catch (Exception ex)
                 {
