@@ -162,17 +162,17 @@ public sealed class SolidWorksCadGenTaskHost : ICadGenTaskHost
         if (doc == null) return Fail(err!);
         if (doc is not AssemblyDoc asm) return Fail("CreateMates requires an assembly");
 
-        var e1 = Prop(task, ctx, "entity1", "sel1", "face1");
-        var e2 = Prop(task, ctx, "entity2", "sel2", "face2");
-        if (string.IsNullOrWhiteSpace(e1) || string.IsNullOrWhiteSpace(e2))
+        var entity1 = Prop(task, ctx, "entity1", "sel1", "face1");
+        var entity2 = Prop(task, ctx, "entity2", "sel2", "face2");
+        if (string.IsNullOrWhiteSpace(entity1) || string.IsNullOrWhiteSpace(entity2))
             return Fail("CreateMates: entity1/entity2 required");
 
         var mateType = Prop(task, ctx, "mateType", "type") ?? "coincident";
         int swMateType = ParseMateType(mateType);
 
         doc.ClearSelection2(true);
-        if (!TrySelectNamedEntity(doc, e1, append: false) ||
-            !TrySelectNamedEntity(doc, e2, append: true))
+        if (!TrySelectNamedEntity(doc, entity1, append: false) ||
+            !TrySelectNamedEntity(doc, entity2, append: true))
             return Fail("CreateMates: could not select entities (best-effort named faces/planes)");
 
         double dist = 0, ang = 0;
@@ -207,7 +207,7 @@ public sealed class SolidWorksCadGenTaskHost : ICadGenTaskHost
                 var fm = doc.FeatureManager;
                 if (fm != null)
                 {
-                    var mi = ((object)fm).GetType().GetMethod("InsertLibraryFeature");
+                    var mi = fm.GetType().GetMethod("InsertLibraryFeature");
                     if (mi != null) { mi.Invoke(fm, new object[] { path }); return Ok("library feature via FeatureManager: " + Path.GetFileName(path)); }
                 }
             }
