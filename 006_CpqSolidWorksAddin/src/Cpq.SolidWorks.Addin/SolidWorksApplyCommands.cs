@@ -77,7 +77,7 @@ namespace Cpq.SolidWorks.Addin
                 {
                     foreach (var cad in root.Parameters.Take(20))
                     {
-                        var tuiId = "ui:" + cad.Name;
+                        var uiKey = "ui:" + cad.Name;
                         bindings.Bindings.Add(new ParamBinding
                         {
                             Id = "b_" + bindings.Bindings.Count,
@@ -87,7 +87,7 @@ namespace Cpq.SolidWorks.Addin
                             TargetKey = cad.Name,
                             Health = BindingHealth.Ok
                         });
-                        computed[tuiId] = cad.Value ?? "";
+                        computed[uiKey] = cad.Value ?? "";
                     }
                 }
 
@@ -103,8 +103,8 @@ namespace Cpq.SolidWorks.Addin
                 }
 
                 var first = bindings.Bindings[0];
-                var cad0 = root!.Parameters.First(p => p.Id == first.CadParameterId);
-                var value0 = computed["ui:" + cad0.Name];
+                var firstParameter = root!.Parameters.First(p => p.Id == first.CadParameterId);
+                var firstValue = computed["ui:" + firstParameter.Name];
 
                 using (var form = new Form
                        {
@@ -123,9 +123,9 @@ namespace Cpq.SolidWorks.Addin
                         Top = 12,
                         Width = 380,
                         Height = 40,
-                        Text = "Копия мастера + запись параметров. Мастер не изменяется.\n" + cad0.Name + " ="
+                        Text = "Копия мастера + запись параметров. Мастер не изменяется.\n" + firstParameter.Name + " ="
                     };
-                    var box = new TextBox { Left = 12, Top = 60, Width = 380, Text = value0 };
+                    var box = new TextBox { Left = 12, Top = 60, Width = 380, Text = firstValue };
                     var ok = new Button { Text = "Применить", DialogResult = DialogResult.OK, Left = 200, Top = 100, Width = 96 };
                     var cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Left = 308, Top = 100, Width = 80 };
                     form.Controls.AddRange(new Control[] { label, box, ok, cancel });
@@ -136,7 +136,7 @@ namespace Cpq.SolidWorks.Addin
                         return;
                     }
 
-                    computed["ui:" + cad0.Name] = box.Text ?? value0;
+                    computed["ui:" + firstParameter.Name] = box.Text ?? firstValue;
                 }
 
                 var request = new PlanRequest { Scope = PlanScopeType.Tree };
@@ -254,13 +254,13 @@ namespace Cpq.SolidWorks.Addin
                     return;
                 }
 
-                var path0 = paths[0];
+                var jobPath = paths[0];
 
                 string outcome;
                 try
                 {
                     Cursor.Current = Cursors.WaitCursor;
-                    outcome = RunJobFile(path0, moveToDone: true, silent: true);
+                    outcome = RunJobFile(jobPath, moveToDone: true, silent: true);
                 }
                 finally
                 {
@@ -268,7 +268,7 @@ namespace Cpq.SolidWorks.Addin
                 }
 
                 var extra = paths.Count - 1;
-                var msg = Path.GetFileName(path0) + ": " + (outcome ?? "готово") +
+                var msg = Path.GetFileName(jobPath) + ": " + (outcome ?? "готово") +
                           (extra > 0 ? Environment.NewLine + Environment.NewLine +
                                        "Осталось в очереди проекта: " + extra + " — нажмите «Очередь CAD» ещё раз." : "");
                 ApplyJobIO.WriteLastResult(msg);
