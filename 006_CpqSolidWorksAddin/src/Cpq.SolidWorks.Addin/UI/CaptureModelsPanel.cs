@@ -37,7 +37,7 @@ namespace Cpq.SolidWorks.Addin
         // common footer
         private readonly Label _status;
         private readonly Timer _refreshTimer;
-        private readonly ContextMenuStrip _ctx;
+        private readonly ContextMenuStrip _contextMenu;
         private readonly FlowLayoutPanel _explorerNav;
 
         private CaptureLibrary _library;
@@ -198,8 +198,8 @@ namespace Cpq.SolidWorks.Addin
                     _tree.SelectedNode = e.Node;
             };
 
-            _ctx = BuildContextMenu();
-            _tree.ContextMenuStrip = _ctx;
+            _contextMenu = BuildContextMenu();
+            _tree.ContextMenuStrip = _contextMenu;
 
             _contentHost = new Panel { Dock = DockStyle.Fill };
             _contentHost.Controls.Add(_tree);
@@ -681,7 +681,7 @@ namespace Cpq.SolidWorks.Addin
             _suppressExplorerToggle = true;
             _explorerList.BeginUpdate();
             _explorerList.Items.Clear();
-            var on = 0;
+            var capturedCount = 0;
             foreach (var p in items)
             {
                 bool captured;
@@ -695,7 +695,7 @@ namespace Cpq.SolidWorks.Addin
                     captured = CaptureStore.IsParameterCaptured(_activeRoot, p.Id, p.CadType)
                                || CaptureStore.IsParameterCaptured(_activeRoot, p.Name, p.CadType);
                 }
-                if (captured) on++;
+                if (captured) capturedCount++;
                 var label = p.Name;
                 if (!string.IsNullOrEmpty(p.Value) && !string.Equals(p.CadType, "instance", StringComparison.OrdinalIgnoreCase)) label += "  =  " + p.Value;
                 if (!string.IsNullOrEmpty(p.Category) && p.Category != "Dimensions" && p.Category != "Features" && p.Category != "Document" && p.Category != "Instances")
@@ -704,7 +704,7 @@ namespace Cpq.SolidWorks.Addin
             }
             _explorerList.EndUpdate();
             _suppressExplorerToggle = false;
-            _status.Text = "Захвачено " + on + " / " + items.Count + " · " + _activeGraph.Master?.Name;
+            _status.Text = "Захвачено " + capturedCount + " / " + items.Count + " · " + _activeGraph.Master?.Name;
         }
 
         private void ExplorerOnItemCheck(object sender, ItemCheckEventArgs e)
@@ -914,8 +914,8 @@ namespace Cpq.SolidWorks.Addin
             var newRoot = next.Nodes.FirstOrDefault(x => string.IsNullOrEmpty(x.ParentId));
             if (oldRoot != null && newRoot != null && oldRoot.Parameters.Count > 0 && newRoot.Parameters.Count > 0)
             {
-                var firstIds = new HashSet<string>(oldRoot.Parameters.Select(p => p.Id), StringComparer.OrdinalIgnoreCase);
-                if (firstIds.Count > 0 && firstIds.Count < newRoot.Parameters.Count)
+                var oldIds = new HashSet<string>(oldRoot.Parameters.Select(p => p.Id), StringComparer.OrdinalIgnoreCase);
+                if (oldIds.Count > 0 && oldIds.Count < newRoot.Parameters.Count)
                 {
                     newRoot.Parameters = oldRoot.Parameters.ToList();
                 }
