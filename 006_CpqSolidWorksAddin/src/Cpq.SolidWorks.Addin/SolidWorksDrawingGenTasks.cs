@@ -85,8 +85,8 @@ namespace Cpq.SolidWorks.Addin
         static string Prop(CadGenTask task, string key)
             => task.Properties.TryGetValue(key, out var v) && !string.IsNullOrWhiteSpace(v) ? v : null;
 
-        static TaskRunResult Ok(string d) => new TaskRunResult { Ok = true, Status = "ok", Detail = d };
+        static TaskRunResult Ok(string detail) => new TaskRunResult { Ok = true, Status = "ok", Detail = detail };
 
-        static TaskRunResult Fail(string d) => new TaskRunResult { Ok = false, Status = "failed", Detail = d };
+        static TaskRunResult Fail(string detail) => new TaskRunResult { Ok = false, Status = "failed", Detail = detail };
     }
 }
