@@ -43,7 +43,7 @@ public sealed class ViewerShellForm : Form
         {
             Dock = DockStyle.Fill,
             DefaultBackgroundColor = CpqTheme.Background,
-            CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = ViewerWebViewHostPath("viewer-scene") }
+            CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = WebViewUserDataFolder("viewer-scene") }
         };
         _overlay.Controls.Add(_sceneView);
 
@@ -79,7 +79,7 @@ public sealed class ViewerShellForm : Form
         Resize += (_, _) => PostLayoutSync();
     }
 
-    private static string ViewerWebViewHostPath(string suffix)
+    private static string WebViewUserDataFolder(string suffix)
     {
         var root = Path.Combine(ProductDirs.LocalAppData, "CadDesktop", "WebView2" + suffix);
         Directory.CreateDirectory(root);
@@ -314,7 +314,7 @@ public sealed class ViewerShellForm : Form
         }
     }
 
-    private static readonly Lazy<string> MainFormWelcomeHtml = new(() => """
+    private static readonly Lazy<string> WelcomeHtml = new(() => """
         <!DOCTYPE html><html lang="ru"><head><meta charset="UTF-8" />
         <style>body{margin:0;height:100vh;display:flex;align-items:center;justify-content:center;font-family:Segoe UI,sans-serif;background:#f8fafc;color:#1c1917}
         .card{padding:36px;border-radius:16px;background:#fff;border:1px solid #e2e8f0;text-align:center;max-width:520px}
@@ -324,7 +324,7 @@ public sealed class ViewerShellForm : Form
 
     private void ShowWelcome()
     {
-        var html = MainFormWelcomeHtml.Value;
+        var html = WelcomeHtml.Value;
         if (_sceneView.CoreWebView2 is not null)
             _sceneView.NavigateToString(html);
         _status = "Откройте пакет модели .cpq";
@@ -342,8 +342,8 @@ public sealed class ViewerShellForm : Form
         Exception? last = null;
         foreach (var folder in new[]
         {
-            ViewerWebViewHostPath("viewer-scene"),
-            ViewerWebViewHostPath("viewer-scene_pid" + Environment.ProcessId),
+            WebViewUserDataFolder("viewer-scene"),
+            WebViewUserDataFolder("viewer-scene_pid" + Environment.ProcessId),
         })
         {
             for (var attempt = 0; attempt < 4; attempt++)
