@@ -113,10 +113,10 @@ internal sealed class ViewerAppRpcHub : IDisposable
         try
         {
             var webRoot = Path.Combine(AppContext.BaseDirectory, "WebAssets");
-            var repoRunner = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
+            var repoRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
             var pipeline = new ExportPipeline(
                 new DemoCadAdapter("DemoAssembly"),
-                GltfJsxLocator.CreateRunner(new[] { repoRunner, AppContext.BaseDirectory }),
+                GltfJsxLocator.CreateRunner(new[] { repoRoot, AppContext.BaseDirectory }),
                 rel =>
                 {
                     var p = Path.Combine(webRoot, rel.Replace('/', Path.DirectorySeparatorChar));
