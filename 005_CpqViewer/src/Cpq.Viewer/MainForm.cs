@@ -169,7 +169,7 @@ public sealed class MainForm : Form
             BorderStyle = BorderStyle.FixedSingle,
         };
 
-        var webViewControl = new Microsoft.Web.WebView2.WinForms.WebView2
+        _webView = new Microsoft.Web.WebView2.WinForms.WebView2
         {
             Dock = DockStyle.Fill,
             DefaultBackgroundColor = CpqTheme.Background,
@@ -178,7 +178,6 @@ public sealed class MainForm : Form
                 UserDataFolder = GetWebViewUserDataFolder(),
             },
         };
-        _webView = webViewControl;
         _viewportHost.Controls.Add(_webView);
         _viewportShell.Controls.Add(_viewportHost);
 

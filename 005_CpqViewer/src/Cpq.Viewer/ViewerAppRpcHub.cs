@@ -71,8 +71,7 @@ internal sealed class ViewerAppRpcHub : IDisposable
         {
             SetBusy(true, $"Loading {Path.GetFileName(path)}…");
             CleanupExtract();
-            var dir = await Task.Run(() => CpqPackage.ExtractToDirectory(path, null)).ConfigureAwait(false);
-            _extractDir = dir;
+            _extractDir = await Task.Run(() => CpqPackage.ExtractToDirectory(path, null)).ConfigureAwait(false);
             EnsurePreviewAssets(_extractDir!);
             _server?.Dispose();
             _server = new LocalStaticServer(_extractDir!);
@@ -132,7 +131,7 @@ internal sealed class ViewerAppRpcHub : IDisposable
                 EmbedPreview = true,
                 Title = "Demo Assembly",
                 PartNumber = "DEMO-001",
-            }, (IProgress<ExportProgress>?)null)).ConfigureAwait(false);
+            }, null)).ConfigureAwait(false);
 
             if (!result.Success)
             {
