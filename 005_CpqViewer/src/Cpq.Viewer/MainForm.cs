@@ -106,14 +106,14 @@ public sealed class MainForm : Form
         _btnAbout.Click += (_, _) =>
         {
             var asm = typeof(MainForm).Assembly;
-            var pkg = asm.GetName().Version?.ToString() ?? "1.0.9";
+            var assemblyVersion = asm.GetName().Version?.ToString() ?? "1.0.9";
             var info = asm.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
                                   .OfType<System.Reflection.AssemblyInformationalVersionAttribute>()
                                   .FirstOrDefault();
-            var displayVer = info?.InformationalVersion ?? pkg;
+            var displayVer = info?.InformationalVersion ?? assemblyVersion;
             Dialog.Show(this,
                 $"Платформа CPQ · CAD Desktop  v{displayVer}\n" +
-                $"Файл: Cpq.Viewer.exe  ({pkg})\n\n" +
+                $"Файл: Cpq.Viewer.exe  ({assemblyVersion})\n\n" +
                 "Просмотрщик пакетов модели .cpq\n" +
                 "Стиль UI: Платформа CPQ gallery chrome",
                 CpqTheme.ProductViewer, Buttons.OK, hasIcon: true);
@@ -473,8 +473,8 @@ public sealed class MainForm : Form
             }
 
             await EnsureWebViewReadyAsync();
-            var v = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            _webView.CoreWebView2!.Navigate($"{url.TrimEnd('/')}/{entry.Replace('\\', '/')}?v={v}");
+            var cacheStamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            _webView.CoreWebView2!.Navigate($"{url.TrimEnd('/')}/{entry.Replace('\\', '/')}?v={cacheStamp}");
             Snackbar.MakeSnackbar(this, "Archive loaded", "", 2.2f, 0);
         }
         catch (Exception ex)

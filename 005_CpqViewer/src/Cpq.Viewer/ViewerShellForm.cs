@@ -285,11 +285,11 @@ public sealed class ViewerShellForm : Form
             var manifestPath = Path.Combine(_extractDir, "manifest.json");
             if (File.Exists(manifestPath))
             {
-                var m = CpqJson.Deserialize<CpqManifest>(File.ReadAllText(manifestPath));
-                Text = CpqTheme.ProductViewer + " — " + (m?.Title ?? Path.GetFileName(path));
-                _status = $"{m?.Title ?? Path.GetFileName(path)}  ·  tris {m?.TriangleCount ?? 0}";
-                if (!string.IsNullOrEmpty(m?.PreviewEntry))
-                    entry = m!.PreviewEntry!;
+                var manifest = CpqJson.Deserialize<CpqManifest>(File.ReadAllText(manifestPath));
+                Text = CpqTheme.ProductViewer + " — " + (manifest?.Title ?? Path.GetFileName(path));
+                _status = $"{manifest?.Title ?? Path.GetFileName(path)}  ·  tris {manifest?.TriangleCount ?? 0}";
+                if (!string.IsNullOrEmpty(manifest?.PreviewEntry))
+                    entry = manifest!.PreviewEntry!;
             }
             else
             {
