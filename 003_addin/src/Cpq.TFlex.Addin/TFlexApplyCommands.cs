@@ -16,15 +16,15 @@ public static class TFlexApplyCommands
 
     public static void QuickApplyActiveDocument()
     {
-        var d = Application.ActiveDocument;
-        if (d == null)
+        var doc = Application.ActiveDocument;
+        if (doc == null)
         {
             System.Windows.Forms.MessageBox.Show("Нет активного документа.", Title,
                 System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
             return;
         }
 
-        var path = d.FileName;
+        var path = doc.FileName;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
             System.Windows.Forms.MessageBox.Show("Сохраните документ на диск перед применением.", Title,
@@ -34,7 +34,7 @@ public static class TFlexApplyCommands
 
         try
         {
-            var capture = new TFlexCaptureSource(d).CaptureStructure(Path.GetFileNameWithoutExtension(path));
+            var capture = new TFlexCaptureSource(doc).CaptureStructure(Path.GetFileNameWithoutExtension(path));
             var root = capture.Nodes.FirstOrDefault(n => string.IsNullOrEmpty(n.ParentId));
             if (root != null)
                 root.FilePath = path;
@@ -124,7 +124,7 @@ public static class TFlexApplyCommands
                 return;
             }
 
-            using var adapter = new TFlexCadApply();
+            using var cadApply = new TFlexCadApply();
             if (!ApplyCadPreflight.Allow(capture, bindings, out var preflightErr))
             {
                 System.Windows.Forms.MessageBox.Show(preflightErr, Title,
@@ -137,7 +137,7 @@ public static class TFlexApplyCommands
                 Capture = capture,
                 Bindings = bindings,
                 Plan = plan,
-                CadApply = adapter,
+                CadApply = cadApply,
                 ComputedValues = computed,
                 Policy = ErrorPolicy.StopOnFirstError
             });
@@ -305,20 +305,20 @@ public static class TFlexApplyCommands
             var job = ApplyJobIO.Read(path);
             if (job == null)
             {
-                var m = "Повреждённый файл задания: " + path;
-                ApplyJobIO.WriteLastResult(m);
+                var message = "Повреждённый файл задания: " + path;
+                ApplyJobIO.WriteLastResult(message);
                 if (!silent)
-                    System.Windows.Forms.MessageBox.Show(m, Title,
+                    System.Windows.Forms.MessageBox.Show(message, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return "плохой файл";
             }
 
             if (string.IsNullOrWhiteSpace(job.CapturePath) || !File.Exists(job.CapturePath))
             {
-                var m0 = "Нет Capture: " + job.CapturePath;
-                ApplyJobIO.Finish(path, moveToDone, m0);
+                var message = "Нет Capture: " + job.CapturePath;
+                ApplyJobIO.Finish(path, moveToDone, message);
                 if (!silent)
-                    System.Windows.Forms.MessageBox.Show(m0, Title,
+                    System.Windows.Forms.MessageBox.Show(message, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return "нет capture";
             }
@@ -326,10 +326,10 @@ public static class TFlexApplyCommands
             var capture = CaptureSerializer.ReadFile(job.CapturePath);
             if (capture == null)
             {
-                var m0 = "Не удалось разобрать Capture";
-                ApplyJobIO.Finish(path, moveToDone, m0);
+                var message = "Не удалось разобрать Capture";
+                ApplyJobIO.Finish(path, moveToDone, message);
                 if (!silent)
-                    System.Windows.Forms.MessageBox.Show(m0, Title,
+                    System.Windows.Forms.MessageBox.Show(message, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return "плохой capture";
             }
@@ -342,15 +342,15 @@ public static class TFlexApplyCommands
             var plan = CapturePlanner.Build(capture, scope);
             if (!plan.Ok)
             {
-                var m1 = "План: " + plan.Error;
-                ApplyJobIO.Finish(path, moveToDone, m1);
+                var message = "План: " + plan.Error;
+                ApplyJobIO.Finish(path, moveToDone, message);
                 if (!silent)
-                    System.Windows.Forms.MessageBox.Show(m1, Title,
+                    System.Windows.Forms.MessageBox.Show(message, Title,
                         System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                return m1;
+                return message;
             }
 
-            using var adapter = new TFlexCadApply();
+            using var cadApply = new TFlexCadApply();
             var taskMap = LoadTasks(job);
             if (!ApplyCadPreflight.Allow(capture, bindings, out var preflightErr))
             {
@@ -366,7 +366,7 @@ public static class TFlexApplyCommands
                 Capture = capture,
                 Bindings = bindings,
                 Plan = plan,
-                CadApply = adapter,
+                CadApply = cadApply,
                 TaskHost = new TFlexCadGenTaskHost(),
                 Tasks = taskMap,
                 ComputedValues = job.ComputedValues,
