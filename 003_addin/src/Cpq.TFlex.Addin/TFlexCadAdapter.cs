@@ -42,10 +42,8 @@ namespace Cpq.TFlex.Addin
                 Directory.CreateDirectory(tempDir);
                 string gltfPath = Path.Combine(tempDir, "model.gltf");
 
-                foreach (var combo in new[] { ("gltf+bin", false), ("gltf-zip", true) })
+                foreach (var (attempt, archive) in new[] { ("gltf+bin", false), ("gltf-zip", true) })
                 {
-                    string attempt = combo.Item1;
-                    bool archive = combo.Item2;
                     try
                     {
                         foreach (string f in Directory.GetFiles(tempDir))
@@ -71,8 +69,7 @@ namespace Cpq.TFlex.Addin
                         ApplyFacetQuality(exporter, options.Lod);
 
                         string outPath = archive ? Path.Combine(tempDir, "model.zip") : gltfPath;
-                        bool ok = exporter.Export(outPath);
-                        if (!ok)
+                        if (!exporter.Export(outPath))
                         {
                             error = attempt + ": Export returned false";
                             continue;
@@ -288,11 +285,10 @@ namespace Cpq.TFlex.Addin
                     {
                         string nodeName = SafeName(frag, "Fragment_" + bodiesExported);
                         string protoId = "frag_" + bodiesExported;
-                        var placeholder = MakePlaceholderBox(1f);
                         prototypes.Add(new CadMeshPrototype
                         {
                             Id = protoId,
-                            Geometry = placeholder,
+                            Geometry = MakePlaceholderBox(1f),
                             BBox = new double[] { -1, -1, -1, 1, 1, 1 },
                         });
                         nodes.Add(new DriveNode
@@ -561,13 +557,13 @@ namespace Cpq.TFlex.Addin
             return name.Trim();
         }
 
-        private static DriveGeometry MakePlaceholderBox(float s)
+        private static DriveGeometry MakePlaceholderBox(float scale)
         {
             var box = new DemoCadAdapter("DemoAssembly").ExtractScene(new ExportOptions(), null).Prototypes[0].Geometry;
             var pos = (float[])box.Positions.Clone();
             for (int i = 0; i < pos.Length; i++)
             {
-                pos[i] *= s;
+                pos[i] *= scale;
             }
 
             return new DriveGeometry
