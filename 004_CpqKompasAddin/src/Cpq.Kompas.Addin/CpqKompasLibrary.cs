@@ -285,11 +285,10 @@ namespace Cpq.Kompas.Addin
                     GltfJsxLocator.CreateRunner(ToolPaths.InstallRoot),
                     ToolPaths.LoadPreviewAsset);
 
-                IProgress<ExportProgress> progress = progressForm;
                 ExportResult result;
                 try
                 {
-                    result = pipeline.Run(options, progress);
+                    result = pipeline.Run(options, progressForm);
                 }
                 finally
                 {

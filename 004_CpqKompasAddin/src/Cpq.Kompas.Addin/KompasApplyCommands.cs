@@ -374,11 +374,11 @@ public static class KompasApplyCommands
             var graph = CaptureSerializer.ReadFile(job.CapturePath);
             if (graph == null)
             {
-                var bad2 = "Не удалось разобрать Capture";
-                ApplyJobIO.Finish(path, moveToDone, bad2);
+                var badCapture = "Не удалось разобрать Capture";
+                ApplyJobIO.Finish(path, moveToDone, badCapture);
                 if (!silent)
                 {
-                    MessageBox.Show(bad2, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(badCapture, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
 
                 return "плохой capture";

@@ -35,12 +35,12 @@ namespace Cpq.Kompas.Addin
         }
 
         public static IVariable7 FindVariable(IPart7 part, string name, bool external = false,
-            bool internalScope = true)
+            bool inSource = true)
         {
             var key = (name ?? "").Trim();
             if (key.Length == 0)
                 return null;
-            foreach (var v in Variables(part, external, internalScope))
+            foreach (var v in Variables(part, external, inSource))
             {
                 if (string.Equals(SafeName(v), key, StringComparison.OrdinalIgnoreCase))
                     return v;
@@ -93,10 +93,10 @@ namespace Cpq.Kompas.Addin
                 var parts = part.Parts;
                 if (parts == null)
                     return list;
-                int n = ((IParts7)parts).Count;
+                int n = parts.Count;
                 for (int i = 0; i < n && list.Count < MaxItems; i++)
                 {
-                    if (((IParts7)parts).get_Part(i) is IPart7 child)
+                    if (parts.get_Part(i) is IPart7 child)
                         list.Add(child);
                 }
             }

@@ -121,8 +121,8 @@ namespace Cpq.Kompas.Addin
                         return false;
                     }
 
-                    var cv = KompasModel.FindVariable(component, StripDollar(target), external: true, internalScope: false)
-                             ?? KompasModel.FindVariable(component, StripDollar(target), external: false, internalScope: false);
+                    var cv = KompasModel.FindVariable(component, StripDollar(target), external: true, inSource: false)
+                             ?? KompasModel.FindVariable(component, StripDollar(target), external: false, inSource: false);
                     if (cv == null)
                     {
                         error = "component variable not found: " + fragmentName + "." + target;
@@ -132,7 +132,7 @@ namespace Cpq.Kompas.Addin
                     return AssignVariable(cv, value, out error);
                 }
 
-                var variable = KompasModel.FindVariable(top, StripDollar(target), external: false, internalScope: true);
+                var variable = KompasModel.FindVariable(top, StripDollar(target), external: false, inSource: true);
                 if (variable != null)
                 {
                     return AssignVariable(variable, value, out error);
@@ -346,12 +346,7 @@ namespace Cpq.Kompas.Addin
                 var feature = KompasModel.FindFeature(top, targetName);
                 if (feature == null)
                 {
-                    var component = KompasModel.FindComponent(top, targetName);
-                    var compFeature = component as IFeature7;
-                    if (compFeature != null)
-                    {
-                        feature = compFeature;
-                    }
+                    feature = KompasModel.FindComponent(top, targetName) as IFeature7;
                 }
 
                 if (feature == null)
