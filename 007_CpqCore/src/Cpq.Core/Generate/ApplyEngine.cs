@@ -36,7 +36,7 @@ public sealed class ApplyRunResult
     public bool MasterUntouched { get; set; } = true;
     public List<ApplyNodeResult> Nodes { get; set; } = new();
     public bool UsedSimulation { get; set; } = true;
-    /// <summary>Fase 2.1 — adapter-driven lifecycle (ready for CAD swap).</summary>
+    /// <summary>Adapter-driven lifecycle (ready for CAD swap).</summary>
     public List<LifecycleEvent> AllLifecycle { get; set; } = new();
     /// <summary>True when Plan was Part or Subtree (graph-wide writes suppressed).</summary>
     public bool IsPartial { get; set; }

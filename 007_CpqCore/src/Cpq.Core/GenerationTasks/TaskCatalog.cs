@@ -1,6 +1,6 @@
 namespace Cpq.Core.GenerationTasks;
 
-/// <summary>Known task types (L31-B PRO UI + platform validation). SolidWorks executes SW-capable types; TFlex executes TF-capable types.</summary>
+/// <summary>Known task types (UI + platform validation). SolidWorks executes SW-capable types; TFlex executes TF-capable types.</summary>
 public sealed class TaskCatalogEntry
 {
     public string Type { get; set; } = "";
