@@ -137,7 +137,7 @@ public sealed class WorkspaceTests : TempProfileTests
         Assert.False(ProjectIndexDb.IsLocalDirty("p4"));
 
         CaptureStore.Save(DemoCaptureFactory.Create("p4", Path.Combine(Tmp, "m", "A.grb")));
-        ProjectIndexDb.UpsertBindingsJson("p4", "{\"bindings\":[1]}", setAsActive: true);
+        ProjectIndexDb.UpsertBindingsJson("p4", "{\"bindings\":[1]}", markDirty: true);
         Assert.True(ProjectLocalDb.StatusFor("p4").LocalDirty);
 
         var pack = ProjectIndexDb.BuildLocalPack("p4");

@@ -43,7 +43,7 @@ public static class BindingsStore
         var json = System.IO.File.ReadAllText(path);
         try
         {
-            ProjectIndexDb.UpsertBindingsJson(projectId, json, setAsActive: false);
+            ProjectIndexDb.UpsertBindingsJson(projectId, json, markDirty: false);
         }
         catch
         {
@@ -61,7 +61,7 @@ public static class BindingsStore
         System.IO.File.WriteAllText(PathFor(map.ProjectId), json);
         try
         {
-            ProjectIndexDb.UpsertBindingsJson(map.ProjectId, json, setAsActive: true);
+            ProjectIndexDb.UpsertBindingsJson(map.ProjectId, json, markDirty: true);
         }
         catch (InvalidOperationException)
         {
@@ -75,7 +75,7 @@ public static class BindingsStore
         if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
         try
         {
-            ProjectIndexDb.UpsertBindingsJson(projectId, "", setAsActive: false);
+            ProjectIndexDb.UpsertBindingsJson(projectId, "", markDirty: false);
         }
         catch (InvalidOperationException)
         {

@@ -16,8 +16,8 @@ public static class ProjectIndexDb
     public static void UpsertCapturesJson(string projectId, string json, string? primaryMasterPath, bool syncPending)
         => Update(projectId, "captures_json = $a, primary_master_path = $b", syncPending, json, primaryMasterPath);
 
-    public static void UpsertBindingsJson(string projectId, string json, bool setAsActive)
-        => Update(projectId, "bindings_json = $a", setAsActive, json, null);
+    public static void UpsertBindingsJson(string projectId, string json, bool markDirty)
+        => Update(projectId, "bindings_json = $a", markDirty, json, null);
 
     public static void UpsertTasksJson(string projectId, string json, bool markDirty)
         => Update(projectId, "tasks_json = $a", markDirty, json, null);
