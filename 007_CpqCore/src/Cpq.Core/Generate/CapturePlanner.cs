@@ -99,9 +99,9 @@ namespace Cpq.Core.Generate
                 return result;
             }
 
-            for (var ioff = 0; ioff < orderIds.Count; ioff++)
+            for (var i = 0; i < orderIds.Count; i++)
             {
-                var id = orderIds[ioff];
+                var id = orderIds[i];
                 var node = byId[id];
                 result.Ordered.Add(new PlanStep
                 {
@@ -109,7 +109,7 @@ namespace Cpq.Core.Generate
                     Name = node.Name,
                     Kind = node.Kind,
                     LevelFromLeaves = level[id],
-                    Order = ioff,
+                    Order = i,
                 });
             }
 

@@ -34,8 +34,8 @@ public static class TaskPlanner
         foreach (var t in matched)
         {
             var loops = Math.Max(1, t.LoopCount);
-            var loopFrom = phase == TaskPhase.PreDrive || phase == TaskPhase.PostDrive ? loops : 1;
-            for (var li = 1; li <= loopFrom; li++)
+            var runs = phase == TaskPhase.PreDrive || phase == TaskPhase.PostDrive ? loops : 1;
+            for (var li = 1; li <= runs; li++)
             {
                 var p = new PlannedTask
                 {

@@ -92,9 +92,8 @@ public static class GltfToGlbConverter
         {
             JsonObject buf = buffersArr[i]!.AsObject();
             byte[] data = LoadBufferBytes(buf, baseDir, resolveExternal);
-            int start = (int)merged.Length;
             while ((merged.Length & 3) != 0) merged.WriteByte(0); // выравнивание по 4
-            start = (int)merged.Length;
+            int start = (int)merged.Length;
             merged.Write(data, 0, data.Length);
             offsets.Add((i, start, data.Length));
         }
@@ -180,9 +179,9 @@ public static class GltfToGlbConverter
 
     private static byte[] DecodeDataUri(string uri)
     {
-        int comma = uri.IndexOf("base64,", StringComparison.OrdinalIgnoreCase);
-        if (comma < 0) throw new InvalidDataException("Unsupported data URI buffer");
-        return Convert.FromBase64String(uri.Substring(comma + "base64,".Length));
+        int base64At = uri.IndexOf("base64,", StringComparison.OrdinalIgnoreCase);
+        if (base64At < 0) throw new InvalidDataException("Unsupported data URI buffer");
+        return Convert.FromBase64String(uri.Substring(base64At + "base64,".Length));
     }
 
     public static string DescribeMagic(byte[]? bytes)
