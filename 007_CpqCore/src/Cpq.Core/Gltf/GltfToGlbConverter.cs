@@ -61,10 +61,10 @@ public static class GltfToGlbConverter
         {
             if (string.IsNullOrEmpty(e.Name)) continue;
             using Stream es = e.Open();
-            using var ms2 = new MemoryStream();
-            es.CopyTo(ms2);
-            files[e.Name] = ms2.ToArray();
-            files[e.FullName.Replace('\\', '/')] = ms2.ToArray();
+            using var content = new MemoryStream();
+            es.CopyTo(content);
+            files[e.Name] = content.ToArray();
+            files[e.FullName.Replace('\\', '/')] = content.ToArray();
         }
         return FromGltfJson(json, null, uri =>
         {

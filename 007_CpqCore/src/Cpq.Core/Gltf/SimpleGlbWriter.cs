@@ -63,14 +63,14 @@ public static class SimpleGlbWriter
             WriteIndices(bin, g.Triangles);
             int idxBytes = g.Triangles.Length * 4;
 
-            int bv0 = bufferViews.Count; bufferViews.Add(new { buffer = 0, byteOffset = posOff, byteLength = posBytes, target = 34962 });
-            int bv1 = bufferViews.Count; bufferViews.Add(new { buffer = 0, byteOffset = nrmOff, byteLength = nrmBytes, target = 34962 });
-            int bv2 = bufferViews.Count; bufferViews.Add(new { buffer = 0, byteOffset = idxOff, byteLength = idxBytes, target = 34963 });
+            int posView = bufferViews.Count; bufferViews.Add(new { buffer = 0, byteOffset = posOff, byteLength = posBytes, target = 34962 });
+            int nrmView = bufferViews.Count; bufferViews.Add(new { buffer = 0, byteOffset = nrmOff, byteLength = nrmBytes, target = 34962 });
+            int idxView = bufferViews.Count; bufferViews.Add(new { buffer = 0, byteOffset = idxOff, byteLength = idxBytes, target = 34963 });
 
             var (min, max) = Bounds(g.Positions);
-            int acc0 = accessors.Count; accessors.Add(new { bufferView = bv0, componentType = 5126, count = g.Positions.Length / 3, type = "VEC3", min, max });
-            int acc1 = accessors.Count; accessors.Add(new { bufferView = bv1, componentType = 5126, count = normals.Length / 3, type = "VEC3" });
-            int acc2 = accessors.Count; accessors.Add(new { bufferView = bv2, componentType = 5125, count = g.Triangles.Length, type = "SCALAR" });
+            int posAcc = accessors.Count; accessors.Add(new { bufferView = posView, componentType = 5126, count = g.Positions.Length / 3, type = "VEC3", min, max });
+            int nrmAcc = accessors.Count; accessors.Add(new { bufferView = nrmView, componentType = 5126, count = normals.Length / 3, type = "VEC3" });
+            int idxAcc = accessors.Count; accessors.Add(new { bufferView = idxView, componentType = 5125, count = g.Triangles.Length, type = "SCALAR" });
 
             int meshIdx = meshesJson.Count;
             meshesJson.Add(new
@@ -80,8 +80,8 @@ public static class SimpleGlbWriter
                 {
                     new
                     {
-                        attributes = new { POSITION = acc0, NORMAL = acc1 },
-                        indices = acc2,
+                        attributes = new { POSITION = posAcc, NORMAL = nrmAcc },
+                        indices = idxAcc,
                         material = ResolveMaterial(g.AppearanceName, ir),
                     },
                 },
