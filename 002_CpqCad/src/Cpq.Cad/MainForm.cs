@@ -317,15 +317,14 @@ public sealed class MainForm : Form
     {
         foreach (var page in new[] { _tabCapture, _tabRules, _tabTasks, _tabRun, _tabDebug })
         {
-            var p = (Control)page;
-            p.Tag = null;
-            WinFormsSafe.DisposeChildren(p);
+            page.Tag = null;
+            WinFormsSafe.DisposeChildren(page);
         }
 
         EnsureSelectedTab();
     }
 
-    internal static System.Text.Json.JsonElement BuildOfflineDemoSnapshotPublic(string projectId)
+    internal static System.Text.Json.JsonElement BuildOfflineDemoSnapshot(string projectId)
     {
         using var doc = JsonDocument.Parse($$"""
         {
