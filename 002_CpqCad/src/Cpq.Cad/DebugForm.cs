@@ -41,12 +41,12 @@ public sealed class DebugForm : UserControl
         toolbar.Controls.Add(_scope);
         WorkspaceChrome.AddStripGap(toolbar, 8);
 
-        Go("Старт", 80, filled: true, (_, _) => StartSession(), toolbar);
-        Go("Шаг", 80, filled: true, (_, _) => DoStep(), toolbar);
-        Go("Далее", 90, filled: false, (_, _) => DoContinue(), toolbar);
-        Go("Повтор", 88, filled: false, (_, _) => { _session?.RetryCurrent(); RefreshUi(); }, toolbar);
-        Go("Стоп", 80, filled: false, (_, _) => { _session?.Abort(); RefreshUi(); }, toolbar);
-        Go("В очередь CAD", 130, filled: false, (_, _) => EnqueueCadJob(), toolbar);
+        AddToolbarButton("Старт", 80, filled: true, (_, _) => StartSession(), toolbar);
+        AddToolbarButton("Шаг", 80, filled: true, (_, _) => DoStep(), toolbar);
+        AddToolbarButton("Далее", 90, filled: false, (_, _) => DoContinue(), toolbar);
+        AddToolbarButton("Повтор", 88, filled: false, (_, _) => { _session?.RetryCurrent(); RefreshUi(); }, toolbar);
+        AddToolbarButton("Стоп", 80, filled: false, (_, _) => { _session?.Abort(); RefreshUi(); }, toolbar);
+        AddToolbarButton("В очередь CAD", 130, filled: false, (_, _) => EnqueueCadJob(), toolbar);
 
         _phase = new Label
         {
@@ -302,7 +302,7 @@ public sealed class DebugForm : UserControl
         }
     }
 
-    private static void Go(string text, int w, bool filled, EventHandler click, FlowLayoutPanel toolbar)
+    private static void AddToolbarButton(string text, int w, bool filled, EventHandler click, FlowLayoutPanel toolbar)
     {
         var b = filled
             ? WorkspaceChrome.PrimaryButton(text, w)
