@@ -120,11 +120,11 @@ internal static class ModelRulesEntityUi
     {
         foreach (var b in buttons)
         {
-            bool actvie = (RuleEntityGroup)b.Tag! == current;
-            b.BackColor = actvie ? CpqTheme.CtaSoft : CpqTheme.MutedSoft;
-            b.ForeColor = actvie ? CpqTheme.Cta : CpqTheme.Text;
-            b.FlatAppearance.BorderColor = actvie ? CpqTheme.Cta : CpqTheme.Border;
-            b.Font = actvie ? CpqTheme.UiFontBold : CpqTheme.StatusFont;
+            bool active = (RuleEntityGroup)b.Tag! == current;
+            b.BackColor = active ? CpqTheme.CtaSoft : CpqTheme.MutedSoft;
+            b.ForeColor = active ? CpqTheme.Cta : CpqTheme.Text;
+            b.FlatAppearance.BorderColor = active ? CpqTheme.Cta : CpqTheme.Border;
+            b.Font = active ? CpqTheme.UiFontBold : CpqTheme.StatusFont;
         }
     }
 
@@ -139,7 +139,7 @@ internal static class ModelRulesEntityUi
         var muted = CpqTheme.Muted;
         switch (kind)
         {
-            case 0: // ALL — 메뉴 라인
+            case ImgAll: // ALL — 메뉴 라인
                 using (var pen = new Pen(ink, 1.4f))
                 {
                     g.DrawLine(pen, 3, 4, 13, 4);
@@ -147,7 +147,7 @@ internal static class ModelRulesEntityUi
                     g.DrawLine(pen, 3, 12, 13, 12);
                 }
                 break;
-            case 1: // 치수 — 화살표 선
+            case ImgDimension: // 치수 — 화살표 선
                 using (var pen = new Pen(cyan, 1.5f))
                 {
                     g.DrawLine(pen, 2, 8, 14, 8);
@@ -157,7 +157,7 @@ internal static class ModelRulesEntityUi
                     g.DrawLine(pen, 14, 8, 11, 11);
                 }
                 break;
-            case 2: // 연산자 — 원 + 막대
+            case ImgOperation: // 연산자 — 원 + 막대
                 using (var brush = new SolidBrush(cyan))
                 using (var pen = new Pen(ink, 1.2f))
                 {
@@ -165,12 +165,12 @@ internal static class ModelRulesEntityUi
                     g.DrawRectangle(pen, 2, 7, 12, 2);
                 }
                 break;
-            case 3: // 파라미터 — ƒ
+            case ImgParameter: // 파라미터 — ƒ
                 using (var font = new Font("Segoe UI Semibold", 8f, FontStyle.Bold))
                 using (var brush = new SolidBrush(cyan))
                     g.DrawString("ƒ", font, brush, 2f, 1f);
                 break;
-            case 4: // 속성 — 태그
+            case ImgProperty: // 속성 — 태그
                 using (var brush = new SolidBrush(Color.FromArgb(254, 243, 199)))
                 using (var pen = new Pen(cyan, 1.2f))
                 using (var dot = new SolidBrush(cyan))
@@ -181,7 +181,7 @@ internal static class ModelRulesEntityUi
                     g.FillEllipse(dot, 5, 7, 2, 2);
                 }
                 break;
-            case 5: // 파일 — 문서
+            case ImgFile: // 파일 — 문서
                 using (var pen = new Pen(muted, 1.3f))
                 using (var brush = new SolidBrush(Color.White))
                 {
@@ -192,7 +192,7 @@ internal static class ModelRulesEntityUi
                     g.DrawLine(pen, 6, 11, 9, 11);
                 }
                 break;
-            case 6: // 도면 — 프레임
+            case ImgDrawing: // 도면 — 프레임
                 using (var pen = new Pen(ink, 1.3f))
                 {
                     g.DrawRectangle(pen, 2, 3, 12, 10);
