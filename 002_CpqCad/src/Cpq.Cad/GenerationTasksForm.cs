@@ -160,8 +160,8 @@ public sealed class GenerationTasksForm : UserControl
         {
             foreach (var n in graph.Nodes)
             {
-                var via = _map.Tasks.Any(t => t.LoopCount > 1 && string.Equals(t.ComponentId, n.Id, StringComparison.Ordinal));
-                _context.Items.Add($"{n.Id} · {n.Name}{(via ? "  ↻" : "")}");
+                var looped = _map.Tasks.Any(t => t.LoopCount > 1 && string.Equals(t.ComponentId, n.Id, StringComparison.Ordinal));
+                _context.Items.Add($"{n.Id} · {n.Name}{(looped ? "  ↻" : "")}");
             }
         }
         else

@@ -426,8 +426,8 @@ internal static class Program
                 }
 
                 var reuse = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                var sideA = FileNamePolicy.ResolveWithReuse("n_part_a", bindingsForPre, computed, "SidePanel", reuse, out var k1);
-                var sideB = FileNamePolicy.ResolveWithReuse("n_part_a", bindingsForPre, computed, "SidePanel", reuse, out var k2);
+                var sideA = FileNamePolicy.ResolveWithReuse("n_part_a", bindingsForPre, computed, "SidePanel", reuse, out var reusedA);
+                var sideB = FileNamePolicy.ResolveWithReuse("n_part_a", bindingsForPre, computed, "SidePanel", reuse, out var reusedB);
                 var dwStar = FileNamePolicyDriveWorks.ApplyAsterisk("*Door", "Master");
                 var dwPre = FileNamePolicyDriveWorks.ApplyAsterisk("*Pre*", "Master");
                 var dwSuf = FileNamePolicyDriveWorks.ApplyAsterisk("Suffix", "Master");
@@ -437,7 +437,7 @@ internal static class Program
                     return 1;
                 }
 
-                if (!k2 || sideA != sideB)
+                if (!reusedB || sideA != sideB)
                 {
                     Console.Error.WriteLine("FAIL: intelligent naming reuse");
                     return 1;

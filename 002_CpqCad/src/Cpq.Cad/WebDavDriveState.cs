@@ -11,7 +11,7 @@ public static partial class WebDavDriveState
     public static string StatePath => Path.Combine(Cpq.Core.ProductDirs.LocalAppData, "WebDavDrive", "state.json");
 
     public static string DefaultFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Platforma CPQ");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), LibraryFolderEngine.FolderName);
 
     public sealed class Info
     {
@@ -115,10 +115,10 @@ public static partial class WebDavDriveState
         var want = SanitizeDavProjectName(projectName);
         var id = CleanText(projectSlugOrId);
 
-        var want2 = !string.IsNullOrWhiteSpace(want) && !string.IsNullOrWhiteSpace(id)
+        var wantWithId = !string.IsNullOrWhiteSpace(want) && !string.IsNullOrWhiteSpace(id)
             ? SanitizeDavProjectName(want + " (" + id + ")")
             : "";
-        var hit = ExactPathMatch(want2, dirs) ?? ExactPathMatch(want, dirs);
+        var hit = ExactPathMatch(wantWithId, dirs) ?? ExactPathMatch(want, dirs);
         if (hit != null)
             return hit;
         if (!string.IsNullOrWhiteSpace(id))
