@@ -2,7 +2,7 @@ using Cpq.Core.GenerationTasks;
 
 namespace Cpq.Cad;
 
-/// <summary>Фильтр Toolbox для T-FLEX CAD (Point §26: enabled только implementedOnTFlex).</summary>
+/// <summary>Фильтр Toolbox для T-FLEX CAD (enabled только implementedOnTFlex).</summary>
 public static class GenerationTasksTflexFilter
 {
     public static bool ToolboxEnabled(TaskCatalogEntry entry, string cadSystem)
