@@ -570,11 +570,11 @@ public sealed class SettingsForm : Form
         var installed = Path.Combine(pf, "PlatformaCPQ", "CadDesktop", "Viewer", "Cpq.Viewer.exe");
         var legacy = Path.Combine(pf, "MidaNex", "CadDesktop", "Viewer", "Cpq.Viewer.exe");
 
-        var candidates = new[] { local, parent, installed, legacy }
+        var viewer = new[] { local, parent, installed, legacy }
             .Select(Path.GetFullPath)
             .FirstOrDefault(File.Exists);
 
-        if (candidates == null)
+        if (viewer == null)
         {
             UiMsg.Alert(this, "Cpq.Viewer.exe не найден. Установите модуль Viewer.", "Платформа CPQ · CAD");
             return;
@@ -582,7 +582,7 @@ public sealed class SettingsForm : Form
 
         Process.Start(new ProcessStartInfo
         {
-            FileName = candidates,
+            FileName = viewer,
             UseShellExecute = true,
         })?.Dispose();
     }
